@@ -1,5 +1,4 @@
 using Simplex.Licensing;
-using Xunit;
 
 public class LicensingTests
 {

@@ -68,7 +68,7 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
         //получить тип драйвера
         public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.BiochemicalA25;
+            return ExternalDeviceType.Biochemical_A25;
         }
 
         //получить состояние драйвера вида "запущен или не запущен"

@@ -1,5 +1,6 @@
-using RalmeTixDriver_Common;
-using RalmeTixsCommon;
+using static SimplexAnalyzerDriver_Common.AnalyzerDriver_Base;
+using SimplexAnalyzerDriver_Common;
+using SimplexAnalyzersCommon;
 
 using System.Collections.Generic;
 using System;
@@ -54,7 +55,7 @@ namespace ElbeZo
         {
             // Every error is written to the device log before it is remembered, so
             // GetLastException and the journal report the same message.
-            Logger.SaveMessage(LogMessageType.ERROR, _FunctionName + ": " + _ErrorMessage, GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Error, _FunctionName + ": " + _ErrorMessage, GetExternalDeviceLogName());
 
             // Only the message is kept. The original exception type and stack trace are lost here.
             lastException = new Exception(_ErrorMessage);
@@ -68,7 +69,7 @@ namespace ElbeZo
                 DataReceivedEvent(_SerializedResult, _ParsedResults);
 
             // Журналирование
-            Logger.SaveMessage(LogMessageType.INFORMATION, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
         }
 
         // Получить имя внешнего устройства
@@ -82,7 +83,7 @@ namespace ElbeZo
         // Получить тип внешнего устройства
         public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.ExternalDeviceType_5_Biochemical_BA400;
+            return ExternalDeviceType.Biochemical_BA400;
         }
 
         // Проверить состояние
@@ -91,9 +92,9 @@ namespace ElbeZo
             // This reflects only the StartRead and StopRead flags. It does not check whether a TCP
             // client is actually connected.
             if (isStarted)
-                return AnalyzerState.AnalyzerState_1_Started;
+                return AnalyzerState.Started;
             else
-                return AnalyzerState.AnalyzerState_0_Stoped;
+                return AnalyzerState.Stopped;
         }
 
         // Инициализировать
@@ -148,16 +149,16 @@ namespace ElbeZo
             }
 
             // Журналирование: начало запроса 
-            Logger.SaveMessage(LogMessageType.INFORMATION, "Устройство запросило сведения о контейнере '" + _OrderContainerNumber + "'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, "Устройство запросило сведения о контейнере '" + _OrderContainerNumber + "'", GetExternalDeviceLogName());
 
             // Делегировать задачу
             bool ret = OrderContainerRequestEvent(_OrderContainerNumber, out _OrderContainerInfo, out _ErrorMessage);
 
             // Журналирование: завершение запроса 
             if (ret)
-                Logger.SaveMessage(LogMessageType.INFORMATION, "Данные получены", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Данные получены", GetExternalDeviceLogName());
             else
-                Logger.SaveMessage(LogMessageType.WARNING, "Данные не были получены", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Warning, "Данные не были получены", GetExternalDeviceLogName());
 
 
             // Вернуть результат
@@ -260,7 +261,7 @@ namespace ElbeZo
                 // GetState at stopped.
                 isStarted = true;
 
-                Logger.SaveMessage(LogMessageType.INFORMATION, "Модуль запущен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль запущен", GetExternalDeviceLogName());
 
                 return true;
             }
@@ -282,7 +283,7 @@ namespace ElbeZo
                 if (tcpListener != null)
                     tcpListener.Stop();
 
-                Logger.SaveMessage(LogMessageType.INFORMATION, "Модуль остановлен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль остановлен", GetExternalDeviceLogName());
 
                 return true;
             }

@@ -1,4 +1,4 @@
-using RalmeTixDriver_Common;
+using SimplexAnalyzerDriver_Common;
 
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
-using RalmeTixDriver_Common;
+using SimplexAnalyzerDriver_Common;
 
-using RalmeTixsCommon;
+using SimplexAnalyzersCommon;
 
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-using RalmeTixsCommon;
+using SimplexAnalyzersCommon;
 
 using System;
 using System.Collections.Generic;

@@ -451,14 +451,13 @@ namespace ElbeZo
                             string ratevalue = xmlElement_OBX_5.InnerText;
 
                             string deviceRateCode = null;
-                            // The lookup matches on RateDeviceCode and then returns that same
-                            // field, so deviceRateCode is either null or equal to rateName. Each
-                            // branch below therefore matches either the analyzer's own test name
-                            // or a configured code written with underscores.
+                            // The lookup matches on RateDeviceCode and returns the result field
+                            // it is mapped to. Each branch below therefore matches either the
+                            // analyzer's own test name or the configured result code.
                             var deviceRateCodeAssociation = options.DeviceRatesCodes.Find(x => x.RateDeviceCode == rateName);
                             if (deviceRateCodeAssociation != null)
                             {
-                                deviceRateCode = deviceRateCodeAssociation.RateDeviceCode;
+                                deviceRateCode = deviceRateCodeAssociation.RateResultCode;
                             }
 
                             // Branches are tried in order and the first match wins. A later OBX

@@ -1,3 +1,4 @@
+using static SimplexAnalyzerDriver_Common.AnalyzerDriver_Base;
 using SimplexAnalyzersCommon;
 using SimplexAnalyzerDriver_Common;
 using System;
@@ -45,7 +46,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
         {
             if (DataReceivedEvent != null)
                 DataReceivedEvent(_SerializedResult, _ParsedResults);
-            Logger.SaveMessage(LogMessageType.Info, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
         }
 
         /// <summary>
@@ -59,7 +60,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
 
         public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.СhemistryAnalyzer;
+            return ExternalDeviceType.Biochemical_EOS_BRAVO;
         }
 
         public System.Exception GetLastException()
@@ -68,13 +69,13 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
         }
 
         /// <summary>
-        /// This reports only Connected or Started. It is driven by isStarted alone and never
+        /// This reports only Stopped or Started. It is driven by isStarted alone and never
         /// reflects the real state of the listener.
         /// </summary>
         public AnalyzerState GetState()
         {
             if (!isStarted)
-                return AnalyzerState.Connected;
+                return AnalyzerState.Stopped;
             else return AnalyzerState.Started;
         }
 
@@ -127,10 +128,10 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                 return false;
             }
 
-            Logger.SaveMessage(LogMessageType.Info, "Устройство запросило сведения о контейнере '" + _OrderContainerNumber + "'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, "Устройство запросило сведения о контейнере '" + _OrderContainerNumber + "'", GetExternalDeviceLogName());
             bool result = OrderContainerRequestEvent(_OrderContainerNumber, out _OrderContainerInfo, out _ErrorMessage);
             if (result)
-                Logger.SaveMessage(LogMessageType.Info, "Данные получены", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Данные получены", GetExternalDeviceLogName());
             else Logger.SaveMessage(LogMessageType.Warning, "Данные не были получены", GetExternalDeviceLogName());
 
             return result;
@@ -213,7 +214,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     throw tcpListener.LastException;
 
                 isStarted = true;
-                Logger.SaveMessage(LogMessageType.Info, "Модуль запущен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль запущен", GetExternalDeviceLogName());
                 return true;
             }
             catch (System.Exception ex)
@@ -227,12 +228,12 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
         {
             try
             {
-                // The flag is cleared before Stop is called, so GetState reports Connected even if
+                // The flag is cleared before Stop is called, so GetState reports Stopped even if
                 // Stop throws.
                 isStarted = false;
                 if (tcpListener != null)
                     tcpListener.Stop();
-                Logger.SaveMessage(LogMessageType.Info, "Модуль остановлен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль остановлен", GetExternalDeviceLogName());
                 return true;
             }
             catch (System.Exception ex)

@@ -1,4 +1,5 @@
 using SimplexAnalyzerDriver_Common;
+using SimplexAnalyzersCommon;
 using System;
 using System.IO;
 using System.Text;

@@ -425,7 +425,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     String tempDate = GetXmlElementValue(xmlMessageTree, "MSH.7", true);
                     if (!String.IsNullOrEmpty(tempDate)) results_New.DATETIME = DateTime.ParseExact(tempDate, "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 
-                    results_New.BARCODE = GetXmlElementValue(xmlMessageTree, "OBR.2", true);
+                    results_New.BARCODE = GetXmlElementValue(xmlMessageTree, "OBR.2", false);
                     results_New.PATIENT = GetXmlElementValue(xmlMessageTree, "PID.5.1", false);
 
                     tempDate = GetXmlElementValue(xmlMessageTree, "PID.5.2", false);

@@ -1,3 +1,4 @@
+using static SimplexAnalyzerDriver_Common.AnalyzerDriver_Base;
 using SimplexAnalyzerDriver_Common;
 using SimplexAnalyzersCommon;
 
@@ -48,7 +49,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
         /// Empty name and id 0 until SetOptions has run, so earlier log lines go under "_0".
         /// </summary>
         public string GetExternalDeviceLogName() => $"{externalDeviceName}_{externalDeviceId}";
-        public ExternalDeviceType GetExternalDeviceType() => ExternalDeviceType.BiochemicalAnalyzer_Miura200;
+        public ExternalDeviceType GetExternalDeviceType() => ExternalDeviceType.Biochemical_Miura200;
         public Exception GetLastException() => lastException;
 
         /// <summary>
@@ -166,7 +167,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
         /// Only tracks the StartRead/StopRead flag; the listener's real connection state is not
         /// consulted.
         /// </summary>
-        public AnalyzerState GetState() => isStarted ? AnalyzerState.Started : AnalyzerState.Unknown;
+        public AnalyzerState GetState() => isStarted ? AnalyzerState.Started : AnalyzerState.Stopped;
 
         public bool StartRead()
         {

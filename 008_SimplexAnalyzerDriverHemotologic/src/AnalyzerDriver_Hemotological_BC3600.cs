@@ -70,7 +70,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
         /// Получить тип внешнего устройства
         /// </summary>
         /// <returns>Тип устройства</returns>
-        public ExternalDeviceType GetExternalDeviceType() => ExternalDeviceType.BloodAnalizer_BC3600;
+        public ExternalDeviceType GetExternalDeviceType() => ExternalDeviceType.Hemotological_BC3600;
 
         /// <summary>
         /// Метод получения последнего исключения

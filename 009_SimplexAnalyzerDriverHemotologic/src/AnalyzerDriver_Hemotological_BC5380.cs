@@ -1,3 +1,4 @@
+using static SimplexAnalyzerDriver_Common.AnalyzerDriver_Base;
 using System;
 using SimplexAnalyzersCommon;
 using System.Collections.Generic;
@@ -33,7 +34,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
         private void SetLastException(string _FunctionName, string _ErrorMessage)
         {
             // Сохраняем сведения в лог
-            Logger.SaveMessage(LogMessageType.ERROR, $"{_FunctionName}: {_ErrorMessage}", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Error, $"{_FunctionName}: {_ErrorMessage}", GetExternalDeviceLogName());
             // Пишем сведения об исключении
             lastException = new Exception(_ErrorMessage);
         }
@@ -45,7 +46,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
             if (DataReceivedEvent != null)
                 DataReceivedEvent(_SerializedResult, _ParsedResults);
             // Сохраняем сведения в лог
-            Logger.SaveMessage(LogMessageType.INFO, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
         }
 
         public string GetExternalDeviceLogName()
@@ -57,7 +58,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
 
         public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.Analyzer_Hemotological;
+            return ExternalDeviceType.Hemotological_BC5380;
         }
 
         public Exception GetLastException()
@@ -70,9 +71,9 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
             // State only reflects whether StartRead succeeded. A listener that fails later does
             // not change it until StopRead is called.
             if (!isStarted)
-                return AnalyzerState.Not_Ready;
+                return AnalyzerState.Stopped;
             else
-                return AnalyzerState.Ready;
+                return AnalyzerState.Started;
         }
 
         /// <summary>
@@ -137,15 +138,15 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
             }
 
             // Сохраняем сведения в лог
-            Logger.SaveMessage(LogMessageType.INFO, $"Устройство запросило сведения о контейнере '{_OrderContainerNumber}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Устройство запросило сведения о контейнере '{_OrderContainerNumber}'", GetExternalDeviceLogName());
 
             // The handler's result and its out values are passed back unchanged. This method only
             // adds logging.
             bool _Res = OrderContainerRequestEvent(_OrderContainerNumber, out _OrderContainerInfo, out _ErrorMessage);
             if (_Res)
-                Logger.SaveMessage(LogMessageType.INFO, $"Данные получены", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, $"Данные получены", GetExternalDeviceLogName());
             else
-                Logger.SaveMessage(LogMessageType.WARNING, $"Данные не были получены", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Warning, $"Данные не были получены", GetExternalDeviceLogName());
             return _Res;
         }
 
@@ -223,7 +224,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                     throw tcpListener.LastException;
                 isStarted = true;
                 // Сохраняем сведения в лог
-                Logger.SaveMessage(LogMessageType.INFO, "Модуль запущен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль запущен", GetExternalDeviceLogName());
                 return true;
             }
             catch (Exception ex)
@@ -237,13 +238,13 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
         {
             try
             {
-                // Cleared before Stop, so GetState reports Not_Ready even if Stop throws.
+                // Cleared before Stop, so GetState reports Stopped even if Stop throws.
                 isStarted = false;
                 if (tcpListener != null)
                     tcpListener.Stop();
 
                 // Сохраняем сведения в лог
-                Logger.SaveMessage(LogMessageType.INFO, "Модуль остановлен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль остановлен", GetExternalDeviceLogName());
 
                 return true;
             }

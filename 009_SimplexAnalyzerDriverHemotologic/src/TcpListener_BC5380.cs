@@ -409,7 +409,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                     }
 
                     // номер пробирки
-                    results.BARCODE = GetXmlElementValue(rootElement, "OBR.3", true);
+                    results.BARCODE = GetXmlElementValue(rootElement, "OBR.3", false);
 
                     results.PATIENT = GetXmlElementValue(rootElement, "PID.5.1", false);
                     txtBuffer = GetXmlElementValue(rootElement, "PID.5.2", false);

@@ -1,3 +1,4 @@
+using static SimplexAnalyzerDriver_Common.AnalyzerDriver_Base;
 using System;
 using System.Collections.Generic;
 using SimplexAnalyzerDriver_Common;
@@ -56,7 +57,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
 
         public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.Serial;
+            return ExternalDeviceType.Hemotological_BC760;
         }
 
         public Exception GetLastException()

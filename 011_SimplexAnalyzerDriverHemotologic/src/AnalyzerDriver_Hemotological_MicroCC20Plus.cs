@@ -1,3 +1,4 @@
+using static SimplexAnalyzerDriver_Common.AnalyzerDriver_Base;
 using System;
 using System.Collections.Generic;
 using SimplexAnalyzerDriver_Common;
@@ -33,9 +34,9 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
         private bool isStarted;
 
         // Событие, в которое сообщаем о том, что считали результат
-        public override event DataReceivedDelegate? DataReceivedEvent;
-        public override event OrderContainerRequestDelegate? OrderContainerRequestEvent;
-        public override event AllOrderContainersRequestDelegate? AllOrderContainersRequestEvent;
+        public event DataReceivedDelegate? DataReceivedEvent;
+        public event OrderContainerRequestDelegate? OrderContainerRequestEvent;
+        public event AllOrderContainersRequestDelegate? AllOrderContainersRequestEvent;
 
         /// <summary>
         /// Logs the error under this device's log name and keeps only the message text for
@@ -55,65 +56,65 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
             if (DataReceivedEvent != null)
                 DataReceivedEvent(_SerializedResult, _ParsedResults);
 
-            Logger.SaveMessage(LogMessageType.Info, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
         }
 
         /// <summary>
         /// Log folder key, for example "Name_7" for device id 7. It depends on SetOptions having
         /// set both parts; before that, it is "_0".
         /// </summary>
-        public override string GetExternalDeviceLogName()
+        public string GetExternalDeviceLogName()
         {
             return $"{externalDeviceName}_{externalDeviceId}";
         }
 
-        public override ExternalDeviceType GetExternalDeviceType()
+        public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.Moket;
+            return ExternalDeviceType.Hemotological_MicroCC20Plus;
         }
 
-        public override Exception GetLastException()
+        public Exception GetLastException()
         {
             return lastException;
         }
 
-        public override AnalyzerState GetState()
+        public AnalyzerState GetState()
         {
             if (!isStarted)
-                return AnalyzerState.STOPPED;
+                return AnalyzerState.Stopped;
 
-            return AnalyzerState.STARTED;
+            return AnalyzerState.Started;
         }
 
         /// <summary>
-        /// Only creates the port object. Port settings are applied later by SetOptions through
-        /// SetComPortOptions, so Init must run first or those settings are skipped.
+        /// Creates the port object and applies the port settings that SetOptions configured.
         /// </summary>
-        public override bool Init()
+        public bool Init()
         {
             COMPort = new SerialPort();
+            SetComPortOptions();
             return true;
         }
-        public override bool IsAllowFeature(AnalyzerDriverFeature _Feature)
+        public bool IsAllowFeature(AnalyzerDriverFeature _Feature)
         {
             return false;
         }
 
-        public override bool IsNeedStartImmediatelly()
+        public bool IsNeedStartImmediatelly()
         {
             if (options == null)
                 return false;
 
             return options.NeedStartImmediatelly;
         }
-        public override bool OrderContainerRequest(string _OrderContainerNumber, out OrderContainerInfo? _OrderContainerInfo, out string? _ErrorMessage)
+        public bool OrderContainerRequest(string _OrderContainerNumber, out OrderContainerInfo? _OrderContainerInfo, out string? _ErrorMessage)
         {
             _OrderContainerInfo = new OrderContainerInfo();
             _ErrorMessage = "Метод не реализован";
             return false;
         }
 
-        public override bool AllOrderContainersRequest(out List<OrderContainerInfo>? _OrderContainersInfo, out string? _ErrorMessage)
+        public bool AllOrderContainersRequest(out List<OrderContainerInfo>? _OrderContainersInfo, out string? _ErrorMessage)
         {
             _OrderContainersInfo = new List<OrderContainerInfo>();
             _ErrorMessage = "Метод не реализован";
@@ -123,7 +124,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
         /// <summary>
         /// No features are supported, which matches IsAllowFeature always returning false.
         /// </summary>
-        public override bool RunFeature(AnalyzerDriverFeature _Feature, object? _ObjectIn, out object? _ObjectOut)
+        public bool RunFeature(AnalyzerDriverFeature _Feature, object? _ObjectIn, out object? _ObjectOut)
         {
             _ObjectOut = null;
             SetLastException("RunFeature", "Функция не поддерживается");
@@ -134,7 +135,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
         /// Получить текущие настройки
         /// </summary>
         /// <returns>true - получение настроек прошло успешно, false - получение настроек закончилось ошибкой</returns>
-        public override bool GetOptions(out string _OptionsBase64)
+        public bool GetOptions(out string _OptionsBase64)
         {
             _OptionsBase64 = string.Empty;
 
@@ -160,7 +161,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
         /// <param name="_ExternalDeviceName">Название устройства</param>
         /// <param name="_OptionsBase64">Настройки в base64</param>
         /// <returns>true - установка прошла успешно, false - установка закончилась ошибкой</returns>
-        public override bool SetOptions(int _ExternalDeviceId, string _ExternalDeviceName, string _OptionsBase64)
+        public bool SetOptions(int _ExternalDeviceId, string _ExternalDeviceName, string _OptionsBase64)
         {
             try
             {
@@ -202,14 +203,14 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
         /// Запустить считывание данных
         /// </summary>
         /// <returns>true - запуск прошел успешно, false - запуск закончился ошибкой</returns>
-        public override bool StartRead()
+        public bool StartRead()
         {
             try
             {
                 // Запускаем считывание в отдельном потоке
                 _continue = true;
 
-                // Set before the thread starts, so GetState reports STARTED even if opening the
+                // Set before the thread starts, so GetState reports Started even if opening the
                 // port later fails on the reader thread.
                 isStarted = true;
                 // Any exception from Read ends only this thread and is recorded through
@@ -227,7 +228,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                     }
                 });
                 readThread.Start();
-                Logger.SaveMessage(LogMessageType.Info, "Модуль запущен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль запущен", GetExternalDeviceLogName());
 
                 return true;
             }
@@ -243,7 +244,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
         /// Остановить считывание данных, вызывается до закрытия ПО 
         /// </summary>
         /// <returns>true - остановка прошла успешно, false - остановка закончилась ошибкой</returns>
-        public override bool StopRead()
+        public bool StopRead()
         {
             // Останавливаем считывание в отдельном потоке
             _continue = false;
@@ -253,7 +254,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
             // be open when this returns.
             Thread.Sleep(1000);
             isStarted = false;
-            Logger.SaveMessage(LogMessageType.Info, "Модуль остановлен", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, "Модуль остановлен", GetExternalDeviceLogName());
             return true;
         }
 

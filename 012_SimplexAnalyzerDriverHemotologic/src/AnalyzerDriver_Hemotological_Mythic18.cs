@@ -52,7 +52,7 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
         public void DataReceived(string _SerializedResult, ExternalDeviceResults _ParsedResults)
         {
             DataReceivedEvent?.Invoke(_SerializedResult, _ParsedResults);
-            Logger.SaveMessage(LogMessageType.Info, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
         }
 
         /// <summary>
@@ -196,8 +196,8 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
         /// <returns></returns>
         public AnalyzerState GetState()
         {
-            if (!isStarted) return AnalyzerState.NotInited;
-            else return AnalyzerState.Work;
+            if (!isStarted) return AnalyzerState.Stopped;
+            else return AnalyzerState.Started;
         }
 
         /// <summary>
@@ -206,7 +206,7 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
         /// <returns></returns>
         public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.Hemotological;
+            return ExternalDeviceType.Hemotological_Mythic18;
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
 
                 isStarted = true;
 
-                Logger.SaveMessage(LogMessageType.Info, $"Модуль запущен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, $"Модуль запущен", GetExternalDeviceLogName());
                 return true;
             }
             catch (Exception ex)
@@ -247,7 +247,7 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
 
                 if (udpListener != null) udpListener.Stop();
 
-                Logger.SaveMessage(LogMessageType.Info, $"Модуль остановлен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, $"Модуль остановлен", GetExternalDeviceLogName());
                 return true;
             }
             catch (Exception ex)

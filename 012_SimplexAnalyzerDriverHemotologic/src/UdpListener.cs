@@ -53,14 +53,6 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
         {
             moduleName = _ModuleName;
 
-            IPEndPoint localEP = new IPEndPoint(IPAddress.Any, _Options.Port);
-
-            udpClient = new UdpClient();
-            udpClient.ExclusiveAddressUse = false;
-            udpClient.Client.ReceiveBufferSize = BufferSize;
-            udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
-            udpClient.Client.Bind(localEP);
-
             OnResultReceived += UdpListener_OnResultReceived;
             OnException += UdpListener_OnException;
         }

@@ -1,3 +1,4 @@
+using static SimplexAnalyzerDriver_Common.AnalyzerDriver_Base;
 using SimplexAnalyzerDriver_Common;
 using SimplexAnalyzersCommon;
 
@@ -43,7 +44,7 @@ namespace SimplexAnalyzerDriver_Mitra
             if (DataReceivedEvent != null)
                 DataReceivedEvent(_SerializedResult, _ParsedResults);
 
-            Logger.SaveMessage(LogMessageType.Info, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
         }
 
         /// <summary>
@@ -238,21 +239,21 @@ namespace SimplexAnalyzerDriver_Mitra
         public AnalyzerState GetState()
         {
             if (isStarted == false)
-                return AnalyzerState.AS_Stopped;
+                return AnalyzerState.Stopped;
 
-            return AnalyzerState.AS_Reading;
+            return AnalyzerState.Started;
         }
 
         public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.ED_Mitr;
+            return ExternalDeviceType.Mitra;
         }
 
         public bool StartRead()
         {
             isStarted = true;
 
-            Logger.SaveMessage(LogMessageType.Info, $"Модуль запущен", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Модуль запущен", GetExternalDeviceLogName());
             return true;
         }
 
@@ -260,7 +261,7 @@ namespace SimplexAnalyzerDriver_Mitra
         {
             isStarted = false;
 
-            Logger.SaveMessage(LogMessageType.Info, $"Модуль остановлен", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Модуль остановлен", GetExternalDeviceLogName());
             return true;
         }
 
@@ -278,14 +279,14 @@ namespace SimplexAnalyzerDriver_Mitra
                 return false;
             }
 
-            Logger.SaveMessage(LogMessageType.Info, $"Устройство запросило сведения о контейнере '{_OrderContainerNumber}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Устройство запросило сведения о контейнере '{_OrderContainerNumber}'", GetExternalDeviceLogName());
 
             // With several subscribers, only the last one's return value and out values are kept.
             var result = OrderContainerRequestEvent(_OrderContainerNumber, out _OrderContainerInfo, out _ErrorMessage);
 
             if (result == true)
             {
-                Logger.SaveMessage(LogMessageType.Info, $"Данные получены", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, $"Данные получены", GetExternalDeviceLogName());
                 return result;
             }
 

@@ -1,3 +1,4 @@
+using static SimplexAnalyzerDriver_Common.AnalyzerDriver_Base;
 using SimplexAnalyzersCommon;
 using SimplexAnalyzerDriver_Common;
 using System.Text.RegularExpressions;
@@ -48,7 +49,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
             {
                 DataReceivedEvent(_SerializedResult, _ParsedResults);
             }
-            Logger.SaveMessage(LogMessageType.Success, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
         }
 
         public bool IsAllowFeature(AnalyzerDriverFeature _Feature)
@@ -80,7 +81,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
                 if(!comPortListener.Start(options.PortName??"", options.BaudRate, options.Parity, options.DataBits, options.StopBits)) 
                     throw comPortListener.LastException;
 
-                Logger.SaveMessage(LogMessageType.Success, "Модуль запущен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль запущен", GetExternalDeviceLogName());
                 return true;
             }
             catch (Exception ex)
@@ -100,7 +101,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
                 isStarted = false;
                 if (comPortListener == null) throw new Exception("Настройки модуля не инициализированы");
                 comPortListener.Stop();
-                Logger.SaveMessage(LogMessageType.Success, "Модуль остановлен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль остановлен", GetExternalDeviceLogName());
                 return true;
             }
             catch (Exception ex)
@@ -131,7 +132,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
 
             // ETX ends each record, so one buffer may hold several samples; text after the last
             // ETX forms a further piece and is handled like the others.
-            foreach (string _messageString in new List<string>(Encoding.ASCII.GetString(_Message).Split(ETX, StringSplitOptions.None)))
+            foreach (string _messageString in new List<string>(Encoding.ASCII.GetString(_Message).Split(new[] { ETX }, StringSplitOptions.None)))
             {
                 // Empty pieces, such as the one after a trailing ETX, are skipped.
                 if (_messageString == null || _messageString == "") continue;
@@ -150,7 +151,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
 
                 // CRLF is folded to CR first, so both line endings split into the same lines with
                 // no stray LF.
-                string[] results = _messageStringNEW.Replace(CR.ToString() + LF.ToString(), CR.ToString()).Split(CR, StringSplitOptions.None);
+                string[] results = _messageStringNEW.Replace(CR.ToString() + LF.ToString(), CR.ToString()).Split(new[] { CR }, StringSplitOptions.None);
 
                 // One results object per record; lines of the same record fill its fields, and a
                 // later line with the same key overwrites the earlier value.
@@ -170,7 +171,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
                     if (_result.Contains("umol/L")) _result = _result.Replace("umol/L", "");
                     if (_result.Contains("g/L")) _result = _result.Replace("g/L", "");
 
-                    List<string> _grid = new List<string>(_result.Split(' ', StringSplitOptions.None));
+                    List<string> _grid = new List<string>(_result.Split(new[] { ' ' }, StringSplitOptions.None));
 
                     // Goes backwards so that removing an item does not skip the next one.
                     for (int i = _grid.Count - 1; i >= 0; i--)
@@ -336,7 +337,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
         public AnalyzerState GetState()
         {
             if (!isStarted) return AnalyzerState.Stopped;
-            return AnalyzerState.Working;
+            return AnalyzerState.Started;
         }
 
         public string GetExternalDeviceLogName()
@@ -412,7 +413,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
 
         public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.Urina_Analyzer;
+            return ExternalDeviceType.Urina_CL500;
         }
 
         public bool OrderContainerRequest(string _OrderContainerNumber, out OrderContainerInfo _OrderContainerInfo, out string _ErrorMessage)

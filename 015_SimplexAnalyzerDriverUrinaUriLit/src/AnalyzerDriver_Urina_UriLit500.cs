@@ -1,3 +1,5 @@
+using static SimplexAnalyzerDriver_Common.AnalyzerDriver_Base;
+using SimplexAnalyzerDriver_Urina_URiSCAN_PRO;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -54,19 +56,19 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
         {
             DataReceivedEvent?.Invoke(_SerializedResult, _ParsedResults);
 
-            Logger.SaveMessage(LogMessageType.Info, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
+            Logger.SaveMessage(LogMessageType.Information, $"Получены результаты '{_ParsedResults.Identifier}' - '{_ParsedResults.Text}'", GetExternalDeviceLogName());
         }
 
         public string GetExternalDeviceLogName() => $"{externalDeviceName}_{externalDeviceId}";
 
-        public ExternalDeviceType GetExternalDeviceType() => ExternalDeviceType.Analizator;
+        public ExternalDeviceType GetExternalDeviceType() => ExternalDeviceType.Urina_UriLit500;
 
         public Exception GetLastException() => this.lastException;
 
         public AnalyzerState GetState()
         {
             if (!isStarted)
-                return AnalyzerState.NotStarted;
+                return AnalyzerState.Stopped;
 
             return AnalyzerState.Started;
         }
@@ -194,7 +196,7 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
 
                 this.isStarted = true;
 
-                Logger.SaveMessage(LogMessageType.Info, "Модуль запущен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль запущен", GetExternalDeviceLogName());
 
                 return true;
             }
@@ -209,7 +211,7 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
         {
             try
             {
-                // The state is cleared first, so GetState reports NotStarted even when stopping
+                // The state is cleared first, so GetState reports Stopped even when stopping
                 // fails.
                 this.isStarted = false;
 
@@ -218,7 +220,7 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
 
                 comPortListener.Stop();
 
-                Logger.SaveMessage(LogMessageType.Info, "Модуль остановлен", GetExternalDeviceLogName());
+                Logger.SaveMessage(LogMessageType.Information, "Модуль остановлен", GetExternalDeviceLogName());
 
                 return true;
             }

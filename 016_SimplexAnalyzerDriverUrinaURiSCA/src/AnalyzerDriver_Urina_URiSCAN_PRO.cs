@@ -58,7 +58,7 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
 
         public ExternalDeviceType GetExternalDeviceType()
         {
-            return ExternalDeviceType.Urina;
+            return ExternalDeviceType.Urina_URiSCAN_PRO;
         }
 
         public Exception GetLastException()
@@ -69,9 +69,9 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
         public AnalyzerState GetState()
         {
             if (!isStarted)
-                return AnalyzerState.Idle;
+                return AnalyzerState.Stopped;
             else
-                return AnalyzerState.Active;
+                return AnalyzerState.Started;
         }
 
         public bool Init()
@@ -205,7 +205,7 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
         {
             try
             {
-                // The driver is marked stopped before any check, so GetState reports Idle even
+                // The driver is marked stopped before any check, so GetState reports Stopped even
                 // when stopping fails.
                 this.isStarted = false;
 
