@@ -359,12 +359,12 @@ namespace SimplexAnalyzersConnector
                 // receive orders.
                 if (externalDevice.GetState() == AnalyzerState.Stopped)
                     throw new Exception("Анализатор в состоянии 'Остановлен'");
-                if (!externalDevice.IsAllowFeature(AnalyzerDriverFeature.OrdersFromLIS))
+                if (!externalDevice.IsAllowFeature(AnalyzerDriverFeature.AllowManualReceiveOrdersFromLIS))
                     throw new Exception("Анализатор не обладает возможностью принимать задания от ЛИС");
                 object? retVal = null;
                 // A failed RunFeature counts as an error only when the driver set LastException.
                 // Otherwise the method still returns true.
-                if (!externalDevice.RunFeature(AnalyzerDriverFeature.OrdersFromLIS, _Containers, out retVal)
+                if (!externalDevice.RunFeature(AnalyzerDriverFeature.AllowManualReceiveOrdersFromLIS, _Containers, out retVal)
                     && externalDevice.LastException != null)
                     throw externalDevice.LastException;
             }
@@ -430,11 +430,11 @@ namespace SimplexAnalyzersConnector
         }
         public List<ExternalDevice> GetActiveMitraAnalyzers()
         {
-            // Only started Mitra_Вкт devices are returned. The list is read without taking
+            // Only started Mitra devices are returned. The list is read without taking
             // mutexExternalDevices, so a concurrent Init or update can change it during the
             // search.
             return externalDevices.FindAll(
-                x => x.ExternalDeviceType == ExternalDeviceType.Mitra_Вкт && x.GetState() == AnalyzerState.Started);
+                x => x.ExternalDeviceType == ExternalDeviceType.Mitra && x.GetState() == AnalyzerState.Started);
         }
 
         public ExternalDevice? GetAnalyzerByName(string _ExternalDeviceName)
@@ -445,15 +445,15 @@ namespace SimplexAnalyzersConnector
             List<ExternalDevice> retVal = externalDevices.FindAll(x => x.GetState() == AnalyzerState.Started);
             foreach( ExternalDevice x in retVal)
             {
-                // For Mitra_Вкт the argument is not compared with the device name. It is passed to
-                // the OrdersFromLIS_Check feature, and the device matches only when that feature
+                // For Mitra the argument is not compared with the device name. It is passed to
+                // the CheckEqualDeviceNameFromOptions feature, and the device matches only when that feature
                 // succeeds and returns a boxed bool true. Any other return type, or null, counts
                 // as no match.
-                if (x.ExternalDeviceType == ExternalDeviceType.Mitra_Вкт)
+                if (x.ExternalDeviceType == ExternalDeviceType.Mitra)
                 {
                     object? isQueued;
                     if (x.RunFeature(
-                        AnalyzerDriverFeature.OrdersFromLIS_Check,
+                        AnalyzerDriverFeature.CheckEqualDeviceNameFromOptions,
                         _ExternalDeviceName,
                         out isQueued)
                         && isQueued != null
