@@ -8,13 +8,13 @@ namespace ClinicStatisticsCollectionSystemTitles
     /// </summary>
     public static class CommonTitles
     {
-        public static readonly CounterRequestTemplate CountOfLaunches = new CounterRequestTemplate("Количество запусков.", TypeCounter.INTEGER, Period.DAY,
+        public static readonly CounterRequestTemplate CountOfLaunches = new CounterRequestTemplate("Количество запусков.", TypeCounter.SimpleCounter, Period.Day,
             1, true, true);
 
         /// <summary>
         /// Same title as CountOfLaunches but with both trailing flags false.
         /// </summary>
-        public static readonly CounterRequestTemplate CountOfLaunchesWithoutProdVerAndStaticClient = new CounterRequestTemplate("Количество запусков.", TypeCounter.INTEGER,
-            Period.DAY, 1, false, false);
+        public static readonly CounterRequestTemplate CountOfLaunchesWithoutProdVerAndStaticClient = new CounterRequestTemplate("Количество запусков.", TypeCounter.SimpleCounter,
+            Period.Day, 1, false, false);
     }
 }

@@ -13,6 +13,6 @@ namespace ClinicStatisticsCollectionSystemTitles
         public static readonly
 
         CounterRequestTemplate CountOfLaunchUpdates = new CounterRequestTemplate("Количество запусков обновления справочников",
-            TypeCounter.INTEGER, Period.DAY, 1, true, true);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, true);
     }
 }

@@ -11,32 +11,32 @@ namespace ClinicStatisticsCollectionSystemTitles
         /// <summary>
         /// Daily count of sent reports, with both trailing flags true like the rest of this class.
         /// </summary>
-        public static readonly CounterRequestTemplate ReportsSended = new CounterRequestTemplate("Отчетов отправлено.", TypeCounter.INTEGER, Period.DAY, 1, true, true);
+        public static readonly CounterRequestTemplate ReportsSended = new CounterRequestTemplate("Отчетов отправлено.", TypeCounter.SimpleCounter, Period.Day, 1, true, true);
 
         /// <summary>
         /// Total formed documents, alongside the per-kind counters below for reception, commission
         /// reception, inspection and commission documents.
         /// </summary>
-        public static readonly CounterRequestTemplate CountOfFormedDocuments = new CounterRequestTemplate("Количество сформированных документов.", TypeCounter.INTEGER, Period.DAY,
+        public static readonly CounterRequestTemplate CountOfFormedDocuments = new CounterRequestTemplate("Количество сформированных документов.", TypeCounter.SimpleCounter, Period.Day,
             1, true, true);
 
         public static readonly CounterRequestTemplate CountOfFormedDocuments_Reception = new CounterRequestTemplate("Количество сформированных документов приема врачей.", 
-            TypeCounter.INTEGER, Period.DAY, 1, true, true);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, true);
 
         public static readonly CounterRequestTemplate CountOfFormedDocuments_ReceptionComission = new CounterRequestTemplate("Количество сформированных документов приема врачей в рамках медкомиссий.", 
-            TypeCounter.INTEGER, Period.DAY, 1, true, true);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, true);
 
         public static readonly CounterRequestTemplate CountOfFormedDocuments_MedInspection = new CounterRequestTemplate("Количество сформированных документов медосмотра.", 
-            TypeCounter.INTEGER, Period.DAY, 1, true, true);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, true);
 
         public static readonly CounterRequestTemplate CountOfFormedDocuments_MedComission = new CounterRequestTemplate("Количество сформированных документов медкомиссий.", 
-            TypeCounter.INTEGER, Period.DAY, 1, true, true);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, true);
 
         /// <summary>
         /// Counts issued primary documents, kept as its own counter apart from the formed-document
         /// counters above.
         /// </summary>
         public static readonly CounterRequestTemplate CountOfIssuedPrimaryDocuments = new CounterRequestTemplate("Общее количество оформленных первичных документов.", 
-            TypeCounter.INTEGER, Period.DAY, 1, true, true);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, true);
     }
 }

@@ -10,7 +10,7 @@ namespace ClinicStatisticsCollectionSystemTitles
         /// <summary>
         /// Incremented by one per sending, both trailing flags true.
         /// </summary>
-        public static readonly CounterRequestTemplate CountOfSendsInCPP_HMAO = new CounterRequestTemplate("Количество отправок в ЦПП ХМАО.", TypeCounter.INTEGER, Period.DAY,
+        public static readonly CounterRequestTemplate CountOfSendsInCPP_HMAO = new CounterRequestTemplate("Количество отправок в ЦПП ХМАО.", TypeCounter.SimpleCounter, Period.Day,
             1, true, true);
     }
 }

@@ -8,12 +8,12 @@ namespace ClinicStatisticsCollectionSystemTitles
     public static class InternetRecordingServiceTitles
     {
         public static readonly CounterRequestTemplate CountOfFullDataUnloadings = new CounterRequestTemplate("Количество выгрузок полных данных",
-            TypeCounter.INTEGER, Period.DAY, 1, true, true);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, true);
 
         /// <summary>
         /// Error count is a separate counter, not subtracted from the export count.
         /// </summary>
         public static readonly CounterRequestTemplate CountOfFullDataUnloadingErrors = new CounterRequestTemplate("Количество ошибок выгрузок полных данных",
-            TypeCounter.INTEGER, Period.DAY, 1, true, true);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, true);
     }
 }

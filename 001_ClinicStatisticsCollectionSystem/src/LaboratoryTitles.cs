@@ -10,30 +10,30 @@ namespace ClinicStatisticsCollectionSystemTitles
         /// отправленные заказы в лаборатории
         /// </summary>
         public static readonly CounterRequestTemplate OrdersSended = new CounterRequestTemplate("Лаборатория. Заказов отправлено.",
-            TypeCounter.INTEGER, Period.DAY, 1, true, false);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, false);
 
         /// <summary>
         /// полученные результаты из лабораторий
         /// </summary>
         public static readonly CounterRequestTemplate ResultsReceived = new CounterRequestTemplate("Лаборатория. Результатов получено.",
-            TypeCounter.INTEGER, Period.DAY, 1, true, false);
+            TypeCounter.SimpleCounter, Period.Day, 1, true, false);
 
         /// <summary>
         /// объём данных, полученных из прокси-системы интеграций с лабораториями - в килобайтах
         /// </summary>
         public static readonly CounterRequestTemplate VolumeOfReceivedDataFromLaboratoryProxyInKilobytes = new CounterRequestTemplate("Лаборатория. Объём данных, полученных из прокси-системы интеграций с лабораториями, КБ",
-            TypeCounter.DOUBLE, Period.DAY, 1, true, false);
+            TypeCounter.SumCounter, Period.Day, 1, true, false);
 
         /// <summary>
         /// количество запросов версий справочников из прокси-системы интеграций с лабораториями
         /// </summary>
         public static readonly CounterRequestTemplate NumberOfRequestsForDictionaryVersionsFromLaboratoryProxy = new CounterRequestTemplate("Лаборатория. " +
-            "Количество запросов версий справочников из прокси-системы интеграций с лабораториями", TypeCounter.DOUBLE, Period.DAY, 1, true, false);
+            "Количество запросов версий справочников из прокси-системы интеграций с лабораториями", TypeCounter.SumCounter, Period.Day, 1, true, false);
 
         /// <summary>
         /// количество обновлений справочников из прокси-системы интеграций с лабораториями
         /// </summary>
         public static readonly CounterRequestTemplate NumberOfUpdatesForDictionariesFromLaboratoryProxy = new CounterRequestTemplate("Лаборатория. " +
-            "Количество обновлений справочников из прокси-системы интеграций с лабораториями", TypeCounter.DOUBLE, Period.DAY, 1, true, false);
+            "Количество обновлений справочников из прокси-системы интеграций с лабораториями", TypeCounter.SumCounter, Period.Day, 1, true, false);
     }
 }

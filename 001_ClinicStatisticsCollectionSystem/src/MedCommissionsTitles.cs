@@ -9,6 +9,6 @@ namespace ClinicStatisticsCollectionSystemTitles
         /// <summary>
         /// Integer daily counter, incremented by one per completed inspection.
         /// </summary>
-        public static readonly CounterRequestTemplate InspectionsCompleted = new CounterRequestTemplate("Осмотров завершено.", TypeCounter.INTEGER, Period.DAY, 1, true, true);
+        public static readonly CounterRequestTemplate InspectionsCompleted = new CounterRequestTemplate("Осмотров завершено.", TypeCounter.SimpleCounter, Period.Day, 1, true, true);
     }
 }

@@ -9,6 +9,6 @@ namespace ClinicStatisticsCollectionSystemTitles
         /// <summary>
         /// Integer daily counter, incremented by one per created record.
         /// </summary>
-        public static readonly CounterRequestTemplate MedCardCreated = new CounterRequestTemplate("Создано медицинских карточек.", TypeCounter.INTEGER, Period.DAY, 1, true, true);
+        public static readonly CounterRequestTemplate MedCardCreated = new CounterRequestTemplate("Создано медицинских карточек.", TypeCounter.SimpleCounter, Period.Day, 1, true, true);
     }
 }

@@ -9,6 +9,6 @@ namespace ClinicStatisticsCollectionSystemTitles
         /// <summary>
         /// Integer daily counter, incremented by one per created appointment.
         /// </summary>
-        public static readonly CounterRequestTemplate ReceptionsCreated = new CounterRequestTemplate("Приемов создано.", TypeCounter.INTEGER, Period.DAY, 1, true, true);
+        public static readonly CounterRequestTemplate ReceptionsCreated = new CounterRequestTemplate("Приемов создано.", TypeCounter.SimpleCounter, Period.Day, 1, true, true);
     }
 }
