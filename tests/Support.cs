@@ -20,11 +20,11 @@ static class Support
     /// <summary>
     /// SetOptions, Init and StartRead as the connector calls them; results are collected
     /// </summary>
-    public static BlockingCollection<ExternalDeviceResults> Start(AnalyzerDriver_Base _Driver, string _Options, int _Id = 1)
+    public static BlockingCollection<ExternalDeviceResults> Start(AnalyzerDriver_Base _Driver, string _Options)
     {
         var results = new BlockingCollection<ExternalDeviceResults>();
         _Driver.DataReceivedEvent += (s, r) => results.Add(r);
-        Assert.True(_Driver.SetOptions(_Id, "Device " + _Id, _Options), "SetOptions");
+        Assert.True(_Driver.SetOptions(1, "Device 1", _Options), "SetOptions");
         Assert.True(_Driver.Init(), "Init: " + _Driver.GetLastException().Message);
         Assert.True(_Driver.StartRead(), "StartRead: " + _Driver.GetLastException().Message);
         return results;
@@ -70,9 +70,9 @@ static class Support
         }
     }
 
-    public static void Send(this NetworkStream _Stream, string _Text, Encoding? _Encoding = null)
+    public static void Send(this NetworkStream _Stream, string _Text)
     {
-        byte[] bytes = (_Encoding ?? Encoding.UTF8).GetBytes(_Text);
+        byte[] bytes = Encoding.UTF8.GetBytes(_Text);
         _Stream.Write(bytes, 0, bytes.Length);
     }
 
