@@ -47,8 +47,6 @@ public class BiochemicalDriverTests
         return _Number == "12345";
     }
 
-    static string Hl7(string _Message) => VT + _Message.Replace("\n", "\r") + CR + FS + CR;
-
     [Fact]
     public void A25_ReadsResultFileAndWritesOrders()
     {

@@ -42,7 +42,7 @@ public class ConnectorTests
         using (var client = Connect(port))
         {
             var stream = client.GetStream();
-            stream.Send($"{VT}MSH|^~\\&|ANALYZER||||20240305140709||ORU^R01|7|P|2.3.1||||0||UTF-8\rPID|1||||Ivanov^Ivan\rOBR|1|12345\rOBX|1|NM|1|GLU|5.4|mmol/L\rOBX|2|NM|2|CHOL|4.2|mmol/L\r{FS}\r");
+            stream.Send(Hl7("MSH|^~\\&|ANALYZER||||20240305140709||ORU^R01|7|P|2.3.1||||0||UTF-8\nPID|1||||Ivanov^Ivan\nOBR|1|12345\nOBX|1|NM|1|GLU|5.4|mmol/L\nOBX|2|NM|2|CHOL|4.2|mmol/L"));
             Assert.Contains("|ACK^R01|", stream.ReadUntil(FS + "\r"));
         }
         string sql = "select r.identifier || ' ' || r.result_text || ': ' || string_agg(v.code || '=' || v.value, ' ' order by v.rate_id) "

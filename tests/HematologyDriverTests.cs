@@ -32,8 +32,6 @@ public class HematologyDriverTests
     static string Mythic18Options(int _Port) =>
         $"<BloodAnalizer_Mythic18_Options><Port>{_Port}</Port><EDRateId>SID</EDRateId><EDRateTextId>PID</EDRateTextId>" + DeviceRates((101, "WBC"), (102, "HGB")) + "</BloodAnalizer_Mythic18_Options>";
 
-    static string Hl7(string _Message) => VT + _Message.Replace("\n", "\r") + CR + FS + CR;
-
     const string OruR01 = "MSH|^~\\&|ANALYZER||||20240305140709||ORU^R01|1|P|2.3.1||||||UNICODE\nPID|1||||Ivanov^Ivan^Ivanovich\nOBR|1||20240305\n"
         + "OBX|1|NM|6690-2^WBC^LN||7.5|10*9/L|||||F\nOBX|2|NM|718-7^HGB^LN||135|g/L|||||F";
 
@@ -124,18 +122,12 @@ public class HematologyDriverTests
     [Fact]
     public void MicroCC20Plus_ReadsReportFromSerialLine()
     {
-        using var pty = new Pty();
-        var driver = new AnalyzerDriver_Hemotological_MicroCC20Plus();
-        var results = Start(driver, MicroCC20PlusOptions(pty.Port));
-        Thread.Sleep(500);
-        pty.Write("R,15,2024-01-15,10:30:00,Ivanov,M,35,Y,Whole Blood,General,1001,5,Lab,Petrov,Admin,Smith,WBC,6.5,10^9/L,LYM#,2.1,10^9/L,MID#,0.5,10^9/L,"
+        var result = ReadOverSerialLine(new AnalyzerDriver_Hemotological_MicroCC20Plus(), MicroCC20PlusOptions, "R,15,2024-01-15,10:30:00,Ivanov,M,35,Y,Whole Blood,General,1001,5,Lab,Petrov,Admin,Smith,WBC,6.5,10^9/L,LYM#,2.1,10^9/L,MID#,0.5,10^9/L,"
             + "GRA#,3.9,10^9/L,LYM%,32.3,%,MID%,7.7,%,GRA%,60.0,%,RBC,4.50,10^12/L,HGB,140,g/L,MCHC,340,g/L,MCH,31.1,pg,MCV,91.5,fL,RDW-CV,13.0,%,"
             + "RDW-SD,45.0,fL,HCT,41.2,%,PLT,250,10^9/L,MPV,9.5,fL,PDW,16.0,%,PCT,0.24,%,P-LCR,25.0,%,1234,\r\nTRANSFER FINISH");
-        var result = results.Next();
         Assert.Equal("15", result.Identifier);
         Assert.Equal("Ivanov", result.Text);
         AssertRates(result, ("WBC", "6.5", 101), ("HGB", "140", 102));
-        driver.StopRead();
     }
 
     [Fact]

@@ -42,6 +42,22 @@ static class Support
             _Results.ExternalDeviceRateValues.Select(x => (x.ExternalDeviceRateCode, x.ExternalDeviceRateValue, x.RateId)).OrderBy(x => x.RateId));
     }
 
+    public static string Hl7(string _Message) => VT + _Message.Replace("\n", "\r") + CR + FS + CR;
+
+    /// <summary>
+    /// Starts a serial driver on a new socat pty pair, writes the device's report to it and returns the result
+    /// </summary>
+    public static ExternalDeviceResults ReadOverSerialLine(AnalyzerDriver_Base _Driver, Func<string, string> _Options, string _Report)
+    {
+        using var pty = new Pty();
+        var results = Start(_Driver, _Options(pty.Port));
+        Thread.Sleep(1000);
+        pty.Write(_Report);
+        var result = results.Next();
+        _Driver.StopRead();
+        return result;
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

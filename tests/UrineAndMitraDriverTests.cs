@@ -28,46 +28,28 @@ public class UrineAndMitraDriverTests
     [Fact]
     public void CL500_ReadsPrintedReport()
     {
-        using var pty = new Pty();
-        var driver = new AnalyzerDriver_Urina_CL500();
-        var results = Start(driver, CL500Options(pty.Port));
-        Thread.Sleep(1000);
-        pty.Write($"{STX}\r\nNO.000123 2024-01-15\r\n10:15:30\r\nGLU   +1  5.5 mmol/L\r\nPRO   -   0 g/L\r\npH        6.0\r\nLEU   +2  125 CELL/uL\r\n{ETX}");
-        var result = results.Next();
+        var result = ReadOverSerialLine(new AnalyzerDriver_Urina_CL500(), CL500Options, $"{STX}\r\nNO.000123 2024-01-15\r\n10:15:30\r\nGLU   +1  5.5 mmol/L\r\nPRO   -   0 g/L\r\npH        6.0\r\nLEU   +2  125 CELL/uL\r\n{ETX}");
         Assert.Equal("123", result.Identifier);
         Assert.Equal("123 - 2024-01-15 10:15:30", result.Text);
         AssertRates(result, ("GLU", "5.5", 101), ("pH", "6.0", 102));
-        driver.StopRead();
     }
 
     [Fact]
     public void UriLit500_ReadsPrintedReport()
     {
-        using var pty = new Pty();
-        var driver = new AnalyzerDriver_Urina_UriLit500();
-        var results = Start(driver, UriLitOptions(pty.Port));
-        Thread.Sleep(1000);
-        pty.Write($"{STX}\r\nNO.0005 2024-01-15\r\n 10:15:30\r\nID:000123\r\nLEU  +1  25 CELL/uL\r\nGLU  +1  5.5 mmol/L\r\npH       6.5\r\n{ETX}");
-        var result = results.Next();
+        var result = ReadOverSerialLine(new AnalyzerDriver_Urina_UriLit500(), UriLitOptions, $"{STX}\r\nNO.0005 2024-01-15\r\n 10:15:30\r\nID:000123\r\nLEU  +1  25 CELL/uL\r\nGLU  +1  5.5 mmol/L\r\npH       6.5\r\n{ETX}");
         Assert.Equal("123", result.Identifier);
         Assert.Equal("5 - 2024-01-15 10:15:30", result.Text);
         AssertRates(result, ("LEU", "25", 201), ("GLU", "5.5", 202));
-        driver.StopRead();
     }
 
     [Fact]
     public void URiSCAN_PRO_ReadsPrintedReport()
     {
-        using var pty = new Pty();
-        var driver = new AnalyzerDriver_Urina_URiSCAN_PRO();
-        var results = Start(driver, URiSCANOptions(pty.Port));
-        Thread.Sleep(1000);
-        pty.Write($"{STX}\r\nDate : 2024-01-15 10:15:30\r\nID_NO: 000123\r\nName : IVANOV\r\nGLU  ++  5.5 mmol/L\r\nPRO  -  Neg\r\np.H      6.0\r\nS.G      1.015\r\n{ETX}");
-        var result = results.Next();
+        var result = ReadOverSerialLine(new AnalyzerDriver_Urina_URiSCAN_PRO(), URiSCANOptions, $"{STX}\r\nDate : 2024-01-15 10:15:30\r\nID_NO: 000123\r\nName : IVANOV\r\nGLU  ++  5.5 mmol/L\r\nPRO  -  Neg\r\np.H      6.0\r\nS.G      1.015\r\n{ETX}");
         Assert.Equal("000123", result.Identifier);
         Assert.Equal("2024-01-15 10:15:30", result.Text);
         AssertRates(result, ("GLU", "5.5", 301), ("PRO", "Neg", 302));
-        driver.StopRead();
     }
 
     [Fact]
