@@ -30,6 +30,9 @@ namespace SimplexAnalyzersService
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
             stop.WaitOne();
+            if (connector.GetAnalyzersInfo(out devices, false, out _))
+                foreach (ExternalDeviceInfo2 device in devices.Where(x => x.ExternalDeviceState == AnalyzerState.Started))
+                    connector.StopAnalyzer(device.ExternalDeviceId, out _);
             return 0;
         }
     }

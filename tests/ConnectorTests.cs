@@ -105,14 +105,17 @@ public class ConnectorTests
     public void UpdateExternalDeviceList_PicksUpNewDeviceAndRebuildsChangedType()
     {
         int id = AddDevice(ExternalDeviceType.Mitra, MitraOptions("MITRA_" + NewId(), true), "Lab device " + NewId());
+        int refused = AddDevice(ExternalDeviceType.Mitra, MitraOptions("MITRA_" + NewId(), false));
         Assert.True(connector.Init());
         int added = AddDevice(ExternalDeviceType.Mitra, MitraOptions("MITRA_" + NewId(), true));
         Scalar("update external_devices set device_type = @type, options = @options where id = @id",
             ("@type", (int)ExternalDeviceType.Biochemical_A25), ("@options", A25Options(TempFolder())), ("@id", id));
+        Scalar("update external_devices set name = 'Renamed', options = @options where id = @id", ("@options", A25Options(TempFolder())), ("@id", refused));
 
         Assert.True(connector.UpdateExternalDeviceList(out _));
         Assert.True(connector.GetAnalyzersInfo(out var devices, false, out _));
-        Assert.Equal(new[] { id, added }, devices.Select(x => x.ExternalDeviceId).OrderBy(x => x));
+        Assert.Equal(new[] { id, refused, added }, devices.Select(x => x.ExternalDeviceId).OrderBy(x => x));
+        Assert.Equal("Device " + refused, devices.Single(x => x.ExternalDeviceId == refused).ExternalDeviceName);
         Assert.Equal(ExternalDeviceType.Biochemical_A25, connector.GetAnalyzerByName(devices.Single(x => x.ExternalDeviceId == id).ExternalDeviceName)!.ExternalDeviceType);
     }
 

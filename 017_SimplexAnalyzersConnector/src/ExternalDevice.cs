@@ -93,8 +93,10 @@ namespace SimplexAnalyzersConnector
 
         public bool SetOptions(string _ExternalDeviceName, string _OptionsBase64)
         {
+            if (!Pass(driver?.SetOptions(ExternalDeviceId, _ExternalDeviceName, _OptionsBase64), null))
+                return false;
             ExternalDeviceName = _ExternalDeviceName;
-            return Pass(driver?.SetOptions(ExternalDeviceId, _ExternalDeviceName, _OptionsBase64), null);
+            return true;
         }
 
         public bool Init()
