@@ -68,6 +68,7 @@ public class BiochemicalDriverTests
         Assert.True(driver.RunFeature(AnalyzerDriverFeature.AllowManualReceiveOrdersFromLIS, orders, out _));
         Assert.Equal("N\tSER\t12345\tGLUCOSE\tT15\r\nN\tSER\t12345\tCHOLESTEROL\tT15", File.ReadAllText(Path.Combine(import, "import.txt")));
         Assert.True(driver.StopRead());
+        Assert.Equal("Ед/л", new AnalyzerDriver_Biochemical_A25_Options().GetRateMeasure("ALT"));
     }
 
     [Fact]
@@ -80,7 +81,7 @@ public class BiochemicalDriverTests
         using (var client = Connect(port))
         {
             var stream = client.GetStream();
-            stream.Send(Hl7("MSH|^~\\&|ANALYZER||||20240305140709||OUL^R22^OUL_R22|MSG00001|P|2.5.1|||ER|NE||UNICODE UTF-8|||LAB-29^IHE\nSPM|1|12345||SER\n"
+            stream.SendInTwoBursts(Hl7("MSH|^~\\&|ANALYZER||||20240305||OUL^R22^OUL_R22|MSG00001|P|2.5.1|||ER|NE||UNICODE UTF-8|||LAB-29^IHE\nSPM|1|12345||SER\n"
                 + "OBX|1|NM|GLU-X^GLU-X^BA400||5.4|mmol/L|||||F\nOBX|2|NM|CHOLESTEROL^CHOLESTEROL^BA400||4.2|mmol/L|||||F"));
             Assert.Contains("|ACK^R22^ACK|", stream.ReadUntil(FS + "\r"));
             var result = results.Next();
@@ -97,6 +98,11 @@ public class BiochemicalDriverTests
             Assert.Contains("|OML^O33", order);
             Assert.Contains("OBR||\"9001\"||GLU-X^GLU-X^BA400", order);
             Assert.Contains("OBR||\"9001\"||CHOLESTEROL^CHOLESTEROL^BA400", order);
+
+            stream.Send(Hl7("MSH|^~\\&|ANALYZER||||20240305140711||QBP^Q11^QBP_Q11|Q-0002|P|2.5.1|||ER|AL||UNICODE UTF-8|||LAB-27^IHE\n"
+                + "QPD|WOS^Work Order Step^IHE_LABTF|Q0002|00000\nRCP|I||R"));
+            Assert.Contains("MSA|AA|Q-0002", stream.ReadUntil(FS + "\r"));
+            Assert.Contains("ORC|DC", stream.ReadUntil(FS + "\r"));
         }
         driver.StopRead();
     }
@@ -111,7 +117,7 @@ public class BiochemicalDriverTests
         using (var client = Connect(port))
         {
             var stream = client.GetStream();
-            stream.Send(Hl7("MSH|^~\\&|ANALYZER||||20240305140709||ORU^R01|7|P|2.3.1||||0||UTF-8\nPID|1||||Ivanov^Ivan\nOBR|1|20231105\n"
+            stream.SendInTwoBursts(Hl7("MSH|^~\\&|ANALYZER||||20240305||ORU^R01|7|P|2.3.1||||0||UTF-8\nPID|1||||Ivanov^Ivan\nOBR|1|20231105\n"
                 + "OBX|1|NM|1|GLU|5.4|mmol/L\nOBX|2|NM|2|CHOL|4.2|mmol/L"));
             string ack = stream.ReadUntil(FS + "\r");
             Assert.Contains("|ACK^R01|", ack);
@@ -130,6 +136,7 @@ public class BiochemicalDriverTests
             Assert.Contains("DSP|29||GLU^^^\rDSP|30||CHOL^^^\rDSC|", reply);
         }
         driver.StopRead();
+        Assert.Equal(("Ед./л", "г/л"), (new AnalyzerDriver_Biochemical_EOS_BRAVO_Options().GetRateMeasure("AMY"), new AnalyzerDriver_Biochemical_EOS_BRAVO_Options().GetRateMeasure("TP")));
     }
 
     // one ASTM frame as the analyzer sends it: STX, frame number, record, CR, ETX, checksum, CR LF
@@ -151,11 +158,11 @@ public class BiochemicalDriverTests
         }
     }
 
-    // the driver's reply session: the analyzer ends its own session and ACKs frame 0 in one write, then ACKs each frame
+    // the driver's reply session, after the analyzer has closed its own with EOT: each frame is ACKed
     static string ReceiveReply(NetworkStream _Stream)
     {
-        var reply = new StringBuilder(_Stream.ReadUntil("\r\n", _Encoding: Encoding.GetEncoding("Windows-1251")));
-        _Stream.Send($"{EOT}{ACK}");
+        _Stream.Send(EOT.ToString());
+        var reply = new StringBuilder();
         while (!reply.ToString().EndsWith(EOT.ToString()))
         {
             string frame = _Stream.ReadUntil("\n", 3, Encoding.GetEncoding("Windows-1251"));
@@ -195,10 +202,11 @@ public class BiochemicalDriverTests
 
             SendSession(stream, "H|\\^&|||ANALYZER|||||||P|LIS2-A2|20240305140710", "Q|1|12345", "L|1|N");
             string reply = ReceiveReply(stream);
-            Assert.Contains("1P|1||555||Ivanov^Ivan||19800102|F|", reply);
-            Assert.Contains("2O|1|12345||^^^ALT|R|20240305090000|", reply);
-            Assert.Contains("3O|2|12345||^^^GLU|", reply);
-            Assert.Contains("4L|1|N", reply);
+            Assert.Contains(STX + "1H|", reply);
+            Assert.Contains("2P|1||555||Ivanov^Ivan||19800102|F|", reply);
+            Assert.Contains("3O|1|12345||^^^ALT|R|20240305090000|", reply);
+            Assert.Contains("4O|2|12345||^^^GLU|", reply);
+            Assert.Contains("5L|1|N", reply);
 
             SendSession(stream, "H|\\^&|||ANALYZER|||||||P|LIS2-A2|20240305140711", "Q|1|ALL", "L|1|N");
             reply = ReceiveReply(stream);
@@ -207,7 +215,7 @@ public class BiochemicalDriverTests
 
             SendSession(stream, "H|\\^&|||ANALYZER|||||||P|LIS2-A2|20240305140712", "Q|1|00000", "L|1|N");
             reply = ReceiveReply(stream);
-            Assert.Contains("1L|1|I", reply);
+            Assert.Contains("2L|1|I", reply);
         }
         driver.StopRead();
     }

@@ -32,7 +32,7 @@ public class HematologyDriverTests
     static string Mythic18Options(int _Port) =>
         $"<BloodAnalizer_Mythic18_Options><Port>{_Port}</Port><EDRateId>SID</EDRateId><EDRateTextId>PID</EDRateTextId>" + DeviceRates((101, "WBC"), (102, "HGB")) + "</BloodAnalizer_Mythic18_Options>";
 
-    const string OruR01 = "MSH|^~\\&|ANALYZER||||20240305140709||ORU^R01|1|P|2.3.1||||||UNICODE\nPID|1||||Ivanov^Ivan^Ivanovich\nOBR|1||20240305\n"
+    const string OruR01 = "MSH|^~\\&|ANALYZER||||20240305||ORU^R01|1|P|2.3.1||||||UNICODE\nPID|1||||Ivanov^Ivan^Ivanovich\nOBR|1||20240305\n"
         + "OBX|1|NM|6690-2^WBC^LN||7.5|10*9/L|||||F\nOBX|2|NM|718-7^HGB^LN||135|g/L|||||F";
 
     // the analyzer's side of a driver that connects out: accept, send the result, read the ACK
@@ -40,7 +40,7 @@ public class HematologyDriverTests
     {
         using var client = _Analyzer.AcceptTcpClient();
         var stream = client.GetStream();
-        stream.Send(Hl7(_Message));
+        stream.SendInTwoBursts(Hl7(_Message));
         return stream.ReadUntil(FS + "\r");
     }
 
@@ -69,12 +69,27 @@ public class HematologyDriverTests
         var driver = new AnalyzerDriver_Hemotological_BC760();
         var results = Start(driver, BC760Options(((IPEndPoint)analyzer.LocalEndpoint).Port));
 
-        Assert.Contains("|ACK^R01|", PlayAnalyzer(analyzer, "MSH|^~\\&|ANALYZER||||20240115103000||ORU^R01|42|P|2.3.1\nPID|1||PAT001||Ivanov^Ivan^Petrovich\n"
-            + "OBR|1||123456\nOBX|1|NM|6690-2^WBC^LN||6.50|10*9/L|||||F\nOBX|2|NM|718-7^HGB^LN||145|g/L|||||F"));
-        var result = results.Next();
-        Assert.Equal("123456", result.Identifier);
-        Assert.Equal("Ivanov I. P.", result.Text);
-        AssertRates(result, ("WBC", "6.50", 101), ("HGB", "145", 102));
+        string message = Hl7("MSH|^~\\&|ANALYZER||||20240115103000+0300||ORU^R01|42|P|2.3.1\nPID|1||PAT001||Ivanov^Ivan^Petrovich\n"
+            + "OBR|1||123456\nOBX|1|NM|6690-2^WBC^LN||6.50|10*9/L|||||F\nOBX|2|NM|718-7^HGB^LN||145|g/L|||||F");
+        using (var client = analyzer.AcceptTcpClient())
+        {
+            var stream = client.GetStream();
+            stream.SendInTwoBursts(message);
+            Assert.Contains("|ACK^R01|", stream.ReadUntil(FS + "\r"));
+            var result = results.Next();
+            Assert.Equal("123456", result.Identifier);
+            Assert.Equal("Ivanov I. P.", result.Text);
+            AssertRates(result, ("WBC", "6.50", 101), ("HGB", "145", 102));
+
+            // results 15 s and 22 s after connecting still go over the same link
+            Thread.Sleep(14000);
+            stream.Send(message);
+            Assert.Contains("|ACK^R01|", stream.ReadUntil(FS + "\r"));
+            Thread.Sleep(7000);
+            stream.Send(message);
+            Assert.Contains("|ACK^R01|", stream.ReadUntil(FS + "\r"));
+            Assert.False(analyzer.Pending());
+        }
         driver.StopRead();
         analyzer.Stop();
     }
@@ -98,8 +113,8 @@ public class HematologyDriverTests
         using (var client = Connect(port))
         {
             var stream = client.GetStream();
-            stream.Send(Hl7(OruR01));
-            Assert.Equal(VT + "MSH|^~\\&|LIS||||20240305140709||ACK^R01|1|P|2.3.1||||||UNICODE\rMSA|AA|1" + CR + FS + CR, stream.ReadUntil(FS + "\r"));
+            stream.SendInTwoBursts(Hl7(OruR01));
+            Assert.Equal(VT + "MSH|^~\\&|LIS||||20240305000000||ACK^R01|1|P|2.3.1||||||UNICODE\rMSA|AA|1" + CR + FS + CR, stream.ReadUntil(FS + "\r"));
             var result = results.Next();
             Assert.Equal("20240305", result.Identifier);
             Assert.Equal("Ivanov Ivan Ivanovich", result.Text);
@@ -122,7 +137,8 @@ public class HematologyDriverTests
     [Fact]
     public void MicroCC20Plus_ReadsReportFromSerialLine()
     {
-        var result = ReadOverSerialLine(new AnalyzerDriver_Hemotological_MicroCC20Plus(), MicroCC20PlusOptions, "R,15,2024-01-15,10:30:00,Ivanov,M,35,Y,Whole Blood,General,1001,5,Lab,Petrov,Admin,Smith,WBC,6.5,10^9/L,LYM#,2.1,10^9/L,MID#,0.5,10^9/L,"
+        var result = ReadOverSerialLine(new AnalyzerDriver_Hemotological_MicroCC20Plus(), MicroCC20PlusOptions, "R,14,2024-01-15,10:20:00,Petrov,M,35,Y,Whole Blood,General,1000,5,Lab,Petrov,Admin,Smith,WBC,5.5,10^9/L,1234,\r\nTRANSFER FINISH"
+            + "R,15,2024-01-15,10:30:00,Ivanov,M,35,Y,Whole Blood,General,1001,5,Lab,Petrov,Admin,Smith,WBC,6.5,10^9/L,LYM#,2.1,10^9/L,MID#,0.5,10^9/L,"
             + "GRA#,3.9,10^9/L,LYM%,32.3,%,MID%,7.7,%,GRA%,60.0,%,RBC,4.50,10^12/L,HGB,140,g/L,MCHC,340,g/L,MCH,31.1,pg,MCV,91.5,fL,RDW-CV,13.0,%,"
             + "RDW-SD,45.0,fL,HCT,41.2,%,PLT,250,10^9/L,MPV,9.5,fL,PDW,16.0,%,PCT,0.24,%,P-LCR,25.0,%,1234,\r\nTRANSFER FINISH");
         Assert.Equal("15", result.Identifier);

@@ -93,6 +93,16 @@ static class Support
     }
 
     /// <summary>
+    /// Sends the text in two bursts half a second apart, as a message split on its way
+    /// </summary>
+    public static void SendInTwoBursts(this NetworkStream _Stream, string _Text)
+    {
+        _Stream.Send(_Text.Substring(0, _Text.Length / 2));
+        Thread.Sleep(500);
+        _Stream.Send(_Text.Substring(_Text.Length / 2));
+    }
+
+    /// <summary>
     /// Reads until the text read so far ends with _End, or the time is up
     /// </summary>
     public static string ReadUntil(this NetworkStream _Stream, string _End, int _Seconds = 10, Encoding? _Encoding = null)

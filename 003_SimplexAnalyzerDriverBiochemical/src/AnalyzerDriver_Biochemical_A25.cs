@@ -87,8 +87,10 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
                 if (options == null)
                     throw new Exception("Модуль не инициализирован");
 
-                // Each Init makes a new listener. Calling Init again after StartRead drops the
-                // reference to the running one without stopping it.
+                // Each Init makes a new listener. Calling Init again after StartRead stops the
+                // running one first.
+                if (GetState() == AnalyzerState.Started)
+                    StopRead();
                 folderListener = new FolderListener_A25(GetExternalDeviceLogName());
                 // отправляет результаты вверх
                 folderListener.OnResultReceived += TcpListener_OnResultReceived;
@@ -367,7 +369,10 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
             // When the package cannot be deserialized, the previous options and the new id are
             // both kept; the id is overwritten even though false is returned.
             if (local == null)
+            {
+                SetLastException("SetOptions", "Настройки модуля не распознаны");
                 return false;
+            }
 
             options = local;
             return true;

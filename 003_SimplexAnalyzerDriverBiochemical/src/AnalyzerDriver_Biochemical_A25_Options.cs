@@ -153,34 +153,34 @@ public class AnalyzerDriver_Biochemical_A25_Options : AnalyzerDriver_BaseOptions
 	}
 
 	/// <summary>
-	/// Keys here partly differ from GetRateCodes, for example "ALT_GPT" instead of "ALT", so such
-	/// codes fall through to the default text.
+	/// Keys are the codes of GetRateCodes; a code without a unit here falls through to the
+	/// default text.
 	/// </summary>
 	public string GetRateMeasure(string _RateCode)
 	{
 		return _RateCode switch
 		{
 			"ALP_DEA" => "Ед/л", 
-			"ALT_GPT" => "Ед/л", 
-			"AMYLASE_D" => "Ед/л", 
+			"ALT" => "Ед/л", 
+			"AMYLASE_DIRECT" => "Ед/л", 
 			"AMYLASE_P" => "Ед/л", 
 			"ASO" => "", 
-			"AST_GOT" => "Ед/л", 
-			"BILIRUBIN_T" => "мкмоль/л", 
-			"CALCIUM_A" => "ммоль/л", 
-			"CHOL_HDL_D" => "ммоль/л", 
-			"CHOL_LDL_D" => "ммоль/л", 
+			"AST" => "Ед/л", 
+			"BILIRUBIN_TOTAL" => "мкмоль/л", 
+			"CALCIUM_ARSENAZO" => "ммоль/л", 
+			"CHOL_HDL_DIRECT" => "ммоль/л", 
+			"CHOL_LDL_DIRECT" => "ммоль/л", 
 			"CHOLESTEROL" => "ммоль/л", 
 			"CRP" => "мг/л", 
-			"GAMMA_GT" => "Ед/л", 
+			"g_GT" => "Ед/л", 
 			"GLUCOSE" => "ммоль/л", 
-			"IRON_F" => "мкмоль/л", 
+			"IRON_FERROZINE" => "мкмоль/л", 
 			"MAGNESIUM" => "ммоль/л", 
 			"PHOSPHORUS" => "ммоль/л", 
-			"PROTEIN_T" => "г/л", 
+			"PROTEIN_TOTAL" => "г/л", 
 			"RF" => "", 
 			"TRIGLYCERIDES" => "ммоль/л", 
-			"UREA_BUN_UV" => "ммоль/л", 
+			"UREA_UV" => "ммоль/л", 
 			"URIC_ACID" => "мкмоль/л", 
 			_ => "Единица измерения не задана", 
 		};

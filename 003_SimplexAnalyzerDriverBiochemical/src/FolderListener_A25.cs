@@ -215,6 +215,7 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
             if (watcher != null)
             {
                 watcher.EnableRaisingEvents = false;
+                watcher.Dispose();
                 watcher = null;
             }
         }

@@ -100,8 +100,8 @@ namespace ElbeZo
         // Инициализировать
         public bool Init()
         {
-            // Each call builds a new listener and subscribes again. A listener from an earlier
-            // Init is replaced without being stopped here.
+            // Each call builds a new listener and subscribes again. A started listener from an
+            // earlier Init is stopped first.
             try
             {
                 // Проверить наличие настроек
@@ -109,6 +109,8 @@ namespace ElbeZo
                     return false;
 
                 // Создать клиент
+                if (GetState() == AnalyzerState.Started)
+                    StopRead();
                 tcpListener = new TcpListener_BA400(options, GetExternalDeviceLogName());
 
                 // Подписки
@@ -221,11 +223,14 @@ namespace ElbeZo
 
                 AnalyzerDriver_Biochemical_BA400_Options _Options = new AnalyzerDriver_Biochemical_BA400_Options();
                 // Unpack swallows parse errors and returns null, and a null fails the pattern
-                // check below. So malformed XML gives false without setting lastException.
+                // check below. So malformed XML gives false with a cause in lastException.
                 var unpackedOptions = _Options.Unpack(_OptionsBase64);
 
                 if (unpackedOptions is not AnalyzerDriver_Biochemical_BA400_Options ConvertedOption)
+                {
+                    SetLastException("SetOptions", "Настройки модуля не распознаны");
                     return false;
+                }
 
                 // The new options reach a running listener only on the next StartRead, which
                 // passes them to tcpListener.SetOptions.

@@ -93,6 +93,9 @@ namespace ElbeZo
                     // Interrupt wakes the thread if it is in Sleep or a Mutex wait. Its exception
                     // text is the one the driver filters out.
                     treadReadCycle.Interrupt();
+                    // The thread has ended before Stop returns, so a Start right after it cannot
+                    // reset the flag under the old thread.
+                    treadReadCycle.Join();
                 }
                 // Если поток не запущен то Interrupt выдаст exception
                 catch (Exception) { }
@@ -178,7 +181,7 @@ namespace ElbeZo
 
                     // Цикл опроса канала
                     bool clientIsConnected = true;
-                    while (clientIsConnected)
+                    while (clientIsConnected && !stopRequested)
                     {
                         // Отправить сообщение
                         _waitAccess = messagesForSendMutex.WaitOne(10000);
@@ -214,10 +217,10 @@ namespace ElbeZo
                         // Выбрать то что пришло
                         byte[] WrittenBuffer = new byte[0];
 
-                        // The 50 ms pauses let the rest of a message arrive. A gap longer than
-                        // that splits one message across two callbacks.
+                        // The 50 ms pauses let the rest of a message arrive; a message whose VT
+                        // has come is read on until its FS, however long the gap.
                         Thread.Sleep(50);
-                        while (ns.DataAvailable)
+                        while (ns.DataAvailable || (Array.IndexOf(WrittenBuffer, (byte)0x0B) >= 0 && Array.IndexOf(WrittenBuffer, (byte)0x1C) < 0))
                         {
                             int bytesRead = ns.Read(readBuffer, 0, readBuffer.Length);
 
@@ -293,10 +296,10 @@ namespace ElbeZo
         // Проверить подключение
         private bool ClientIsConnected(TcpClient _TcpClient)
         {
-            // Poll on read returns true either when data is waiting or when the peer has closed.
-            // The caller probes only when no data was read, so true means the peer disconnected.
+            // Poll on read returns true either when data is waiting or when the peer has closed,
+            // so only a readable socket with nothing to read means the peer disconnected.
             bool ret = true;
-            if ((_TcpClient.Client.Poll(0, SelectMode.SelectRead)))
+            if ((_TcpClient.Client.Poll(0, SelectMode.SelectRead)) && _TcpClient.Client.Available == 0)
             {
                 ret = false;
             }

@@ -3,6 +3,7 @@ using SimplexAnalyzerDriver_Common;
 using SimplexAnalyzersCommon;
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -76,7 +77,7 @@ namespace ElbeZo
         private bool saveAllMessages = true;
 
         // Очередь пробирок, для которых запрошена информация по заказанным исследованиям
-        private Queue<string> sampleBarcodeQueryList = new Queue<string>();
+        private ConcurrentQueue<string> sampleBarcodeQueryList = new ConcurrentQueue<string>();
         private ACK_Info ack_Info_Default = new ACK_Info();
         private System.Threading.Timer timerNeedSendSamplesOrders;
         private DateTime ackReceivedDate = DateTime.MinValue;
@@ -366,11 +367,11 @@ namespace ElbeZo
                     string dateTimeString = GetXmlElementValue(rootElement, "MSH.7", true);
                     if (!String.IsNullOrEmpty(dateTimeString))
                     {
-                        // GetXmlElementValue with _IsDate = true turns "yyyyMMddHHmmss" into this
-                        // layout. A timestamp in any other form is passed through unchanged and
-                        // makes ParseExact throw; the catch below then reports the exception and
-                        // returns false.
-                        _ACK_Info.Date = DateTime.ParseExact(dateTimeString, "dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                        // GetXmlElementValue with _IsDate = true turns "yyyyMMdd" and "yyyyMMddHHmmss"
+                        // into these layouts; other HL7 forms are passed through unchanged. A
+                        // timestamp in none of them makes ParseExact throw; the catch below then
+                        // reports the exception and returns false.
+                        _ACK_Info.Date = DateTime.ParseExact(dateTimeString, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
                     }
 
                     return true;
@@ -382,7 +383,7 @@ namespace ElbeZo
                 string _dateTimeString = GetXmlElementValue(rootElement, "MSH.7", true);
                 if (!String.IsNullOrEmpty(_dateTimeString))
                 {
-                    _ACK_Info.Date = DateTime.ParseExact(_dateTimeString, "dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    _ACK_Info.Date = DateTime.ParseExact(_dateTimeString, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
                     result.DATETIME = _ACK_Info.Date;
                 }
 
@@ -726,7 +727,7 @@ namespace ElbeZo
                     // Post-increment: this reply uses the current counter value as MSH.10, and the
                     // next reply gets the following number. The counter is static, so it is shared
                     // by all instances.
-                    int messageResponse_ID = MessageResponse_ID++;
+                    int messageResponse_ID = Interlocked.Increment(ref MessageResponse_ID) - 1;
 
                     // confirmare pentru rezultat
                     var xmlDocument = XmlCreator.CreateXMLDocument();
@@ -801,7 +802,7 @@ namespace ElbeZo
                         Logger.SaveFile(moduleName, "Message_ack_diagnostic_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref message);
                     }
 
-                    int messageResponse_ID = MessageResponse_ID++;
+                    int messageResponse_ID = Interlocked.Increment(ref MessageResponse_ID) - 1;
 
                     var xmlDocument = XmlCreator.CreateXMLDocument();
                     XmlCreator.AddToXmlDocument(xmlDocument, "MSH", null);
@@ -902,7 +903,7 @@ namespace ElbeZo
 
         private byte[] GenerateMessageNoData(ACK_Info _ack)
         {
-            int messageResponse_ID = MessageResponse_ID++;
+            int messageResponse_ID = Interlocked.Increment(ref MessageResponse_ID) - 1;
 
             var xmlDocument = XmlCreator.CreateXMLDocument();
             XmlCreator.AddToXmlDocument(xmlDocument, "MSH", null);
@@ -1005,15 +1006,15 @@ namespace ElbeZo
                 {
                     // формируем сообщение как-будто по данному номеру контейнера нет исследований
                     _Message = GenerateMessageNoData(ack_Info_Default);
-                    return false;
+                    return true;
                 }
 
                 // The counter is advanced twice here, so an order message uses the second of two
                 // numbers and one value is skipped.
-                int messageResponse_ID = MessageResponse_ID++;
+                int messageResponse_ID = Interlocked.Increment(ref MessageResponse_ID) - 1;
                 var xmlDocument = XmlCreator.CreateXMLDocument();
 
-                messageResponse_ID = MessageResponse_ID++;
+                messageResponse_ID = Interlocked.Increment(ref MessageResponse_ID) - 1;
                 xmlDocument = XmlCreator.CreateXMLDocument();
 
                 XmlCreator.AddToXmlDocument(xmlDocument, "MSH", null);
@@ -1180,12 +1181,11 @@ namespace ElbeZo
         void SendSampleOrderList()
         {
             // The queue is filled by the receive handler and emptied here on the timer thread.
-            while (sampleBarcodeQueryList.Count > 0)
+            while (sampleBarcodeQueryList.TryDequeue(out string barcode))
             {
-                string barcode = sampleBarcodeQueryList.Dequeue();
                 byte[] toSendBuf;
-                // When no order data can be built the method returns false, so nothing is sent for
-                // that barcode, even though a no-data message was produced.
+                // A barcode without order data gets the no-data message; false means nothing
+                // could be built, and nothing is sent for that barcode.
                 if (GenerateSampleQueryResponse(barcode, out toSendBuf))
                 {
                     DateTime beginSendDate = DateTime.Now;

@@ -80,8 +80,8 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
         }
 
         /// <summary>
-        /// Init needs options from SetOptions. Calling Init again builds a new listener and leaves
-        /// any earlier one in place with its handlers still attached.
+        /// Init needs options from SetOptions. Calling Init again stops a started listener and
+        /// builds a new one.
         /// </summary>
         public bool Init()
         {
@@ -90,6 +90,8 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                 if (options == null)
                     throw new System.Exception("Настройки не заданы");
 
+                if (GetState() == AnalyzerState.Started)
+                    StopRead();
                 tcpListener = new TcpListener_EOS_BRAVO(options, GetExternalDeviceLogName());
                 tcpListener.OnResultReceived += TcpListener_OnResultReceived;
                 tcpListener.OnException += TcpListener_OnException;
@@ -182,10 +184,13 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
                 var DeserializedOptions = new AnalyzerDriver_Biochemical_EOS_BRAVO_Options().Unpack(_OptionsBase64);
 
-                // Unpack returns null on malformed input. That case returns false without setting
+                // Unpack returns null on malformed input. That case returns false with the cause in
                 // lastException.
                 if (DeserializedOptions == null)
+                {
+                    SetLastException(nameof(SetOptions), "Настройки модуля не распознаны");
                     return false;
+                }
                 options = (AnalyzerDriver_Biochemical_EOS_BRAVO_Options)DeserializedOptions;
                 return true;
             }

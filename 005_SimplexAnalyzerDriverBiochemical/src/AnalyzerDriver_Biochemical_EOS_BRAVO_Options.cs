@@ -176,7 +176,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
         {
             switch (_RateCode)
             {
-                case "ALB": return "";
+                case "ALB": return "г/л";
                 case "TB": return "мкмоль/л";
                 case "TBB": return "мкмоль/л";
                 case "DB": return "";
@@ -193,9 +193,9 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                 case "K": return "";
                 case "Na": return "";
                 case "P": return "";
-                case "TP": return "";
-                case "AMY": return "г/л";
-                case "Fe": return "г/л";
+                case "TP": return "г/л";
+                case "AMY": return "Ед./л";
+                case "Fe": return "мкмоль/л";
                 case "Mg": return "";
                 case "CK": return "";
                 case "LDH": return "";

@@ -205,12 +205,13 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
             {
                 if (!IsStarted) break;
 
+                TcpClient client = null;
                 try
                 {
                     Byte[] TempBuffer_1;
                     Byte[] TempBuffer_2;
 
-                    TcpClient client = tcpListener.AcceptTcpClient();
+                    client = tcpListener.AcceptTcpClient();
                     client.ReceiveTimeout = 15000;
                     client.ReceiveBufferSize = 1000;
                     NetworkStream stream = client.GetStream();
@@ -219,9 +220,8 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     while (socketIsConnected)
                     {
                         // The message buffer is reset on every pass of the loop. A message is
-                        // whatever arrived before DataAvailable went false, so one message that
-                        // arrives in two bursts more than about 50 ms apart is parsed as two
-                        // separate messages.
+                        // whatever arrived before DataAvailable went false; one whose VT has come
+                        // is read on until its FS, even across a longer pause.
                         TempBuffer_1 = new Byte[0];
 
                         // The pause gives the analyzer time to finish sending a message before the
@@ -231,7 +231,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                         // Reading goes on while data is already buffered. The 50 ms sleep after
                         // each read lets the next part of a message arrive, so the read does not
                         // stop halfway through a message.
-                        while (stream.DataAvailable)
+                        while (stream.DataAvailable || (Array.IndexOf(TempBuffer_1, VT) >= 0 && Array.IndexOf(TempBuffer_1, FS) < 0))
                         {
                             Int32 Count = stream.Read(BytesBuffer, 0, BytesBuffer.Length);
 
@@ -304,12 +304,13 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                         }
                     }
 
-                    // Only a disconnect ends this inner loop. An exception skips Close and jumps
-                    // to the outer catch, which then accepts the next client.
+                    // Only a disconnect ends this inner loop. An exception jumps to the outer
+                    // catch, which closes the client and then accepts the next one.
                     client.Close();
                 }
                 catch (Exception ex)
                 {
+                    client?.Close();
                     // The error is reported only while the listener is running, so the exception
                     // that AcceptTcpClient throws when Stop() shuts the listener down is not
                     // reported.
@@ -409,10 +410,10 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     _ACK_Info.Encoding = GetXmlElementValue(xmlMessageTree, "MSH.18", false);
 
                     String tempDate = GetXmlElementValue(xmlMessageTree, "MSH.7", true);
-                    // GetXmlElementValue with _IsDate true has already turned yyyyMMddHHmmss into
-                    // this format. A date in any other form throws, and the whole message is then
-                    // treated as failed.
-                    if (!String.IsNullOrEmpty(tempDate)) _ACK_Info.Date = DateTime.ParseExact(tempDate, "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                    // GetXmlElementValue with _IsDate true has already turned yyyyMMdd and
+                    // yyyyMMddHHmmss into these formats. A date in none of the HL7 forms throws, and
+                    // the whole message is then treated as failed.
+                    if (!String.IsNullOrEmpty(tempDate)) _ACK_Info.Date = DateTime.ParseExact(tempDate, Helpers.Hl7DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
 
                     return true;
                 }
@@ -423,7 +424,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     AnalyzerDriver_Biochemical_EOS_BRAVO_Results results_New = new AnalyzerDriver_Biochemical_EOS_BRAVO_Results();
 
                     String tempDate = GetXmlElementValue(xmlMessageTree, "MSH.7", true);
-                    if (!String.IsNullOrEmpty(tempDate)) results_New.DATETIME = DateTime.ParseExact(tempDate, "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+                    if (!String.IsNullOrEmpty(tempDate)) results_New.DATETIME = DateTime.ParseExact(tempDate, Helpers.Hl7DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
 
                     results_New.BARCODE = GetXmlElementValue(xmlMessageTree, "OBR.2", false);
                     results_New.PATIENT = GetXmlElementValue(xmlMessageTree, "PID.5.1", false);
@@ -747,7 +748,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     }
 
                     // Подтверждаем получение результатов
-                    Int32 MessageID = MessageResponse_ID++;
+                    Int32 MessageID = Interlocked.Increment(ref MessageResponse_ID) - 1;
 
                     XmlDocument xmlDocument = XmlCreator.CreateXMLDocument();
 
@@ -831,7 +832,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                         noDataBySample = true;
                     }
 
-                    Int32 MessageID = MessageResponse_ID++;
+                    Int32 MessageID = Interlocked.Increment(ref MessageResponse_ID) - 1;
 
                     XmlDocument xmlDocument = XmlCreator.CreateXMLDocument();
 
@@ -895,7 +896,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     if (orderContainerInfo == null) return true;
 
                     // Отправляем данные об исследовании
-                    MessageID = MessageResponse_ID++;
+                    MessageID = Interlocked.Increment(ref MessageResponse_ID) - 1;
 
                     xmlDocument = XmlCreator.CreateXMLDocument();
 

@@ -78,7 +78,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
 
         /// <summary>
         /// Device id and name are stored even when the options fail to parse, but the previous
-        /// options are then kept and false is returned without setting lastException.
+        /// options are then kept and false is returned with the cause in lastException.
         /// </summary>
         public bool SetOptions(int _ExternalDeviceId, string _ExternalDeviceName, string _OptionsBase64)
         {
@@ -92,6 +92,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                 AnalyzerDriver_Biochemical_Miura200_Options? newOptions = (AnalyzerDriver_Biochemical_Miura200_Options?)new AnalyzerDriver_Biochemical_Miura200_Options().Unpack(_OptionsBase64);
                 if (newOptions == null)
                 {
+                    SetLastException("SetOptions", "Настройки модуля не распознаны");
                     return false;
                 }
                 options = newOptions;
@@ -105,8 +106,8 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
         }
 
         /// <summary>
-        /// Requires SetOptions first; each call builds a new listener and subscribes to it, and the
-        /// old listener is neither stopped nor unsubscribed.
+        /// Requires SetOptions first; each call builds a new listener and subscribes to it, and a
+        /// started old listener is stopped first.
         /// </summary>
         public bool Init()
         {
@@ -118,6 +119,8 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                 }
                 // The listener receives the options and log name as they are at this moment;
                 // StartRead passes the options again before starting.
+                if (GetState() == AnalyzerState.Started)
+                    StopRead();
                 tcpListener = new TcpListener_Miura200(options, GetExternalDeviceLogName());
                 tcpListener.OnResultReceived += TcpListener_OnResultReceived;
                 tcpListener.OnException += TcpListener_OnException;

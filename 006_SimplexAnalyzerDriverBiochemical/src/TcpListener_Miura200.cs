@@ -216,6 +216,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
             while (true)
             {
                 if (!IsStarted) { break; }
+                TcpClient tcpClient = null;
                 try
                 {
                     NetworkStream networkStream = null;
@@ -224,7 +225,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                     bool readingcycle = true;
 
                     // Блокирование работы до подключения клиента
-                    TcpClient tcpClient = tcpListener.AcceptTcpClient();
+                    tcpClient = tcpListener.AcceptTcpClient();
                     // The 15 s timeout applies to the blocking Read calls. Reads are only made
                     // after DataAvailable, so in practice it limits a read that stalls in the
                     // middle of a chunk.
@@ -367,6 +368,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                 }
                 catch (Exception exception)
                 {
+                    tcpClient?.Close();
                     if (isStarted)
                     {
                         LastException = new Exception("Ошибка чтения сокета: " + exception.Message);
@@ -395,9 +397,9 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
         /// <summary>
         /// Receiving side of the framed exchange. The analyzer's ENQ has already been read; this
         /// method answers it with ACK, then reads frames, ACKing each, until a frame holding the L
-        /// (terminator) record or a lone EOT arrives. It returns the record texts without framing,
+        /// (terminator) record, and then the analyzer's closing EOT, or a lone EOT arrives. It returns the record texts without framing,
         /// joined by CR. It returns false, after writing a diagnostic file, on a 4 s silence, on a
-        /// frame without STX/ETX, or on any I/O exception.
+        /// frame without STX and ETX or ETB, or on any I/O exception.
         /// </summary>
         public bool ReceiveFullMessage(NetworkStream _Stream, out string _ReceivedMessage)
         {
@@ -415,7 +417,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
             // Прочитка сообщения полностью
             byte[] receivedBytesTemp = new byte[1000];
             bool messageIsFull = false;
-            byte[] receivedBytes;
+            byte[] receivedBytes = null;
             byte[] messageToWrite;
             try
             {
@@ -512,6 +514,19 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                     _Stream.Write(ByteAsk, 0, 1);
                 }
 
+                // After the frame with the L record the analyzer closes its session with EOT. It is
+                // read here, so that the reply sent next does not take it for the answer to its
+                // first frame.
+                DateTime eotWaitStart = DateTime.Now;
+                while (receivedBytes[receivedBytes.Length - 1] != EOT && !_Stream.DataAvailable && (DateTime.Now - eotWaitStart).TotalSeconds < 4)
+                {
+                    Thread.Sleep(10);
+                }
+                if (receivedBytes[receivedBytes.Length - 1] != EOT && _Stream.DataAvailable)
+                {
+                    _Stream.ReadByte();
+                }
+
                 // Сохранение общего сообщения
                 if (options.SaveAllMessages)
                 {
@@ -538,15 +553,18 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
 
                 // Преобразование списка частей для преобразования в строку
                 _ReceivedMessage = "";
+                // A frame that ends with ETB carries the first part of a record that the next frame
+                // goes on with
+                bool continuesRecord = false;
                 foreach (var message in messages)
                 {
                     // Поиск начала сообщения и конца
                     int startByteHL7 = -1;
                     int stopByteHL7 = -1;
-                    // The last STX and the last ETX in the chunk win. For a chunk holding one
-                    // frame, "\x02 3 R|... \x03 CS CR LF", the text sits between them. If several
-                    // frames arrived in one read, only the text between the last STX and the last
-                    // ETX is kept.
+                    // The last STX and the last ETX (or ETB) in the chunk win. For a chunk holding
+                    // one frame, "\x02 3 R|... \x03 CS CR LF", the text sits between them. If
+                    // several frames arrived in one read, only the text between the last STX and
+                    // the last ETX is kept.
                     for (int i = 0; i < message.Length; i++)
                     {
                         // The bounds keep the indices inside the array: STX as the last byte or
@@ -555,7 +573,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                         {
                             startByteHL7 = i + 1;
                         }
-                        if (message[i] == ETX && i > 0)
+                        if ((message[i] == ETX || message[i] == ETB) && i > 0)
                         {
                             stopByteHL7 = i - 1;
                         }
@@ -591,7 +609,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                     {
                         // Первый символ - номер строки по модулю 8 - его тоже пропускаем
                         int numTemp;
-                        if (!int.TryParse($"{(char)message[i]}", out numTemp))
+                        if (!int.TryParse($"{(char)message[i]}", out numTemp) || (continuesRecord && i > startByteHL7))
                         {
                             startByteHL7 = i;
                             break;
@@ -603,13 +621,14 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                     Array.Copy(message, startByteHL7, messageToWrite, 0, messageToWrite.Length);
 
                     // Копирование в выходной параметр - разделяя проанализированные части возвратом каретки
-                    if (!string.IsNullOrEmpty(_ReceivedMessage))
+                    if (!string.IsNullOrEmpty(_ReceivedMessage) && !continuesRecord)
                     {
                         // Records are joined with a single CR, which is the record separator
                         // HL7_to_XML and the other parsers expect.
                         _ReceivedMessage += $"{(char)CR}";
                     }
                     _ReceivedMessage += Encoding.GetEncoding("Windows-1251").GetString(messageToWrite);
+                    continuesRecord = message[stopByteHL7 + 1] == ETB;
                 }
 
                 return true;
@@ -664,7 +683,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                 }
 
                 // Формирование всех сообщений
-                int rowCounter = 0;
+                int rowCounter = 1;
                 foreach (var item in strings)
                 {
                     byte[] bytes;

@@ -216,7 +216,10 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
                 // A null result means the options string could not be parsed; the current options
                 // are left unchanged, but the device id and name above have already been replaced.
                 if (tmpOptions == null)
+                {
+                    SetLastException(nameof(SetOptions), "Настройки модуля не распознаны");
                     return false;
+                }
                 this.options = tmpOptions;
                 return true;
             }

@@ -180,8 +180,8 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
             }
 
             bool res = true;
-            // The link counts as dead once 20 s pass with no data. Only a connect or a keep-alive
-            // STX refreshes lastMessageReceivedDateTime.
+            // The link counts as dead once 20 s pass with no data. A connect and every read,
+            // keep-alive STX or message, refresh lastMessageReceivedDateTime.
             if (lastMessageReceivedDateTime.AddSeconds(withoutMessageReceivedSecondsMaxInterval) < DateTime.Now)
             {
                 tcpClient.Close();
@@ -273,6 +273,8 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
 
                 if (!IsStarted)
                 {
+                    // A connect that overlapped Stop leaves no client behind
+                    DisconnectFromTcpServer();
                     break;
                 }
                 try
@@ -296,7 +298,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
 
                     try
                     {
-                        while (networkStream.DataAvailable)
+                        while (networkStream.DataAvailable || (Array.IndexOf(allMessages, VT) >= 0 && Array.IndexOf(allMessages, FS) < 0))
                         {
                             int bytes = networkStream.Read(rawBytes, 0, rawBytes.Length);
 
@@ -307,10 +309,12 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
                             allMessages = buffer;
 
                             // The pause lets the rest of a message arrive, so one pass usually
-                            // gathers a whole frame. Data that arrives after a longer gap is
-                            // parsed as a separate message.
+                            // gathers a whole frame; a frame whose VT has come is read on until
+                            // its FS, however long the gap.
                             Thread.Sleep(50);    // ожидаем начала отправки сообщения
                         }
+                        if (allMessages.Length > 0)
+                            lastMessageReceivedDateTime = DateTime.Now;
 
                         // This flag holds true while the link is still up. When nothing was read,
                         // ConnectedToTcpServer decides this and may close the client after the
@@ -483,10 +487,10 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
 
                     if (!String.IsNullOrEmpty(MSH_7))
                     {
-                        // MSH_7 has already been reshaped by GetXmlElementValue. A date-only value
-                        // has no time part, so ParseExact throws here, and the catch below reports
+                        // MSH_7 has already been reshaped by GetXmlElementValue. A value in none of
+                        // the HL7 forms makes ParseExact throw here, and the catch below reports
                         // it and returns false.
-                        _ACK_Info.Date = DateTime.ParseExact(MSH_7, "dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                        _ACK_Info.Date = DateTime.ParseExact(MSH_7, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
                         resultItem.DATETIME = _ACK_Info.Date;
                     }
 
@@ -659,7 +663,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
 
                     // The ID is taken before building the reply, so it advances even if building
                     // later fails.
-                    int ackMessageID = MessageResponse_ID++;
+                    int ackMessageID = Interlocked.Increment(ref MessageResponse_ID) - 1;
 
                     XmlDocument xmlDoc = HL7Converter.XmlCreator.CreateXMLDocument();
                     HL7Converter.XmlCreator.AddToXmlDocument(xmlDoc, "MSH", null);

@@ -88,8 +88,9 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                 if (options == null)
                     throw new Exception("Настройки не заданы");
 
-                // Calling Init again creates a new listener and does not stop the old one, so call
-                // StopRead first.
+                // Calling Init again stops a started listener and creates a new one.
+                if (GetState() == AnalyzerState.Started)
+                    StopRead();
                 tcpListener = new TcpListener_BC5380(options, GetExternalDeviceLogName());
                 tcpListener.OnResultReceived += TcpListener_OnResultReceived;
                 tcpListener.OnException += TcpListener_OnException;
@@ -197,9 +198,12 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                 AnalyzerDriver_Hemotological_BC5380_Options _Options = new AnalyzerDriver_Hemotological_BC5380_Options();
                 AnalyzerDriver_Hemotological_BC5380_Options? _NewOptions = (AnalyzerDriver_Hemotological_BC5380_Options?)_Options.Unpack(_OptionsBase64);
                 // Unpack returns null for any malformed XML. In that case the previous options
-                // stay in force and lastException is not updated.
+                // stay in force and lastException tells why.
                 if (_NewOptions == null)
+                {
+                    SetLastException("SetOptions", "Настройки модуля не распознаны");
                     return false;
+                }
                 options = _NewOptions;
                 return true;
             }

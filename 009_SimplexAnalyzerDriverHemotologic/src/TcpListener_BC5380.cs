@@ -190,10 +190,11 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                     break;
                 }
 
+                TcpClient tcpClient = null;
                 try
                 {
                     // получем сокет при подключении
-                    var tcpClient = tcpListener.AcceptTcpClient();
+                    tcpClient = tcpListener.AcceptTcpClient();
 
                     // таймаут чтения сокета
                     tcpClient.ReceiveTimeout = 15000;
@@ -213,10 +214,10 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                         Thread.Sleep(50);
 
                         int bytesRead;
-                        // Message boundaries rest on timing, not framing: reading stops once no
-                        // byte arrives within 50 ms. Two messages in one burst are parsed as one,
-                        // and a message split by a longer pause is parsed in two pieces.
-                        while (networkStream.DataAvailable)
+                        // Message boundaries rest on timing: reading stops once no byte arrives
+                        // within 50 ms, unless a message's VT has come and its FS not yet. Two
+                        // messages in one burst are parsed as one.
+                        while (networkStream.DataAvailable || (Array.IndexOf(allBuff, VT) >= 0 && Array.IndexOf(allBuff, FS) < 0))
                         {
                             // считываем часть сообщения
                             bytesRead = networkStream.Read(cycleBuff, 0, cycleBuff.Length);
@@ -281,6 +282,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                 }
                 catch (Exception e)
                 {
+                    tcpClient?.Close();
                     // Errors after Stop are expected from the closed listener and are not
                     // reported.
                     if (isStarted == true)
@@ -392,7 +394,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                         txtBuffer = GetXmlElementValue(rootElement, "MSH.7", true);
                         if (string.IsNullOrEmpty(txtBuffer) == false)
                         {
-                            _ACK_Info.Date = DateTime.ParseExact(txtBuffer, "dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                            _ACK_Info.Date = DateTime.ParseExact(txtBuffer, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
                         }
 
                         return true;
@@ -405,7 +407,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                     txtBuffer = GetXmlElementValue(rootElement, "MSH.7", true);
                     if (string.IsNullOrEmpty(txtBuffer) == false)
                     {
-                        results.DATETIME = DateTime.ParseExact(txtBuffer, "dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                        results.DATETIME = DateTime.ParseExact(txtBuffer, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
                     }
 
                     // номер пробирки

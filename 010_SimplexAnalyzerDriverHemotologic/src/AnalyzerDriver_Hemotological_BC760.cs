@@ -171,6 +171,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                 var options_ = (AnalyzerDriver_Hemotological_BC760_Options)model.Unpack(_OptionsBase64);
                 if (options_ == null)
                 {
+                    SetLastException(nameof(SetOptions), "Настройки модуля не распознаны");
                     return false;
                 }
                 options = options_;

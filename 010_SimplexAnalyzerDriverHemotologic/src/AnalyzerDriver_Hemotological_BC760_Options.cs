@@ -65,7 +65,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
             catch (Exception)
             {
                 // Any parse failure, or a null input, turns into null. The caller treats null as
-                // "options not applied".
+                // "options not applied" and records an error.
                 return null;
             }
         }

@@ -251,9 +251,9 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                     try
                     {
                         // Reads until DataAvailable turns false; the 50 ms pause lets the rest of
-                        // a frame arrive so one HL7 message is usually gathered whole. A frame
-                        // split by a longer gap reaches ParseMessage in pieces.
-                        while (networkStream.DataAvailable)
+                        // a frame arrive so one HL7 message is usually gathered whole, and a frame
+                        // whose VT has come is read on until its FS, however long the gap.
+                        while (networkStream.DataAvailable || (Array.IndexOf(incomingMessage, VT) >= 0 && Array.IndexOf(incomingMessage, FS) < 0))
                         {
                             int readCount = networkStream.Read(readBuffer, 0, readBuffer.Length);
 
@@ -267,6 +267,8 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
 
                             Thread.Sleep(50);
                         }
+                        if (incomingMessage.Length > 0)
+                            lastMessageReceivedDateTime = DateTime.Now;
 
                         // With no data, the link is re-checked against the silence timeout; a
                         // dropped link skips straight to the reconnect at the top of the loop.
@@ -435,13 +437,13 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
 
                 results = new AnalyzerDriver_Hemotological_BC760_Results();
 
-                // GetXmlElementValue with _IsDate turns MSH.7 into "dd.MM.yyyy HH:mm:ss", which is
-                // the only format ParseExact accepts here. A date-only MSH.7 becomes "dd.MM.yyyy",
-                // ParseExact throws, and the whole message falls into the catch below.
+                // GetXmlElementValue with _IsDate turns MSH.7 into "dd.MM.yyyy HH:mm:ss" or, when
+                // date-only, "dd.MM.yyyy"; other HL7 forms stay as sent. A value in none of them
+                // makes ParseExact throw, and the whole message falls into the catch below.
                 string mshDate = GetXmlElementValue(m_eRootElement, @"MSH.7", true);
                 if (!string.IsNullOrEmpty(mshDate))
                 {
-                    _ACK_Info.Date = DateTime.ParseExact(mshDate, "dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    _ACK_Info.Date = DateTime.ParseExact(mshDate, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
 
                     results.DATETIME = _ACK_Info.Date;
                 }
@@ -593,9 +595,9 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                         Logger.SaveFile(moduleName, $"Message_ack_diagnostic_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff")}.txt", ref ackMessage);
                     }
 
-                    // The post-increment reserves one ID per ACK. The counter is static, so every
+                    // The atomic increment reserves one ID per ACK. The counter is static, so every
                     // instance shares one sequence that restarts at 1 with the process.
-                    int currentMessageResponse_ID = MessageResponse_ID++;
+                    int currentMessageResponse_ID = Interlocked.Increment(ref MessageResponse_ID) - 1;
 
                     XmlDocument document = HL7Converter.XmlCreator.CreateXMLDocument();
 

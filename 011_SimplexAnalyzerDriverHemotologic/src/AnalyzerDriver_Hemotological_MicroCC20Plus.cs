@@ -179,6 +179,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                 // place.
                 if (unpackOptions == null)
                 {
+                    SetLastException("SetOptions", "Настройки модуля не распознаны");
                     return false;
                 }
 
@@ -337,12 +338,13 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                     catch (TimeoutException) { }
                 }
 
-                // Reached only after StopRead clears _continue. An exception skips the close, and
-                // it is rethrown to the thread wrapper.
+                // Reached only after StopRead clears _continue. On an exception the port is
+                // closed in the catch, and the exception is rethrown to the thread wrapper.
                 COMPort.Close();
             }
             catch (Exception ex)
             {
+                COMPort.Close();
                 SetLastException("Read", ex.Message);
                 throw;
             }
@@ -400,7 +402,15 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
             // Парсинг
             foreach (string streamMessage in streamMessages)
             {
-                ParsePackage(streamMessage);
+                // A message lacking a field is dropped with an error, and reading goes on
+                try
+                {
+                    ParsePackage(streamMessage);
+                }
+                catch (KeyNotFoundException ex)
+                {
+                    SetLastException("Parse", ex.Message);
+                }
             }
         }
 
@@ -507,7 +517,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
             // Сохраняем все данные в результат
             results.ParsingTime = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff");
             // Every key must be present. A missing header field or indicator throws
-            // KeyNotFoundException, which ends the reader thread through Read's rethrow.
+            // KeyNotFoundException, which drops this message in Parse.
             results.No = tempStringList["No"];
             results.TestingDate = tempStringList["TestingDate"];
             results.TestingTime = tempStringList["TestingTime"];

@@ -111,7 +111,11 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
 
                 var newOptions = (AnalyzerDriver_Hemotological_Mythic18_Options)new AnalyzerDriver_Hemotological_Mythic18_Options().Unpack(_OptionsBase64);
-                if (newOptions == null) return false;
+                if (newOptions == null)
+                {
+                    SetLastException("SetOptions", "Настройки модуля не распознаны");
+                    return false;
+                }
 
                 options = newOptions;
 

@@ -37,7 +37,7 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
             serializer.Serialize(stream, this);
 
             stream.Position = 0;
-            return Encoding.UTF8.GetString(stream.GetBuffer());
+            return Encoding.UTF8.GetString(stream.ToArray());
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
                 case "MPV":
                     return "средний объем тромбоцитов";
                 case "PDW":
-                    return "абсолютная ширина распределения эритроцитов";
+                    return "ширина распределения тромбоцитов";
                 case "PCT":
                     return "тромбокрит";
                 case "MON":

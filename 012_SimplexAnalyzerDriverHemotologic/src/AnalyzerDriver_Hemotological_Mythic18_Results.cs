@@ -85,7 +85,7 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
             serializer.Serialize(stream, this);
 
             stream.Position = 0;
-            return Encoding.UTF8.GetString(stream.GetBuffer());
+            return Encoding.UTF8.GetString(stream.ToArray());
         }
 
         /// <summary>

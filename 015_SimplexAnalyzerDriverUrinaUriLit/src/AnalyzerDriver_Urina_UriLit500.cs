@@ -169,7 +169,10 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
                 AnalyzerDriver_Urina_UriLit500_Options optionsForSet = (AnalyzerDriver_Urina_UriLit500_Options)opt.Unpack(_OptionsBase64);
 
                 if (optionsForSet == null)
+                {
+                    SetLastException(nameof(SetOptions), "Настройки модуля не распознаны");
                     return false;
+                }
 
                 options = optionsForSet;
 
@@ -331,10 +334,10 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
                     if (line.Contains(":"))
                     {
                         // A line with two or more colons is taken as a time line and marked with a
-                        // leading "#". For example "12:30:45" becomes "#12:30:45", which makes "#"
-                        // the first token when the time stands apart from other text.
+                        // leading "# ". For example "12:30:45" becomes "# 12:30:45", which makes "#"
+                        // the first token and the time the second.
                         if (line.IndexOf(':') != line.LastIndexOf(':'))
-                            line = "#" + line;
+                            line = "# " + line;
                     }
 
                     List<string> lineParts = new List<string>(line.Split(' '));

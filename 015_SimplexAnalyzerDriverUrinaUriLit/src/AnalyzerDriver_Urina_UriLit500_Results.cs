@@ -75,7 +75,7 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
             XmlSerializer xs = new XmlSerializer(typeof(AnalyzerDriver_Urina_UriLit500_Results));
             xs.Serialize(ms, this);
             ms.Position = 0;
-            return Encoding.UTF8.GetString(ms.GetBuffer());
+            return Encoding.UTF8.GetString(ms.ToArray());
         }
 
         public AnalyzerDriver_BaseResults Unpack(string _SerializedResults)

@@ -160,9 +160,12 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
                 AnalyzerDriver_Urina_URiSCAN_PRO_Options newOptions = new AnalyzerDriver_Urina_URiSCAN_PRO_Options();
                 AnalyzerDriver_Urina_URiSCAN_PRO_Options? opt = (AnalyzerDriver_Urina_URiSCAN_PRO_Options?)newOptions.Unpack(_OptionsBase64);
                 // Unpack swallows its own errors and returns null, so a bad payload ends here with
-                // false and leaves lastException unchanged.
+                // false and the cause in lastException.
                 if (opt == null)
+                {
+                    SetLastException("SetOptions", "Настройки модуля не распознаны");
                     return false;
+                }
                 this.options = opt;
 
                 return true;
@@ -308,7 +311,7 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
                                 // value, such as a qualitative grade, is ignored.
                                 case "ID_NO": results.ID_NO = GetValueFromString(fields.Count > 1 ? fields[fields.Count - 1] : null); break;
                                 case "Ward": results.Ward = GetValueFromString(fields.Count > 1 ? fields[fields.Count - 1] : null); break;
-                                case "Name": results.Name = GetValueFromString(fields.Count > 1 ? fields[fields.Count - 1] : null); break;
+                                case "Name": results.Name = GetValueFromString(fields.Count > 1 ? string.Join(" ", fields.Skip(1)) : null); break;
                                 case "LEU": results.LEU = GetValueFromString(fields.Count > 1 ? fields[fields.Count - 1] : null); break;
                                 case "KET": results.KET = GetValueFromString(fields.Count > 1 ? fields[fields.Count - 1] : null); break;
                                 case "NIT": results.NIT = GetValueFromString(fields.Count > 1 ? fields[fields.Count - 1] : null); break;

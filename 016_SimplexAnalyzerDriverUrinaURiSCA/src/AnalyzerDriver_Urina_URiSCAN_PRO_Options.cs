@@ -102,6 +102,7 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
             {
                 case "Date": return "Дата";
                 case "ID_NO": return "Идентификатор - номер";
+                case "Ward": return "Отделение";
                 case "Name": return "Наименование";
                 case "LEU": return "Лейкоциты";
                 case "KET": return "Кетон";

@@ -160,6 +160,8 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
                     // Errors raised after Stop has cleared IsStarted come from closing the port
                     // and are not reported.
                     if(IsStarted) { LastException = new Exception("Ошибка чтения COM порта: " + e.Message); }
+                    // A lasting port error is retried at the pace of the idle poll
+                    try { Thread.Sleep(500); } catch (ThreadInterruptedException) { }
                 }
             }
         }

@@ -430,19 +430,36 @@ namespace SimplexAnalyzersConnector
         }
         public List<ExternalDevice> GetActiveMitraAnalyzers()
         {
-            // Only started Mitra devices are returned. The list is read without taking
-            // mutexExternalDevices, so a concurrent Init or update can change it during the
+            // Only started Mitra devices are returned. The list is read under
+            // mutexExternalDevices, so a concurrent Init or update cannot change it during the
             // search.
-            return externalDevices.FindAll(
-                x => x.ExternalDeviceType == ExternalDeviceType.Mitra && x.GetState() == AnalyzerState.Started);
+            mutexExternalDevices.WaitOne();
+            try
+            {
+                return externalDevices.FindAll(
+                    x => x.ExternalDeviceType == ExternalDeviceType.Mitra && x.GetState() == AnalyzerState.Started);
+            }
+            finally
+            {
+                mutexExternalDevices.ReleaseMutex();
+            }
         }
 
         public ExternalDevice? GetAnalyzerByName(string _ExternalDeviceName)
         {
             
-            // Only started devices are searched, without the mutex. A stopped device is never
-            // returned, even when its name matches.
-            List<ExternalDevice> retVal = externalDevices.FindAll(x => x.GetState() == AnalyzerState.Started);
+            // Only started devices are searched, taken from the list under the mutex. A stopped
+            // device is never returned, even when its name matches.
+            mutexExternalDevices.WaitOne();
+            List<ExternalDevice> retVal;
+            try
+            {
+                retVal = externalDevices.FindAll(x => x.GetState() == AnalyzerState.Started);
+            }
+            finally
+            {
+                mutexExternalDevices.ReleaseMutex();
+            }
             foreach( ExternalDevice x in retVal)
             {
                 // For Mitra the argument is not compared with the device name. It is passed to

@@ -94,9 +94,8 @@ namespace StatisticsCollectionSystemClient
 			{
 				try
 				{
-					// Unpack can return null for input such as "null", and then the Token check
-					// below throws. Only the public callers' catch blocks handle that.
-					lOptions = Options.Unpack(options);
+					// Unpack returns null for input such as "null"; the defaults stand in for it.
+					lOptions = Options.Unpack(options) ?? new Options(defaultOptions);
 				}
 				catch(Exception)
 				{
@@ -155,7 +154,7 @@ namespace StatisticsCollectionSystemClient
 			try
 			{
 				Options lOptions = CheckParseAndFixOptions(stringRefOptions);
-				FormOptions lForm = new FormOptions(lOptions);
+				using FormOptions lForm = new FormOptions(lOptions);
 				//Если нажата кнопка ОК
 				if (lForm.ShowDialog() == DialogResult.OK)
 				{

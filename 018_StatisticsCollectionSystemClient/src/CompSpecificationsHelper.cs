@@ -143,7 +143,8 @@ namespace StatisticsCollectionSystemClient
         {
             // Unlike the other methods, this enumerates every instance of the class through
             // ManagementClass instead of using a WQL select.
-            using (var osManagements = new ManagementClass(ManagementClassPathForOS).GetInstances())
+            using (var osClass = new ManagementClass(ManagementClassPathForOS))
+            using (var osManagements = osClass.GetInstances())
             {
                 var osManagement = osManagements.Cast<ManagementBaseObject>().FirstOrDefault();
                 if (osManagement == null)
