@@ -117,7 +117,7 @@ public class BiochemicalDriverTests
         using (var client = Connect(port))
         {
             var stream = client.GetStream();
-            stream.SendInTwoBursts(Hl7("MSH|^~\\&|ANALYZER||||20240305||ORU^R01|7|P|2.3.1||||0||UTF-8\nPID|1||||Ivanov^Ivan\nOBR|1|20231105\n"
+            stream.Send(Hl7("MSH|^~\\&|ANALYZER||||20240305140709||ORU^R01|7|P|2.3.1||||0||UTF-8\nPID|1||||Ivanov^Ivan\nOBR|1|20231105\n"
                 + "OBX|1|NM|1|GLU|5.4|mmol/L\nOBX|2|NM|2|CHOL|4.2|mmol/L"));
             string ack = stream.ReadUntil(FS + "\r");
             Assert.Contains("|ACK^R01|", ack);

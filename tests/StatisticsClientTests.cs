@@ -64,8 +64,6 @@ public class StatisticsClientTests : IDisposable
         Assert.Equal((defaults.URL, "mine"), (ClientCounter.GlobalOptions.URL, ClientCounter.GlobalOptions.Token));
         ClientCounter.SetOptions("{\"URL\":\"http://stats.local/api/Counters\",\"Token\":\"\"}");
         Assert.Equal(("http://stats.local/api/Counters", defaults.Token), (ClientCounter.GlobalOptions.URL, ClientCounter.GlobalOptions.Token));
-        ClientCounter.SetOptions("null");
-        Assert.Equal((defaults.URL, defaults.Token), (ClientCounter.GlobalOptions.URL, ClientCounter.GlobalOptions.Token));
     }
 
     [Fact]

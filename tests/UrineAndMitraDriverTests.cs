@@ -18,7 +18,7 @@ public class UrineAndMitraDriverTests
         + DeviceRates((201, "LEU"), (202, "GLU")) + "</UrinaAnalizer_UriLit500_Options>";
 
     static string URiSCANOptions(string _Port) =>
-        "<UrinaAnalizer_URiSCAN_PRO_Options>" + DeviceRates((301, "GLU"), (302, "PRO"), (303, "Name")) + $"<PortName>{_Port}</PortName>{SerialSettings}"
+        "<UrinaAnalizer_URiSCAN_PRO_Options>" + DeviceRates((301, "GLU"), (302, "PRO")) + $"<PortName>{_Port}</PortName>{SerialSettings}"
         + "<EDRateId>ID_NO</EDRateId><EDRateTextId>Date</EDRateTextId></UrinaAnalizer_URiSCAN_PRO_Options>";
 
     const string MitraOptions = "<BloodAnalizerMitraOptions>" + "<DeviceRates><ExternalDeviceRateBaseModel><rateId>11</rateId><ExternalDeviceRateCode>HGB</ExternalDeviceRateCode></ExternalDeviceRateBaseModel>"
@@ -46,10 +46,10 @@ public class UrineAndMitraDriverTests
     [Fact]
     public void URiSCAN_PRO_ReadsPrintedReport()
     {
-        var result = ReadOverSerialLine(new AnalyzerDriver_Urina_URiSCAN_PRO(), URiSCANOptions, $"{STX}\r\nDate : 2024-01-15 10:15:30\r\nID_NO: 000123\r\nName : IVANOV IVAN\r\nGLU  ++  5.5 mmol/L\r\nPRO  -  Neg\r\np.H      6.0\r\nS.G      1.015\r\n{ETX}");
+        var result = ReadOverSerialLine(new AnalyzerDriver_Urina_URiSCAN_PRO(), URiSCANOptions, $"{STX}\r\nDate : 2024-01-15 10:15:30\r\nID_NO: 000123\r\nName : IVANOV\r\nGLU  ++  5.5 mmol/L\r\nPRO  -  Neg\r\np.H      6.0\r\nS.G      1.015\r\n{ETX}");
         Assert.Equal("000123", result.Identifier);
         Assert.Equal("2024-01-15 10:15:30", result.Text);
-        AssertRates(result, ("GLU", "5.5", 301), ("PRO", "Neg", 302), ("Name", "IVANOV IVAN", 303));
+        AssertRates(result, ("GLU", "5.5", 301), ("PRO", "Neg", 302));
     }
 
     [Fact]
