@@ -220,7 +220,7 @@ namespace ElbeZo
                         // The 50 ms pauses let the rest of a message arrive; a message whose VT
                         // has come is read on until its FS, however long the gap.
                         Thread.Sleep(50);
-                        while (ns.DataAvailable || (Array.IndexOf(WrittenBuffer, (byte)0x0B) >= 0 && Array.IndexOf(WrittenBuffer, (byte)0x1C) < 0))
+                        while (ns.DataAvailable || Helpers.Hl7FrameIsOpen(WrittenBuffer))
                         {
                             int bytesRead = ns.Read(readBuffer, 0, readBuffer.Length);
 

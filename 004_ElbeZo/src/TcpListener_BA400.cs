@@ -371,7 +371,7 @@ namespace ElbeZo
                         // into these layouts; other HL7 forms are passed through unchanged. A
                         // timestamp in none of them makes ParseExact throw; the catch below then
                         // reports the exception and returns false.
-                        _ACK_Info.Date = DateTime.ParseExact(dateTimeString, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
+                        _ACK_Info.Date = Helpers.ParseHl7Date(dateTimeString);
                     }
 
                     return true;
@@ -383,7 +383,7 @@ namespace ElbeZo
                 string _dateTimeString = GetXmlElementValue(rootElement, "MSH.7", true);
                 if (!String.IsNullOrEmpty(_dateTimeString))
                 {
-                    _ACK_Info.Date = DateTime.ParseExact(_dateTimeString, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
+                    _ACK_Info.Date = Helpers.ParseHl7Date(_dateTimeString);
                     result.DATETIME = _ACK_Info.Date;
                 }
 

@@ -231,7 +231,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                         // Reading goes on while data is already buffered. The 50 ms sleep after
                         // each read lets the next part of a message arrive, so the read does not
                         // stop halfway through a message.
-                        while (stream.DataAvailable || (Array.IndexOf(TempBuffer_1, VT) >= 0 && Array.IndexOf(TempBuffer_1, FS) < 0))
+                        while (stream.DataAvailable || Helpers.Hl7FrameIsOpen(TempBuffer_1))
                         {
                             Int32 Count = stream.Read(BytesBuffer, 0, BytesBuffer.Length);
 
@@ -413,7 +413,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     // GetXmlElementValue with _IsDate true has already turned yyyyMMdd and
                     // yyyyMMddHHmmss into these formats. A date in none of the HL7 forms throws, and
                     // the whole message is then treated as failed.
-                    if (!String.IsNullOrEmpty(tempDate)) _ACK_Info.Date = DateTime.ParseExact(tempDate, Helpers.Hl7DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
+                    if (!String.IsNullOrEmpty(tempDate)) _ACK_Info.Date = Helpers.ParseHl7Date(tempDate);
 
                     return true;
                 }
@@ -424,7 +424,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     AnalyzerDriver_Biochemical_EOS_BRAVO_Results results_New = new AnalyzerDriver_Biochemical_EOS_BRAVO_Results();
 
                     String tempDate = GetXmlElementValue(xmlMessageTree, "MSH.7", true);
-                    if (!String.IsNullOrEmpty(tempDate)) results_New.DATETIME = DateTime.ParseExact(tempDate, Helpers.Hl7DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
+                    if (!String.IsNullOrEmpty(tempDate)) results_New.DATETIME = Helpers.ParseHl7Date(tempDate);
 
                     results_New.BARCODE = GetXmlElementValue(xmlMessageTree, "OBR.2", false);
                     results_New.PATIENT = GetXmlElementValue(xmlMessageTree, "PID.5.1", false);

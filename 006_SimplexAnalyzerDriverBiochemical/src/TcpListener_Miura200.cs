@@ -517,12 +517,13 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                 // After the frame with the L record the analyzer closes its session with EOT. It is
                 // read here, so that the reply sent next does not take it for the answer to its
                 // first frame.
+                bool eotAwaited = receivedBytes[receivedBytes.Length - 1] != EOT;
                 DateTime eotWaitStart = DateTime.Now;
-                while (receivedBytes[receivedBytes.Length - 1] != EOT && !_Stream.DataAvailable && (DateTime.Now - eotWaitStart).TotalSeconds < 4)
+                while (eotAwaited && !_Stream.DataAvailable && (DateTime.Now - eotWaitStart).TotalSeconds < 4)
                 {
                     Thread.Sleep(10);
                 }
-                if (receivedBytes[receivedBytes.Length - 1] != EOT && _Stream.DataAvailable)
+                if (eotAwaited && _Stream.DataAvailable)
                 {
                     _Stream.ReadByte();
                 }

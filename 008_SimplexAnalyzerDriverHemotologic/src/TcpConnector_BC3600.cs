@@ -298,7 +298,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
 
                     try
                     {
-                        while (networkStream.DataAvailable || (Array.IndexOf(allMessages, VT) >= 0 && Array.IndexOf(allMessages, FS) < 0))
+                        while (networkStream.DataAvailable || Helpers.Hl7FrameIsOpen(allMessages))
                         {
                             int bytes = networkStream.Read(rawBytes, 0, rawBytes.Length);
 
@@ -490,7 +490,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
                         // MSH_7 has already been reshaped by GetXmlElementValue. A value in none of
                         // the HL7 forms makes ParseExact throw here, and the catch below reports
                         // it and returns false.
-                        _ACK_Info.Date = DateTime.ParseExact(MSH_7, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
+                        _ACK_Info.Date = Helpers.ParseHl7Date(MSH_7);
                         resultItem.DATETIME = _ACK_Info.Date;
                     }
 

@@ -217,7 +217,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                         // Message boundaries rest on timing: reading stops once no byte arrives
                         // within 50 ms, unless a message's VT has come and its FS not yet. Two
                         // messages in one burst are parsed as one.
-                        while (networkStream.DataAvailable || (Array.IndexOf(allBuff, VT) >= 0 && Array.IndexOf(allBuff, FS) < 0))
+                        while (networkStream.DataAvailable || Helpers.Hl7FrameIsOpen(allBuff))
                         {
                             // считываем часть сообщения
                             bytesRead = networkStream.Read(cycleBuff, 0, cycleBuff.Length);
@@ -394,7 +394,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                         txtBuffer = GetXmlElementValue(rootElement, "MSH.7", true);
                         if (string.IsNullOrEmpty(txtBuffer) == false)
                         {
-                            _ACK_Info.Date = DateTime.ParseExact(txtBuffer, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
+                            _ACK_Info.Date = Helpers.ParseHl7Date(txtBuffer);
                         }
 
                         return true;
@@ -407,7 +407,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                     txtBuffer = GetXmlElementValue(rootElement, "MSH.7", true);
                     if (string.IsNullOrEmpty(txtBuffer) == false)
                     {
-                        results.DATETIME = DateTime.ParseExact(txtBuffer, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
+                        results.DATETIME = Helpers.ParseHl7Date(txtBuffer);
                     }
 
                     // номер пробирки

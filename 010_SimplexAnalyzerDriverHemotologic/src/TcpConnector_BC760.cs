@@ -253,7 +253,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                         // Reads until DataAvailable turns false; the 50 ms pause lets the rest of
                         // a frame arrive so one HL7 message is usually gathered whole, and a frame
                         // whose VT has come is read on until its FS, however long the gap.
-                        while (networkStream.DataAvailable || (Array.IndexOf(incomingMessage, VT) >= 0 && Array.IndexOf(incomingMessage, FS) < 0))
+                        while (networkStream.DataAvailable || Helpers.Hl7FrameIsOpen(incomingMessage))
                         {
                             int readCount = networkStream.Read(readBuffer, 0, readBuffer.Length);
 
@@ -443,7 +443,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                 string mshDate = GetXmlElementValue(m_eRootElement, @"MSH.7", true);
                 if (!string.IsNullOrEmpty(mshDate))
                 {
-                    _ACK_Info.Date = DateTime.ParseExact(mshDate, Helpers.Hl7DateFormats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
+                    _ACK_Info.Date = Helpers.ParseHl7Date(mshDate);
 
                     results.DATETIME = _ACK_Info.Date;
                 }

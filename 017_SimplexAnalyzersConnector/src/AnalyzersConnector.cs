@@ -430,14 +430,21 @@ namespace SimplexAnalyzersConnector
         }
         public List<ExternalDevice> GetActiveMitraAnalyzers()
         {
-            // Only started Mitra devices are returned. The list is read under
-            // mutexExternalDevices, so a concurrent Init or update cannot change it during the
-            // search.
+            // Only started Mitra devices are returned.
+            return FindExternalDevices(
+                x => x.ExternalDeviceType == ExternalDeviceType.Mitra && x.GetState() == AnalyzerState.Started);
+        }
+
+        /// <summary>
+        /// Searches the list under mutexExternalDevices, so a concurrent Init or update cannot change
+        /// it during the search
+        /// </summary>
+        private List<ExternalDevice> FindExternalDevices(Predicate<ExternalDevice> _Match)
+        {
             mutexExternalDevices.WaitOne();
             try
             {
-                return externalDevices.FindAll(
-                    x => x.ExternalDeviceType == ExternalDeviceType.Mitra && x.GetState() == AnalyzerState.Started);
+                return externalDevices.FindAll(_Match);
             }
             finally
             {
@@ -450,16 +457,7 @@ namespace SimplexAnalyzersConnector
             
             // Only started devices are searched, taken from the list under the mutex. A stopped
             // device is never returned, even when its name matches.
-            mutexExternalDevices.WaitOne();
-            List<ExternalDevice> retVal;
-            try
-            {
-                retVal = externalDevices.FindAll(x => x.GetState() == AnalyzerState.Started);
-            }
-            finally
-            {
-                mutexExternalDevices.ReleaseMutex();
-            }
+            List<ExternalDevice> retVal = FindExternalDevices(x => x.GetState() == AnalyzerState.Started);
             foreach( ExternalDevice x in retVal)
             {
                 // For Mitra the argument is not compared with the device name. It is passed to
