@@ -10,9 +10,7 @@ namespace ClinicStatisticsCollectionSystemTitles
         /// <summary>
         /// Integer daily counter, incremented by one per update launch.
         /// </summary>
-        public static readonly
-
-        CounterRequestTemplate CountOfLaunchUpdates = new CounterRequestTemplate("Количество запусков обновления справочников",
+        public static readonly CounterRequestTemplate CountOfLaunchUpdates = new CounterRequestTemplate("Количество запусков обновления справочников",
             TypeCounter.SimpleCounter, Period.Day, 1, true, true);
     }
 }
