@@ -191,14 +191,14 @@ namespace SimplexAnalyzerDriver_Common
     {
         /// <summary>
         /// <para>Action purpose:</para>
-        /// <para>0.  Packs driver options to JSON</para>
+        /// <para>0.  Packs driver options to XML</para>
         /// </summary>
         /// <returns>Packed options of the driver to serialize data</returns>
         string Pack();
 
         /// <summary>
         /// <para>Action purpose:</para>
-        /// <para>1.  Unpacks driver options from JSON</para>
+        /// <para>1.  Unpacks driver options from XML</para>
         /// </summary>
         /// <param name="_SerializedOptions">serialized options</param>
         /// <returns>Unpacked options object</returns>
