@@ -34,7 +34,7 @@ namespace SimplexAnalyzersConnector
             // This flag is always true once the wait succeeds. ReleaseMutex in finally therefore
             // runs on every path after the mutex was acquired, including the return false inside
             // catch.
-            bool needAnmMutexExternalDevices = true;
+            bool needReleaseMutexExternalDevices = true;
             // The wait gives up after 20 s (20000 ms). In that case the device list is not loaded
             // at all and the method returns false without touching it.
             if (!mutexExternalDevices.WaitOne(20000))
@@ -58,7 +58,7 @@ namespace SimplexAnalyzersConnector
             }
             finally
             {
-                if (needAnmMutexExternalDevices)
+                if (needReleaseMutexExternalDevices)
                     mutexExternalDevices.ReleaseMutex();
             }
             return true;
@@ -67,7 +67,7 @@ namespace SimplexAnalyzersConnector
         public bool UpdateExternalDeviceList(out Exception _Exception)
         {
             _Exception = null;
-            bool needAnmMutexExternalDevices = true;
+            bool needReleaseMutexExternalDevices = true;
             if (!mutexExternalDevices.WaitOne(20000))
             {
                 _Exception =  new Exception("Ошибка обновления информации об устройствах: не удалось дождаться Mutex");
@@ -91,7 +91,7 @@ namespace SimplexAnalyzersConnector
             }
             finally
             {
-                if (needAnmMutexExternalDevices)
+                if (needReleaseMutexExternalDevices)
                     mutexExternalDevices.ReleaseMutex();
             }
             return true;
@@ -248,10 +248,10 @@ namespace SimplexAnalyzersConnector
 
 
         public bool StartAnalyzer(
-            int _ExcternalDeviceId,
+            int _ExternalDeviceId,
             out Exception _Exception)
         {
-            bool needAnmMutexExternalDevices = true;
+            bool needReleaseMutexExternalDevices = true;
             if (!mutexExternalDevices.WaitOne(20000))
             {
                 _Exception = new Exception("Ошибка запуска устройства: не удалось дождаться Mutex");
@@ -263,7 +263,7 @@ namespace SimplexAnalyzersConnector
             try
             {
                 _Exception = null;
-                ExternalDevice ? externalDevice = externalDevices.Find(x=>x.ExternalDeviceId== _ExcternalDeviceId);
+                ExternalDevice ? externalDevice = externalDevices.Find(x=>x.ExternalDeviceId== _ExternalDeviceId);
                 if (externalDevice == null)
                     throw new Exception("Анализатор не найден");
                 // An already started device is rejected before its options are reloaded. This way
@@ -272,15 +272,15 @@ namespace SimplexAnalyzersConnector
                     throw new Exception("Анализатор уже запущен"); 
                 if (database == null)
                     throw new Exception("Не инициализирован модуль работы с базой данных");
-                string options;
+                string externalDeviceName;
                 string base64Options;
                 // Options are read from the database again on every start, so edits made since
                 // Init take effect without a full list refresh.
-                if (!database.GetOptionsByExternalDeviceId(_ExcternalDeviceId, out options, out base64Options))
+                if (!database.GetOptionsByExternalDeviceId(_ExternalDeviceId, out externalDeviceName, out base64Options))
                     throw database.GetLastException();
                 // The result of SetOptions is ignored, and StartRead still runs even if the new
                 // options were rejected.
-                externalDevice.SetOptions(options, base64Options);
+                externalDevice.SetOptions(externalDeviceName, base64Options);
                 if (!externalDevice.StartRead())
                     throw externalDevice.LastException;
             }
@@ -291,17 +291,17 @@ namespace SimplexAnalyzersConnector
             }
             finally
             {
-                if (needAnmMutexExternalDevices)
+                if (needReleaseMutexExternalDevices)
                     mutexExternalDevices.ReleaseMutex();
             }
             return true;
         }
 
         public bool StopAnalyzer(
-            int _ExcternalDeviceId,
+            int _ExternalDeviceId,
             out Exception _Exception)
         {
-            bool needAnmMutexExternalDevices = true;
+            bool needReleaseMutexExternalDevices = true;
             if (!mutexExternalDevices.WaitOne(20000))
             {
                 _Exception = new Exception("Ошибка остановки устройства: не удалось дождаться Mutex");
@@ -313,7 +313,7 @@ namespace SimplexAnalyzersConnector
             try
             {
                 _Exception = null;
-                ExternalDevice? externalDevice = externalDevices.Find(x => x.ExternalDeviceId == _ExcternalDeviceId);
+                ExternalDevice? externalDevice = externalDevices.Find(x => x.ExternalDeviceId == _ExternalDeviceId);
                 if (externalDevice == null)
                     throw new Exception("Анализатор не найден");
                 // Only a device in the Stopped state is rejected. Any other state still goes to
@@ -329,18 +329,18 @@ namespace SimplexAnalyzersConnector
             }
             finally
             {
-                if (needAnmMutexExternalDevices)
+                if (needReleaseMutexExternalDevices)
                     mutexExternalDevices.ReleaseMutex();
             }
             return true;
         }
 
         public bool SendContainerToAnalyzer(
-            int _ExcternalDeviceId,
+            int _ExternalDeviceId,
             AnalyzerDriverFeature_OrdersFromLIS _Containers,
             out Exception _Exception)
         {
-            bool needAnmMutexExternalDevices = true;
+            bool needReleaseMutexExternalDevices = true;
             if (!mutexExternalDevices.WaitOne(20000))
             {
                 _Exception = new Exception("Отправка задания анализатору: не удалось дождаться Mutex");
@@ -352,7 +352,7 @@ namespace SimplexAnalyzersConnector
             try
             {
                 _Exception = null;
-                ExternalDevice? externalDevice = externalDevices.Find(x => x.ExternalDeviceId == _ExcternalDeviceId);
+                ExternalDevice? externalDevice = externalDevices.Find(x => x.ExternalDeviceId == _ExternalDeviceId);
                 if (externalDevice == null)
                     throw new Exception("Анализатор не найден");
                 // Only the Stopped state is rejected here, as in StopAnalyzer. Any other state may
@@ -361,10 +361,9 @@ namespace SimplexAnalyzersConnector
                     throw new Exception("Анализатор в состоянии 'Остановлен'");
                 if (!externalDevice.IsAllowFeature(AnalyzerDriverFeature.AllowManualReceiveOrdersFromLIS))
                     throw new Exception("Анализатор не обладает возможностью принимать задания от ЛИС");
-                object? retVal = null;
                 // A failed RunFeature counts as an error only when the driver set LastException.
                 // Otherwise the method still returns true.
-                if (!externalDevice.RunFeature(AnalyzerDriverFeature.AllowManualReceiveOrdersFromLIS, _Containers, out retVal)
+                if (!externalDevice.RunFeature(AnalyzerDriverFeature.AllowManualReceiveOrdersFromLIS, _Containers, out _)
                     && externalDevice.LastException != null)
                     throw externalDevice.LastException;
             }
@@ -375,7 +374,7 @@ namespace SimplexAnalyzersConnector
             }
             finally
             {
-                if (needAnmMutexExternalDevices)
+                if (needReleaseMutexExternalDevices)
                     mutexExternalDevices.ReleaseMutex();
             }
             return true;
@@ -387,7 +386,7 @@ namespace SimplexAnalyzersConnector
         {
             _Exception = null;
             _ExternalDevices = new List<ExternalDeviceInfo2>();
-            bool needAnmMutexExternalDevices = true;
+            bool needReleaseMutexExternalDevices = true;
             if (!mutexExternalDevices.WaitOne(20000))
             {
                 // This message is the same one SendContainerToAnalyzer uses, so the log does not
@@ -400,20 +399,20 @@ namespace SimplexAnalyzersConnector
             }
             try
             {
-                foreach (var i in externalDevices)
+                foreach (ExternalDevice externalDevice in externalDevices)
                 {
-                    ExternalDeviceInfo2 x = new ExternalDeviceInfo2()
+                    ExternalDeviceInfo2 externalDeviceInfo = new ExternalDeviceInfo2()
                     {
-                        ExternalDeviceId = i.ExternalDeviceId,
-                        ExternalDeviceName = i.ExternalDeviceName,
-                        ExternalDeviceState = i.GetState(),
-                        LastEventInfo = i.LastEvent
+                        ExternalDeviceId = externalDevice.ExternalDeviceId,
+                        ExternalDeviceName = externalDevice.ExternalDeviceName,
+                        ExternalDeviceState = externalDevice.GetState(),
+                        LastEventInfo = externalDevice.LastEvent
                     };
                     // Statistics are collected only on request, and GetStatistic runs under the
                     // mutex for each device.
                     if (_NeedGetStatistic)
-                        x.Statistics = i.GetStatistic();
-                    _ExternalDevices.Add(x);
+                        externalDeviceInfo.Statistics = externalDevice.GetStatistic();
+                    _ExternalDevices.Add(externalDeviceInfo);
                 }
             }
             catch (Exception ex)
@@ -423,7 +422,7 @@ namespace SimplexAnalyzersConnector
             }
             finally
             {
-                if (needAnmMutexExternalDevices)
+                if (needReleaseMutexExternalDevices)
                     mutexExternalDevices.ReleaseMutex();
             }
             return true;            
@@ -457,8 +456,8 @@ namespace SimplexAnalyzersConnector
             
             // Only started devices are searched, taken from the list under the mutex. A stopped
             // device is never returned, even when its name matches.
-            List<ExternalDevice> retVal = FindExternalDevices(x => x.GetState() == AnalyzerState.Started);
-            foreach( ExternalDevice x in retVal)
+            List<ExternalDevice> startedExternalDevices = FindExternalDevices(x => x.GetState() == AnalyzerState.Started);
+            foreach( ExternalDevice x in startedExternalDevices)
             {
                 // For Mitra the argument is not compared with the device name. It is passed to
                 // the CheckEqualDeviceNameFromOptions feature, and the device matches only when that feature
@@ -466,14 +465,14 @@ namespace SimplexAnalyzersConnector
                 // as no match.
                 if (x.ExternalDeviceType == ExternalDeviceType.Mitra)
                 {
-                    object? isQueued;
+                    object? isEqualDeviceName;
                     if (x.RunFeature(
                         AnalyzerDriverFeature.CheckEqualDeviceNameFromOptions,
                         _ExternalDeviceName,
-                        out isQueued)
-                        && isQueued != null
-                        && isQueued.GetType() == typeof(bool)
-                        && (bool)isQueued)
+                        out isEqualDeviceName)
+                        && isEqualDeviceName != null
+                        && isEqualDeviceName.GetType() == typeof(bool)
+                        && (bool)isEqualDeviceName)
                         return x;                       
                 }
                 else
