@@ -174,7 +174,7 @@ namespace StatisticsCollectionSystemClient
 		}
         #endregion
 
-        #region Methodss
+        #region Methods
 
         /// <summary>
         /// Отправляет запрос POST с данными о запросе 
@@ -235,7 +235,7 @@ namespace StatisticsCollectionSystemClient
 						{
 							// A ratio counter sends only whether term is nonzero. For example, 0
 							// gives Positive=false, and both 0.5 and -3 give Positive=true.
-							bool isPositive = term == 0 ? false : true;
+							bool isPositive = term != 0;
 							var request = new ClientRequestRatioCounter(counterRequestTemplate.Name, counterRequestTemplate.Period, counterRequestTemplate.NumberOfPeriods, computerName, counterRequestTemplate.Type, client, product, module, isPositive);
 							jsonRequest = JsonConvert.SerializeObject(request);
 						}

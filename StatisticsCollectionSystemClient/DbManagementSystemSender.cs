@@ -38,7 +38,7 @@ namespace StatisticsCollectionSystemClient
                 Product = new Product(ClientCounter.ProductName, ClientCounter.ProductVersion), IP = ip, Type = dbmsType, VersionOfManagementSystem = dbmsVersion, RedactionOfManagementSystem = dbmsRedaction,
                 VersionOfDatabase = dbVersion, SizeOfDatabase = dbSizeInGB};
                 //запускаем поток
-                new Thread(_SendDbManagementSystemInfo).Start(requestObject);
+                new Thread(SendDbManagementSystemInfoInternal).Start(requestObject);
             }
             catch (Exception exc)
             {
@@ -46,7 +46,7 @@ namespace StatisticsCollectionSystemClient
             }
         }
 
-        private static void _SendDbManagementSystemInfo(object requestObject)
+        private static void SendDbManagementSystemInfoInternal(object requestObject)
         {
             try
             {
