@@ -244,12 +244,12 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
                     if (lineArgs.Length >= 6)
                     {
                         //номер пробирки
-                        var PATIENT = lineArgs[0];
+                        var patient = lineArgs[0];
 
                         // Rows are grouped by the first field, so all tests for one sample in a
                         // file end up in one result record. Grouping only works within a single
                         // file; the same sample in two files gives two records.
-                        var result = resultList.Find(x => x.PATIENT == PATIENT);
+                        var result = resultList.Find(x => x.PATIENT == patient);
                         if (result == null)
                         {
                             result = new AnalyzerDriver_Biochemical_A25_Results();

@@ -93,9 +93,9 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
                     StopRead();
                 folderListener = new FolderListener_A25(GetExternalDeviceLogName());
                 // отправляет результаты вверх
-                folderListener.OnResultReceived += TcpListener_OnResultReceived;
+                folderListener.OnResultReceived += FolderListener_OnResultReceived;
                 // при получении jаннных возможны логические ошибки на их стороне, в эемом случае мы их обрабатываем события OnException
-                folderListener.OnException += TcpListener_OnException;
+                folderListener.OnException += FolderListener_OnException;
             }
             catch (Exception ex)
             {
@@ -107,18 +107,18 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
         }
 
         //при ошибки при получении данных, мы сохраняем их в лог, а также сохраняем последнюю ошибку
-        private void TcpListener_OnException(Exception _Exception)
+        private void FolderListener_OnException(Exception _Exception)
         {
             // Interruption messages come from stopping the listener thread and are ignored so that
             // a normal stop is not recorded as an error.
             if (_Exception.Message.Contains("Поток находился в процессе прерывания"))
                 return;
 
-            SetLastException("TcpListener_OnException", _Exception.Message);
+            SetLastException("FolderListener_OnException", _Exception.Message);
         }
 
         //нам пришли данные, мы в лог также записываем результаты и отсылаем их наверх через DataReceived
-        private void TcpListener_OnResultReceived(AnalyzerDriver_Biochemical_A25_Results _Results)
+        private void FolderListener_OnResultReceived(AnalyzerDriver_Biochemical_A25_Results _Results)
         {
             // Results that arrive before options exist are dropped silently, because mapping them
             // to lab tests needs DeviceRates.
@@ -174,7 +174,7 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
                     if (File.Exists(path))
                         File.Delete(path);
 
-                    List<string> strBuilder = new List<string>();
+                    List<string> importLines = new List<string>();
 
                     foreach (var container in orderFromLIS.Containers)
                     {
@@ -297,24 +297,24 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
                                 // One line per container and test: N, SER, barcode, test code,
                                 // T15, separated by tabs. A container with 3 mapped tests gives 3
                                 // lines.
-                                strBuilder.Add($"{"N"}\t{"SER"}\t{container.Barcode}\t{extDevicesRatesCode}\t{"T15"}");
+                                importLines.Add($"{"N"}\t{"SER"}\t{container.Barcode}\t{extDevicesRatesCode}\t{"T15"}");
                             }
                         }
                     }
 
                     // An empty batch is treated as an error, so the caller gets false instead of a
                     // silent no-op.
-                    if (strBuilder.Count > 0)
+                    if (importLines.Count > 0)
                     {
                         // Lines are joined with CRLF and there is no trailing newline after the
                         // last line.
-                        string result = string.Join("\r\n", strBuilder);
+                        string result = string.Join("\r\n", importLines);
                         File.WriteAllText(path, result);
                         byte[] bytes = Encoding.UTF8.GetBytes(result);
                         // A copy of the exact payload is kept in the device log, with a timestamp
                         // down to milliseconds so that batches do not collide.
                         Logger.SaveFile(GetExternalDeviceLogName(), $"Message_import_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff")}.txt", ref bytes);
-                        strBuilder.Clear();
+                        importLines.Clear();
                     }
                     else
                         throw new Exception("Нет записей для передачи в анализатор");
@@ -362,19 +362,17 @@ namespace SimplexAnalyzerDriver_Biochemical_A25
             // The device name is stored after conversion by the helper; the shown code never reads
             // it again.
             externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
-            AnalyzerDriver_Biochemical_A25_Options variable = new AnalyzerDriver_Biochemical_A25_Options();
-            var package = variable.Unpack(_OptionsBase64);
-            AnalyzerDriver_Biochemical_A25_Options local = package as AnalyzerDriver_Biochemical_A25_Options;
+            AnalyzerDriver_Biochemical_A25_Options newOptions = new AnalyzerDriver_Biochemical_A25_Options().Unpack(_OptionsBase64) as AnalyzerDriver_Biochemical_A25_Options;
 
             // When the package cannot be deserialized, the previous options and the new id are
             // both kept; the id is overwritten even though false is returned.
-            if (local == null)
+            if (newOptions == null)
             {
                 SetLastException("SetOptions", "Настройки модуля не распознаны");
                 return false;
             }
 
-            options = local;
+            options = newOptions;
             return true;
         }
 
