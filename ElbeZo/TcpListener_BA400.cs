@@ -398,11 +398,11 @@ namespace ElbeZo
                     // Otherwise BARCODE stays empty.
                     if ((barcode.Length > 1) && (barcode.IndexOf(' ', 1) > 0))
                     {
-                        string barcode1 = barcode.Substring(0, barcode.IndexOf(' ', 1));
+                        string barcodeNumber = barcode.Substring(0, barcode.IndexOf(' ', 1));
                         int value;
-                        if (Int32.TryParse(barcode1, out value) == true)
+                        if (Int32.TryParse(barcodeNumber, out value) == true)
                         {
-                            result.BARCODE = barcode1;
+                            result.BARCODE = barcodeNumber;
                         }
                     }
                     else
@@ -449,7 +449,7 @@ namespace ElbeZo
                             XmlElement xmlElement_OBX_5 = (XmlElement)xmlElementList_OBX5[0];
 
                             string rateName = xmlElement_OBX_3_1.InnerText;
-                            string ratevalue = xmlElement_OBX_5.InnerText;
+                            string rateValue = xmlElement_OBX_5.InnerText;
 
                             string deviceRateCode = null;
                             // The lookup matches on RateDeviceCode and returns the result field
@@ -467,117 +467,117 @@ namespace ElbeZo
                             if (rateName == "ALP-DEA" || deviceRateCode == "ALP_DEA")
                             {
                                 analyteCount++;
-                                result.ALP_DEA = ratevalue;
+                                result.ALP_DEA = rateValue;
                             }
                             else if (rateName == "ALT-GPT" || deviceRateCode == "ALT_GPT")
                             {
                                 analyteCount++;
-                                result.ALT_GPT = ratevalue;
+                                result.ALT_GPT = rateValue;
                             }
                             else if (rateName == "AMYLASE DIRECT" || deviceRateCode == "AMYLASE_D")
                             {
                                 analyteCount++;
-                                result.AMYLASE_D = ratevalue;
+                                result.AMYLASE_D = rateValue;
                             }
                             else if (rateName == "AMYLASE PANCREAT" || deviceRateCode == "AMYLASE_P")
                             {
                                 analyteCount++;
-                                result.AMYLASE_P = ratevalue;
+                                result.AMYLASE_P = rateValue;
                             }
                             else if (rateName == "ASO" || deviceRateCode == "ASO")
                             {
                                 analyteCount++;
-                                result.ASO = ratevalue;
+                                result.ASO = rateValue;
                             }
                             else if (rateName == "AST-GOT" || deviceRateCode == "AST_GOT")
                             {
                                 analyteCount++;
-                                result.AST_GOT = ratevalue;
+                                result.AST_GOT = rateValue;
                             }
                             else if (rateName == "BILIRUBIN TOTAL" || deviceRateCode == "BILIRUBIN_T")
                             {
                                 analyteCount++;
-                                result.BILIRUBIN_T = ratevalue;
+                                result.BILIRUBIN_T = rateValue;
                             }
                             else if (rateName == "CALCIUM ARSENAZO" || deviceRateCode == "CALCIUM_A")
                             {
                                 analyteCount++;
-                                result.CALCIUM_A = ratevalue;
+                                result.CALCIUM_A = rateValue;
                             }
                             else if (rateName == "CHOL HDL DIRECT" || deviceRateCode == "CHOL_HDL_D")
                             {
                                 analyteCount++;
-                                result.CHOL_HDL_D = ratevalue;
+                                result.CHOL_HDL_D = rateValue;
                             }
                             else if (rateName == "CHOL LDL DIRECT" || deviceRateCode == "CHOL_LDL_D")
                             {
                                 analyteCount++;
-                                result.CHOL_LDL_D = ratevalue;
+                                result.CHOL_LDL_D = rateValue;
                             }
                             else if (rateName == "CHOLESTEROL" || deviceRateCode == "CHOLESTEROL")
                             {
                                 analyteCount++;
-                                result.CHOLESTEROL = ratevalue;
+                                result.CHOLESTEROL = rateValue;
                             }
                             else if (rateName == "CREATININE" || deviceRateCode == "CREATININE")
                             {
                                 analyteCount++;
-                                result.CREATININE = ratevalue;
+                                result.CREATININE = rateValue;
                             }
                             else if (rateName == "CRP" || deviceRateCode == "CRP")
                             {
                                 analyteCount++;
-                                result.CRP = ratevalue;
+                                result.CRP = rateValue;
                             }
                             else if (rateName == "GAMMA-GT" || deviceRateCode == "GAMMA_GT")
                             {
                                 analyteCount++;
-                                result.GAMMA_GT = ratevalue;
+                                result.GAMMA_GT = rateValue;
                             }
                             else if (rateName == "GLUCOSE" || deviceRateCode == "GLUCOSE")
                             {
                                 analyteCount++;
-                                result.GLUCOSE = ratevalue;
+                                result.GLUCOSE = rateValue;
                             }
                             else if (rateName == "IRON FERROZINE" || deviceRateCode == "IRON_F")
                             {
                                 analyteCount++;
-                                result.IRON_F = ratevalue;
+                                result.IRON_F = rateValue;
                             }
                             else if (rateName == "MAGNESIUM" || deviceRateCode == "MAGNESIUM")
                             {
                                 analyteCount++;
-                                result.MAGNESIUM = ratevalue;
+                                result.MAGNESIUM = rateValue;
                             }
                             else if (rateName == "PHOSPHORUS" || deviceRateCode == "PHOSPHORUS")
                             {
                                 analyteCount++;
-                                result.PHOSPHORUS = ratevalue;
+                                result.PHOSPHORUS = rateValue;
                             }
                             else if (rateName == "PROTEIN TOTAL" || deviceRateCode == "PROTEIN_T")
                             {
                                 analyteCount++;
-                                result.PROTEIN_T = ratevalue;
+                                result.PROTEIN_T = rateValue;
                             }
                             else if (rateName == "RF" || deviceRateCode == "RF")
                             {
                                 analyteCount++;
-                                result.RF = ratevalue;
+                                result.RF = rateValue;
                             }
                             else if (rateName == "TRIGLYCERIDES" || deviceRateCode == "TRIGLYCERIDES")
                             {
                                 analyteCount++;
-                                result.TRIGLYCERIDES = ratevalue;
+                                result.TRIGLYCERIDES = rateValue;
                             }
                             else if (rateName == "UREA-BUN-UV" || deviceRateCode == "UREA_BUN_UV")
                             {
                                 analyteCount++;
-                                result.UREA_BUN_UV = ratevalue;
+                                result.UREA_BUN_UV = rateValue;
                             }
                             else if (rateName == "URIC ACID" || deviceRateCode == "URIC_ACID")
                             {
                                 analyteCount++;
-                                result.URIC_ACID = ratevalue;
+                                result.URIC_ACID = rateValue;
                             }
                         }
                     }
