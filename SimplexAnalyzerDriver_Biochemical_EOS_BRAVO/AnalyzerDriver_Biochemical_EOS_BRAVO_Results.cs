@@ -121,13 +121,13 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
                     externalDeviceResults.ExternalDeviceRateValues.Add(edValue);
             }
 
-            var t = externalDeviceResults.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateId);
-            if (t != null)
-                externalDeviceResults.Identifier = t.ExternalDeviceRateValue;
+            var rateResult = externalDeviceResults.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateId);
+            if (rateResult != null)
+                externalDeviceResults.Identifier = rateResult.ExternalDeviceRateValue;
 
-            t = externalDeviceResults.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateTextId);
-            if (t != null)
-                externalDeviceResults.Text = t.ExternalDeviceRateValue;
+            rateResult = externalDeviceResults.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateTextId);
+            if (rateResult != null)
+                externalDeviceResults.Text = rateResult.ExternalDeviceRateValue;
 
 
             return externalDeviceResults;

@@ -345,7 +345,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
 
             OnExchangeMessageReceived(_Message);
 
-            String tempStr = null;
+            String messageString = null;
 
             // A message of 4 bytes or fewer is treated as unknown. The length check also keeps the
             // reads at endIndex - 2 inside the array.
@@ -364,10 +364,10 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
 
                 Byte[] tempMessageBytes = new Byte[endIndex - startIndex + 1];
                 Array.Copy(_Message, startIndex, tempMessageBytes, 0, tempMessageBytes.Length);
-                tempStr = Encoding.UTF8.GetString(tempMessageBytes);
+                messageString = Encoding.UTF8.GetString(tempMessageBytes);
             }
 
-            if (tempStr == null)
+            if (messageString == null)
             {
                 _ACK_Info.MessageType = MessageType.Unknown;
                 return false;
@@ -377,7 +377,7 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
             {
                 Boolean isResults = false;
 
-                String xmlMessage = HL7Convert.HL7_to_XML(tempStr, "UTF-8");
+                String xmlMessage = HL7Convert.HL7_to_XML(messageString, "UTF-8");
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.LoadXml(xmlMessage);
                 XmlElement xmlMessageTree = null;
