@@ -411,8 +411,8 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
             // Список полученных частей сообщения
             List<byte[]> messages = new List<byte[]>();
 
-            byte[] ByteAsk = new byte[1];
-            ByteAsk[0] = ACK;
+            byte[] byteACK = new byte[1];
+            byteACK[0] = ACK;
 
             // Прочитка сообщения полностью
             byte[] receivedBytesTemp = new byte[1000];
@@ -422,7 +422,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
             try
             {
                 // Подтверждение приема
-                _Stream.Write(ByteAsk, 0, 1);
+                _Stream.Write(byteACK, 0, 1);
 
                 while (!messageIsFull)
                 {
@@ -511,7 +511,7 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                     }
 
                     // Подтверждение приема
-                    _Stream.Write(ByteAsk, 0, 1);
+                    _Stream.Write(byteACK, 0, 1);
                 }
 
                 // After the frame with the L record the analyzer closes its session with EOT. It is
