@@ -352,10 +352,10 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
                         // reading MessageType below is always valid.
                         if (!ParseMessage(ref allMessages, out ACK_Info) || ACK_Info.MessageType == MessageType.Unknown)
                         {
-                            var k = allMessages;
-                            Logger.SaveFile(moduleName, "Message_request_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref k);
-                            k = System.Text.Encoding.UTF8.GetBytes(Convert.ToBase64String(k));
-                            Logger.SaveFile(moduleName, "Message_request_base64_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref k);
+                            var logBytes = allMessages;
+                            Logger.SaveFile(moduleName, "Message_request_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref logBytes);
+                            logBytes = System.Text.Encoding.UTF8.GetBytes(Convert.ToBase64String(logBytes));
+                            Logger.SaveFile(moduleName, "Message_request_base64_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref logBytes);
                         }
                         //Генерируем ответ
                         if (ACK_Info.MessageType != MessageType.Unknown)
@@ -373,11 +373,11 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
                                     // i. For example, if the ID is 5 after one reply, then 5 - 1 +
                                     // 0 = 4, which is the ID written into that reply.
                                     int ack_counter = MessageResponse_ID - Confirmation.Count + i;
-									var k = message;
+									var logBytes = message;
                                     networkStream.Write(message, 0, message.Length);
-                                    Logger.SaveFile(moduleName, $"Message_ack_{ack_counter}_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff")}.txt", ref k);
-                                    k = System.Text.Encoding.UTF8.GetBytes(Convert.ToBase64String(k));
-                                    Logger.SaveFile(moduleName, $"Message_ack_{ack_counter}_base64_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff")}.txt", ref k);
+                                    Logger.SaveFile(moduleName, $"Message_ack_{ack_counter}_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff")}.txt", ref logBytes);
+                                    logBytes = System.Text.Encoding.UTF8.GetBytes(Convert.ToBase64String(logBytes));
+                                    Logger.SaveFile(moduleName, $"Message_ack_{ack_counter}_base64_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff")}.txt", ref logBytes);
                                 }
                             }
                         }
@@ -562,12 +562,12 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
                     // name.
                     if (unknown)
                     {
-                        var k = _Message;
+                        var logBytes = _Message;
                         MemoryStream unknownStream = new MemoryStream();
                         xmlDoc.Save(unknownStream);
                         unknownStream.Position = 0;
-                        k = unknownStream.ToArray();
-                        Logger.SaveFile(moduleName, $"Message_unknown_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss")}.txt", ref k);
+                        logBytes = unknownStream.ToArray();
+                        Logger.SaveFile(moduleName, $"Message_unknown_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss")}.txt", ref logBytes);
                     }
 
                     XmlNodeList xmlNodeList;
@@ -658,8 +658,8 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
                 // определено как результаты по образцу
                 if (_ACK_Info.MessageType == MessageType.Results)
                 {
-                    var k = System.Text.Encoding.UTF8.GetBytes("Сообщение определено как результаты по образцу");
-                    Logger.SaveFile(moduleName, "Message_ack_diagnostic_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref k);
+                    var logBytes = System.Text.Encoding.UTF8.GetBytes("Сообщение определено как результаты по образцу");
+                    Logger.SaveFile(moduleName, "Message_ack_diagnostic_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref logBytes);
 
                     // The ID is taken before building the reply, so it advances even if building
                     // later fails.
@@ -716,16 +716,16 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
 
                 // Only result messages are acknowledged. Anything else is logged as a diagnostic
                 // and returns false.
-                var b = System.Text.Encoding.UTF8.GetBytes("Тип сообщения не определен");
-                Logger.SaveFile(moduleName, "Message_ack_diagnostic_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref b);
+                var diagnosticBytes = System.Text.Encoding.UTF8.GetBytes("Тип сообщения не определен");
+                Logger.SaveFile(moduleName, "Message_ack_diagnostic_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref diagnosticBytes);
                 return false;
 
 
             }
             catch (Exception ee)
             {
-                var b = System.Text.Encoding.UTF8.GetBytes("Непредвиденная ошибка: " + ee.Message + "\r\n" + ee.StackTrace);
-                Logger.SaveFile(moduleName, "Message_ack_error_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref b);
+                var errorBytes = System.Text.Encoding.UTF8.GetBytes("Непредвиденная ошибка: " + ee.Message + "\r\n" + ee.StackTrace);
+                Logger.SaveFile(moduleName, "Message_ack_error_" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff") + ".txt", ref errorBytes);
                 return false;
             }
         }
