@@ -313,9 +313,9 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
 
             OnExchangeMessageReceived.Invoke(_Message);
 
-            string? hL7 = null;
+            string? hl7 = null;
             // Needing more than five bytes keeps the trailer check at endInd - 2 inside the array.
-            // Shorter buffers leave hL7 null and the method returns false with MessageType still
+            // Shorter buffers leave hl7 null and the method returns false with MessageType still
             // Unknown, so no reply is sent.
             if (_Message.Length > 5)
             {
@@ -337,12 +337,12 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                     endInd -= 3;
                 }
 
-                byte[] bufHl7HL7 = new byte[endInd - startInd + 1];
-                Array.Copy(_Message, startInd, bufHl7HL7, 0, bufHl7HL7.Length);
-                hL7 = Encoding.UTF8.GetString(bufHl7HL7);
+                byte[] bufHL7 = new byte[endInd - startInd + 1];
+                Array.Copy(_Message, startInd, bufHL7, 0, bufHL7.Length);
+                hl7 = Encoding.UTF8.GetString(bufHL7);
             }
 
-            if (hL7 == null)
+            if (hl7 == null)
             {
                 return false;
             }
@@ -350,9 +350,9 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
             {
                 try
                 {
-                    string xML = HL7Converter.HL7Convert.HL7_to_XML(hL7, "UTF-8");
+                    string xml = HL7Converter.HL7Convert.HL7_to_XML(hl7, "UTF-8");
                     var doc = new System.Xml.XmlDocument();
-                    doc.LoadXml(xML);
+                    doc.LoadXml(xml);
 
                     // получаем данные из xml-документа
                     System.Xml.XmlElement? rootElement = null;
@@ -619,13 +619,13 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
         {
             string back = "";
 
-            var XmlNodeList = _Element.GetElementsByTagName(_Find);
+            var xmlNodeList = _Element.GetElementsByTagName(_Find);
 
-            if (XmlNodeList != null && XmlNodeList.Count > 0)
+            if (xmlNodeList != null && xmlNodeList.Count > 0)
             {
-                if (string.IsNullOrEmpty(XmlNodeList[0].InnerText) == false)
+                if (string.IsNullOrEmpty(xmlNodeList[0].InnerText) == false)
                 {
-                    back = XmlNodeList[0].InnerText;
+                    back = xmlNodeList[0].InnerText;
                 }
             }
 
@@ -724,10 +724,10 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                         errorFound = true;
                     }
 
-                    OrderContainerInfo? orderConteinerInfo = null;
+                    OrderContainerInfo? orderContainerInfo = null;
                     string errorTxt;
                     // A failed lookup is logged and no reply is sent. errorTxt is not used.
-                    if (OnOrderContainerRequest != null && OnOrderContainerRequest.Invoke(sampleId, out orderConteinerInfo, out errorTxt) == false)
+                    if (OnOrderContainerRequest != null && OnOrderContainerRequest.Invoke(sampleId, out orderContainerInfo, out errorTxt) == false)
                     {
                         var buffError = Encoding.UTF8.GetBytes($"Не удалось получить информацию о контейнере из БД");
                         Logger.SaveFile(moduleName, $"Message_ack_error_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss-fff")}.txt", ref buffError);
@@ -735,22 +735,22 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                         errorFound = true;
                     }
 
-                    if (errorFound == false && orderConteinerInfo != null)
+                    if (errorFound == false && orderContainerInfo != null)
                     {
                         // проверка возраста пациента
-                        int personAgeYears = DateTime.Now.Year - orderConteinerInfo.PatientBirthdate.Year;
-                        if (DateTime.Now < orderConteinerInfo.PatientBirthdate.AddYears(personAgeYears))
+                        int personAgeYears = DateTime.Now.Year - orderContainerInfo.PatientBirthdate.Year;
+                        if (DateTime.Now < orderContainerInfo.PatientBirthdate.AddYears(personAgeYears))
                         {
                             personAgeYears--;
                         }
 
                         // Days and hours are truncated totals from birth, used for groups whose
                         // bounds are given in those units.
-                        int personAgeDays = (int)(DateTime.Now - orderConteinerInfo.PatientBirthdate).TotalDays;
-                        int personAgeHours = (int)(DateTime.Now - orderConteinerInfo.PatientBirthdate).TotalHours;
+                        int personAgeDays = (int)(DateTime.Now - orderContainerInfo.PatientBirthdate).TotalDays;
+                        int personAgeHours = (int)(DateTime.Now - orderContainerInfo.PatientBirthdate).TotalHours;
 
                         // ищем группу референсных значений
-                        var refGroup = options.RefGroups.FindLast(x => (x.Sex == PersonSex.Any.ToString() || (orderConteinerInfo.PatientSex == "M" && x.Sex == PersonSex.Male.ToString() || orderConteinerInfo.PatientSex == "Ж" && x.Sex == PersonSex.Female.ToString())) && (x.AgeFrom.HasValue == false || string.IsNullOrEmpty(x.AgeFromUnits) == true || (x.AgeFromUnits == AgeUnits.Year.ToString() && personAgeYears >= x.AgeFrom.Value) || (x.AgeFromUnits == AgeUnits.Day.ToString() && personAgeDays >= x.AgeFrom.Value) || (x.AgeFromUnits == AgeUnits.Hour.ToString() && personAgeHours >= x.AgeFrom.Value)) && (x.AgeTill.HasValue == false || string.IsNullOrEmpty(x.AgeTillUnits) == true || (x.AgeTillUnits == AgeUnits.Year.ToString() && personAgeYears <= x.AgeTill.Value) || (x.AgeTillUnits == AgeUnits.Day.ToString() && personAgeDays <= x.AgeTill.Value) || (x.AgeTillUnits == AgeUnits.Hour.ToString() && personAgeHours <= x.AgeTill.Value)));
+                        var refGroup = options.RefGroups.FindLast(x => (x.Sex == PersonSex.Any.ToString() || (orderContainerInfo.PatientSex == "M" && x.Sex == PersonSex.Male.ToString() || orderContainerInfo.PatientSex == "Ж" && x.Sex == PersonSex.Female.ToString())) && (x.AgeFrom.HasValue == false || string.IsNullOrEmpty(x.AgeFromUnits) == true || (x.AgeFromUnits == AgeUnits.Year.ToString() && personAgeYears >= x.AgeFrom.Value) || (x.AgeFromUnits == AgeUnits.Day.ToString() && personAgeDays >= x.AgeFrom.Value) || (x.AgeFromUnits == AgeUnits.Hour.ToString() && personAgeHours >= x.AgeFrom.Value)) && (x.AgeTill.HasValue == false || string.IsNullOrEmpty(x.AgeTillUnits) == true || (x.AgeTillUnits == AgeUnits.Year.ToString() && personAgeYears <= x.AgeTill.Value) || (x.AgeTillUnits == AgeUnits.Day.ToString() && personAgeDays <= x.AgeTill.Value) || (x.AgeTillUnits == AgeUnits.Hour.ToString() && personAgeHours <= x.AgeTill.Value)));
 
                         // When no group matches, the query is logged and gets no reply.
                         if (refGroup == null)
@@ -763,9 +763,9 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                             AnalyzerDriver_Hemotological_BC5380_Options.AnalizerTestMode? testMode = null;
                             // Product containers are tried in order, and the first one with a test
                             // mode for this biomaterial and container wins.
-                            foreach (var productContainer in orderConteinerInfo.ProductContainers)
+                            foreach (var productContainer in orderContainerInfo.ProductContainers)
                             {
-                                testMode = options.TestModes.Find(x => x.ProdId == productContainer.ProdId && x.BiomId == orderConteinerInfo.BioId && x.ContId == orderConteinerInfo.ContId);
+                                testMode = options.TestModes.Find(x => x.ProdId == productContainer.ProdId && x.BiomId == orderContainerInfo.BioId && x.ContId == orderContainerInfo.ContId);
                                 if (testMode != null)
                                 {
                                     break;
@@ -797,17 +797,17 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "MSA.1", "AA");
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "MSA.2", _ACK_Info.MessageControlID);
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID", null);
-                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.5.1", orderConteinerInfo.PatientSName);
-                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.5.2", orderConteinerInfo.PatientName);
+                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.5.1", orderContainerInfo.PatientSName);
+                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.5.2", orderContainerInfo.PatientName);
                                 // PID.5.3 is written only when a middle name exists, so the
                                 // segment carries no empty component for it.
-                                if (orderConteinerInfo.PatientMName != null)
+                                if (orderContainerInfo.PatientMName != null)
                                 {
-                                    HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.5.3", orderConteinerInfo.PatientMName);
+                                    HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.5.3", orderContainerInfo.PatientMName);
                                 }
-                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.7", orderConteinerInfo.PatientBirthdate.ToString("yyyyMMdd"));
+                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.7", orderContainerInfo.PatientBirthdate.ToString("yyyyMMdd"));
                                 // Any sex code other than "M" is sent as "F".
-                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.8", orderConteinerInfo.PatientSex == "M" ? "M" : "F");
+                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PID.8", orderContainerInfo.PatientSex == "M" ? "M" : "F");
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PV1", null);
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PV1.1", "1");
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "PV1.2.1", "nk");
@@ -819,7 +819,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "OBR", null);
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "OBR.1", "1");
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "OBR.2", _ACK_Info.SampleID);
-                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "OBR.6", orderConteinerInfo.OrderDate.ToString("yyyyMMdd"));
+                                HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "OBR.6", orderContainerInfo.OrderDate.ToString("yyyyMMdd"));
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "OBX", null);
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "OBX.1", "1");
                                 HL7Converter.XmlCreator.AddToXmlDocument(xmlDocument, "OBX.2", "IS");
