@@ -168,13 +168,13 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                 externalDeviceId = _ExternalDeviceId;
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
                 var model = new AnalyzerDriver_Hemotological_BC760_Options();
-                var options_ = (AnalyzerDriver_Hemotological_BC760_Options)model.Unpack(_OptionsBase64);
-                if (options_ == null)
+                var newOptions = (AnalyzerDriver_Hemotological_BC760_Options)model.Unpack(_OptionsBase64);
+                if (newOptions == null)
                 {
                     SetLastException(nameof(SetOptions), "Настройки модуля не распознаны");
                     return false;
                 }
-                options = options_;
+                options = newOptions;
                 return true;
             }
             catch (Exception e)

@@ -415,16 +415,16 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                 XmlDocument document = new XmlDocument();
                 document.LoadXml(message_Hl7vml);
 
-                XmlElement? m_eRootElement = null;
+                XmlElement? rootElement = null;
                 
-                XmlNodeList m_nlRootElement = document.GetElementsByTagName("HL7Message");
-                if (m_nlRootElement.Count > 0)
-                    m_eRootElement = (XmlElement)m_nlRootElement[0];
+                XmlNodeList rootElementNodes = document.GetElementsByTagName("HL7Message");
+                if (rootElementNodes.Count > 0)
+                    rootElement = (XmlElement)rootElementNodes[0];
 
-                if (m_eRootElement == null) { throw new Exception(@"Не найден корневой элемент 'root_element'"); }
+                if (rootElement == null) { throw new Exception(@"Не найден корневой элемент 'root_element'"); }
 
-                _ACK_Info.MessageType_9_1 = GetXmlElementValue(m_eRootElement, @"MSH.9.1", false);
-                _ACK_Info.MessageType_9_2 = GetXmlElementValue(m_eRootElement, @"MSH.9.2", false);
+                _ACK_Info.MessageType_9_1 = GetXmlElementValue(rootElement, @"MSH.9.1", false);
+                _ACK_Info.MessageType_9_2 = GetXmlElementValue(rootElement, @"MSH.9.2", false);
 
                 // Anything other than ORU^R01 returns true with type Unknown: parsed, but not
                 // reported and not acknowledged.
@@ -440,7 +440,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                 // GetXmlElementValue with _IsDate turns MSH.7 into "dd.MM.yyyy HH:mm:ss" or, when
                 // date-only, "dd.MM.yyyy"; other HL7 forms stay as sent. A value in none of them
                 // makes ParseExact throw, and the whole message falls into the catch below.
-                string mshDate = GetXmlElementValue(m_eRootElement, @"MSH.7", true);
+                string mshDate = GetXmlElementValue(rootElement, @"MSH.7", true);
                 if (!string.IsNullOrEmpty(mshDate))
                 {
                     _ACK_Info.Date = Helpers.ParseHl7Date(mshDate);
@@ -448,21 +448,21 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                     results.DATETIME = _ACK_Info.Date;
                 }
 
-                results.BARCODE = GetXmlElementValue(m_eRootElement, @"OBR.3", false);
-                string patientFirstName = GetXmlElementValue(m_eRootElement, @"PID.5.1", false);
-                string patientMiddleName = GetXmlElementValue(m_eRootElement, @"PID.5.2", false);
-                string patientLastName = GetXmlElementValue(m_eRootElement, @"PID.5.3", false);
+                results.BARCODE = GetXmlElementValue(rootElement, @"OBR.3", false);
+                string patientFamilyName = GetXmlElementValue(rootElement, @"PID.5.1", false);
+                string patientGivenName = GetXmlElementValue(rootElement, @"PID.5.2", false);
+                string patientMiddleName = GetXmlElementValue(rootElement, @"PID.5.3", false);
 
                 // Builds a name like "Ivanov I. P." from PID.5.1 plus the first letter of each of
                 // the next two components when present.
-                results.PATIENT = patientFirstName;
+                results.PATIENT = patientFamilyName;
+                if (!string.IsNullOrEmpty(patientGivenName))
+                {
+                    results.PATIENT += " " + patientGivenName.Substring(0, 1) + ".";
+                }
                 if (!string.IsNullOrEmpty(patientMiddleName))
                 {
                     results.PATIENT += " " + patientMiddleName.Substring(0, 1) + ".";
-                }
-                if (!string.IsNullOrEmpty(patientLastName))
-                {
-                    results.PATIENT += " " + patientLastName.Substring(0, 1) + ".";
                 }
                 results.BARCODE_PATIENT = results.BARCODE + " - " + results.PATIENT;
 
@@ -539,11 +539,11 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                 {
                     byte[] fullMessage = _Message;
 
-                    MemoryStream m_mStream = new MemoryStream();
-                    document.Save(m_mStream);
-                    m_mStream.Position = 0;
+                    MemoryStream memoryStream = new MemoryStream();
+                    document.Save(memoryStream);
+                    memoryStream.Position = 0;
 
-                    fullMessage = m_mStream.ToArray();
+                    fullMessage = memoryStream.ToArray();
 
                     Logger.SaveFile(moduleName, $"Message_unknown_{DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss")}.txt", ref fullMessage);
 
@@ -621,15 +621,15 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
                     HL7Converter.XmlCreator.AddToXmlDocument(document, @"MSA.1", @"AA");
                     HL7Converter.XmlCreator.AddToXmlDocument(document, @"MSA.2", _ACK_Info.MessageControlID);
 
-                    MemoryStream m_mStream = new MemoryStream();
-                    document.Save(m_mStream);
-                    m_mStream.Position = 0;
+                    MemoryStream memoryStream = new MemoryStream();
+                    document.Save(memoryStream);
+                    memoryStream.Position = 0;
 
-                    StreamReader m_sReader = new StreamReader(m_mStream);
-                    string m_sResult = m_sReader.ReadToEnd();
-                    m_sReader.Close();
+                    StreamReader streamReader = new StreamReader(memoryStream);
+                    string xmlString = streamReader.ReadToEnd();
+                    streamReader.Close();
 
-                    string? hl7Message = HL7Converter.HL7Convert.XML_to_HL7(m_sResult);
+                    string? hl7Message = HL7Converter.HL7Convert.XML_to_HL7(xmlString);
                     byte[] hl7MessageBytesInner = System.Text.Encoding.UTF8.GetBytes(hl7Message);
 
                     // One VT byte before the text and CR, FS, CR after it: a 50-byte HL7 body

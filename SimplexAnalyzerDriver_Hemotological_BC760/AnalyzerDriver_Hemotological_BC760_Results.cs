@@ -121,15 +121,15 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
 
             // Find returns the first match, so if a code is mapped more than once the first
             // mapping decides the Identifier.
-            var rateResult_ = results.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateId);
-            if (rateResult_ != null)
+            var foundRateResult = results.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateId);
+            if (foundRateResult != null)
             {
-                results.Identifier = rateResult_.ExternalDeviceRateValue;
+                results.Identifier = foundRateResult.ExternalDeviceRateValue;
             }
-            rateResult_ = results.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateTextId);
-            if (rateResult_ != null)
+            foundRateResult = results.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateTextId);
+            if (foundRateResult != null)
             {
-                results.Text = rateResult_.ExternalDeviceRateValue;
+                results.Text = foundRateResult.ExternalDeviceRateValue;
             }
             return results;
         }
