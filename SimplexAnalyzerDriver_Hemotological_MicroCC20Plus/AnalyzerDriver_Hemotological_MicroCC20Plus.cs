@@ -21,7 +21,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
         private string externalDeviceName = string.Empty;
         private SerialPort? COMPort;
         AnalyzerDriver_Hemotological_MicroCC20Plus_Options? options;
-        private bool _continue;
+        private bool continueReading;
         private string[] startParameters = { "Head", "No", "TestingDate", "TestingTime", "Name", "Gender",
                                             "Age", "AgeRecord", "SampleType", "ReferenceValue", "MedicalNo",
                                             "BedNo", "Department", "Sender", "Analyst", "Checker" };
@@ -209,7 +209,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
             try
             {
                 // Запускаем считывание в отдельном потоке
-                _continue = true;
+                continueReading = true;
 
                 // Set before the thread starts, so GetState reports Started even if opening the
                 // port later fails on the reader thread.
@@ -224,7 +224,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                     }
                     catch (Exception ex)
                     {
-                        _continue = false;
+                        continueReading = false;
                         SetLastException("StartRead", ex.Message);
                     }
                 });
@@ -248,9 +248,9 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
         public bool StopRead()
         {
             // Останавливаем считывание в отдельном потоке
-            _continue = false;
+            continueReading = false;
             
-            // The reader loop checks _continue only between polls. The one-second wait gives it
+            // The reader loop checks continueReading only between polls. The one-second wait gives it
             // time to leave the loop and close the port. It is not a join, so the port may still
             // be open when this returns.
             Thread.Sleep(1000);
@@ -307,7 +307,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
             {
                 COMPort.Open();
 
-                while (_continue)
+                while (continueReading)
                 {
                     try
                     {
@@ -321,7 +321,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                             storageBuffer.Add(inputBuffer[0]);
 
                             // Проверка конца передачи
-                            if (IsTranferFinish(storageBuffer))
+                            if (IsTransferFinish(storageBuffer))
                             {
                                 // Парсинг результата
                                 Parse(storageBuffer);
@@ -338,7 +338,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                     catch (TimeoutException) { }
                 }
 
-                // Reached only after StopRead clears _continue. On an exception the port is
+                // Reached only after StopRead clears continueReading. On an exception the port is
                 // closed in the catch, and the exception is rethrown to the thread wrapper.
                 COMPort.Close();
             }
@@ -354,7 +354,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
         /// True when the buffer ends with the fixed terminator sequence. Matching runs backwards
         /// from the last byte, so a terminator in the middle of the buffer does not count.
         /// </summary>
-        private bool IsTranferFinish(List<byte> _Package)
+        private bool IsTransferFinish(List<byte> _Package)
         {
             byte[] endMessage = { 0x54, 0x52, 0x41, 0x4E, 0x53, 0x46, 0x45, 0x52, 0x20, 0x46, 0x49, 0x4E, 0x49, 0x53, 0x48 };
             // A buffer shorter than the terminator cannot end with it.
@@ -426,11 +426,11 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
 
             // Upper bound for LastIndexOf. After a skipped match it points at that match, so the
             // next search finds only earlier positions.
-            int indexesMIDsharp = message.Length - 1;
+            int searchEndIndex = message.Length - 1;
             int index;
             // LastIndexOf with a start index searches backwards from that index, inclusive.
             while ((index = message.LastIndexOf("R,", 
-                indexesMIDsharp)) >= 0)
+                searchEndIndex)) >= 0)
             {
 
                 if (index >= 0)
@@ -438,7 +438,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                     // избегаем сообщения LCR,
                     if (index > 2 && message.Substring(index - 2, 3) == "LCR")
                     {
-                        indexesMIDsharp = index;
+                        searchEndIndex = index;
                         continue;
                     }
 
@@ -446,7 +446,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                     // Removing that tail keeps it out of the earlier messages.
                     messages.Add(message.Substring(index));
                     message = message.Remove(index);
-                    indexesMIDsharp = message.Length - 1;
+                    searchEndIndex = message.Length - 1;
                 }
             }
 
@@ -466,7 +466,7 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
             AnalyzerDriver_Hemotological_MicroCC20Plus_Results results = new AnalyzerDriver_Hemotological_MicroCC20Plus_Results();
 
             // Данные из сообщения с показателями
-            Dictionary<string, string> tempStringList = new Dictionary<string, string>();
+            Dictionary<string, string> resultValues = new Dictionary<string, string>();
 
             // Проверяем наличие начала данных
             int startIndex = -1;
@@ -489,13 +489,13 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                 {
                     if (startIndex + i < stringParam.Length)
                     {
-                        tempStringList.Add(startParameters[i], stringParam[i]);
+                        resultValues.Add(startParameters[i], stringParam[i]);
                     }
                 }
             }
 
             // Добавляем все показатели
-            string contrtolSum = "";
+            string controlSum = "";
             // Stops three fields short of the end so the reads at i+1 to i+3 stay in range. A tag
             // among the last three fields is ignored.
             for (int i = 0; i < stringParam.Length - 3; i++)
@@ -503,57 +503,57 @@ namespace SimplexAnalyzerDriver_Hemotological_MicroCC20Plus
                 if (parameters.ContainsKey(stringParam[i]))
                 {
                     // Добавляем его значение
-                    tempStringList.Add(parameters[stringParam[i]], stringParam[i + 1]);
-                    tempStringList.Add(parameters[stringParam[i]] + "_unit", stringParam[i + 2]);
+                    resultValues.Add(parameters[stringParam[i]], stringParam[i + 1]);
+                    resultValues.Add(parameters[stringParam[i]] + "_unit", stringParam[i + 2]);
                     // Every match overwrites this value, so the checksum is the field three after
                     // the last recognized tag.
-                    contrtolSum = stringParam[i + 3];
+                    controlSum = stringParam[i + 3];
                 }
             }
 
             // Добавляем сумму
-            tempStringList.Add("CheckSum", contrtolSum);
+            resultValues.Add("CheckSum", controlSum);
 
             // Сохраняем все данные в результат
             results.ParsingTime = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss.fff");
             // Every key must be present. A missing header field or indicator throws
             // KeyNotFoundException, which drops this message in Parse.
-            results.No = tempStringList["No"];
-            results.TestingDate = tempStringList["TestingDate"];
-            results.TestingTime = tempStringList["TestingTime"];
-            results.Name = tempStringList["Name"];
-            results.Gender = tempStringList["Gender"];
-            results.Age = tempStringList["Age"];
-            results.AgeRecord = tempStringList["AgeRecord"];
-            results.SampleType = tempStringList["SampleType"];
-            results.ReferenceValue = tempStringList["ReferenceValue"];
-            results.MedicalNo = tempStringList["MedicalNo"];
-            results.BedNo = tempStringList["BedNo"];
-            results.Department = tempStringList["Department"];
-            results.Sender = tempStringList["Sender"];
-            results.Analyst = tempStringList["Analyst"];
-            results.Checker = tempStringList["Checker"];
-            results.WBC = tempStringList["WBC"];
-            results.LYMsharp = tempStringList["LYMsharp"];
-            results.MIDsharp = tempStringList["MIDsharp"];
-            results.GRAsharp = tempStringList["GRAsharp"];
-            results.LYMpercent = tempStringList["LYMpercent"];
-            results.MIDpercent = tempStringList["MIDpercent"];
-            results.GRApercent = tempStringList["GRApercent"];
-            results.RBC = tempStringList["RBC"];
-            results.HGB = tempStringList["HGB"];
-            results.MCHC = tempStringList["MCHC"];
-            results.MCH = tempStringList["MCH"];
-            results.MCV = tempStringList["MCV"];
-            results.RDW_CV = tempStringList["RDW_CV"];
-            results.RDW_SD = tempStringList["RDW_SD"];
-            results.HCT = tempStringList["HCT"];
-            results.PLT = tempStringList["PLT"];
-            results.MPV = tempStringList["MPV"];
-            results.PDW = tempStringList["PDW"];
-            results.PCT = tempStringList["PCT"];
-            results.P_LCR = tempStringList["P_LCR"];
-            results.CheckSum = tempStringList["CheckSum"];
+            results.No = resultValues["No"];
+            results.TestingDate = resultValues["TestingDate"];
+            results.TestingTime = resultValues["TestingTime"];
+            results.Name = resultValues["Name"];
+            results.Gender = resultValues["Gender"];
+            results.Age = resultValues["Age"];
+            results.AgeRecord = resultValues["AgeRecord"];
+            results.SampleType = resultValues["SampleType"];
+            results.ReferenceValue = resultValues["ReferenceValue"];
+            results.MedicalNo = resultValues["MedicalNo"];
+            results.BedNo = resultValues["BedNo"];
+            results.Department = resultValues["Department"];
+            results.Sender = resultValues["Sender"];
+            results.Analyst = resultValues["Analyst"];
+            results.Checker = resultValues["Checker"];
+            results.WBC = resultValues["WBC"];
+            results.LYMsharp = resultValues["LYMsharp"];
+            results.MIDsharp = resultValues["MIDsharp"];
+            results.GRAsharp = resultValues["GRAsharp"];
+            results.LYMpercent = resultValues["LYMpercent"];
+            results.MIDpercent = resultValues["MIDpercent"];
+            results.GRApercent = resultValues["GRApercent"];
+            results.RBC = resultValues["RBC"];
+            results.HGB = resultValues["HGB"];
+            results.MCHC = resultValues["MCHC"];
+            results.MCH = resultValues["MCH"];
+            results.MCV = resultValues["MCV"];
+            results.RDW_CV = resultValues["RDW_CV"];
+            results.RDW_SD = resultValues["RDW_SD"];
+            results.HCT = resultValues["HCT"];
+            results.PLT = resultValues["PLT"];
+            results.MPV = resultValues["MPV"];
+            results.PDW = resultValues["PDW"];
+            results.PCT = resultValues["PCT"];
+            results.P_LCR = resultValues["P_LCR"];
+            results.CheckSum = resultValues["CheckSum"];
 
             // Передаем полученные данные
             string serializedResults = results.Pack();
