@@ -136,10 +136,10 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
                 if (!string.IsNullOrEmpty(rateResult.ExternalDeviceRateValue)) result.ExternalDeviceRateValues.Add(rateResult);
             }
 
-            var findedRate = result.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateId);
-            if (findedRate != null) result.Identifier = findedRate.ExternalDeviceRateValue!;
-            findedRate = result.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateTextId);
-            if (findedRate != null) result.Text = findedRate.ExternalDeviceRateValue!;
+            var foundRate = result.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateId);
+            if (foundRate != null) result.Identifier = foundRate.ExternalDeviceRateValue!;
+            foundRate = result.ExternalDeviceRateValues.Find(x => x.ExternalDeviceRateCode == options.EDRateTextId);
+            if (foundRate != null) result.Text = foundRate.ExternalDeviceRateValue!;
 
             return result;
         }

@@ -195,21 +195,21 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
                         //формируем список подстрок с результатами
                         List<string> items = new List<string>();
 
-                        int item_start = returnData.IndexOf("MYTHIC");
-                        int item_end = -1;
-                        if (item_start != -1 && returnData.Length-2 > item_start) item_end = returnData.IndexOf("MYTHIC", item_start + 1);
-                        while (item_start != -1)
+                        int itemStart = returnData.IndexOf("MYTHIC");
+                        int itemEnd = -1;
+                        if (itemStart != -1 && returnData.Length-2 > itemStart) itemEnd = returnData.IndexOf("MYTHIC", itemStart + 1);
+                        while (itemStart != -1)
                         {
-                            if (item_end == -1)
+                            if (itemEnd == -1)
                             {
-                                items.Add(returnData.Substring(item_start));
+                                items.Add(returnData.Substring(itemStart));
                                 break;
                             }
 
-                            items.Add(returnData.Substring(item_start, item_end - item_start));
-                            item_start = item_end;
-                            if (item_start != -1 && returnData.Length - 2 > item_start) item_end = returnData.IndexOf("MYTHIC", item_start + 1);
-                            else item_end = -1;
+                            items.Add(returnData.Substring(itemStart, itemEnd - itemStart));
+                            itemStart = itemEnd;
+                            if (itemStart != -1 && returnData.Length - 2 > itemStart) itemEnd = returnData.IndexOf("MYTHIC", itemStart + 1);
+                            else itemEnd = -1;
                         }
 
 
@@ -275,7 +275,7 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
                 {
                     //дальше идет результат по следующей пробе, но это нам нет смысла сохранять, тк мы работаем с кусками
                 }
-                else if (code == "SEQ") results.SEQ = StringWOspaces(parts[1]);
+                else if (code == "SEQ") results.SEQ = StringWithoutSpaces(parts[1]);
                 else if (code == "SID") results.SID = parts[1];
                 else if (code == "PID") results.PID = parts[1];
                 else if (code == "ID") results.ID = parts[1];
@@ -285,25 +285,25 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
                     //просто проверка типа измерения, плюем, т.к. измерение всегда CBC
                 }
                 else if (code == "OPERATOR") results.OPERATOR = parts[1];
-                else if (code == "WBC") results.WBC = StringWOspaces(parts[1]);
-                else if (code == "RBC") results.RBC = StringWOspaces(parts[1]);
-                else if (code == "HGB") results.HGB = StringWOspaces(parts[1]);
-                else if (code == "HCT") results.HCT = StringWOspaces(parts[1]);
-                else if (code == "MCV") results.MCV = StringWOspaces(parts[1]);
-                else if (code == "MCH") results.MCH = StringWOspaces(parts[1]);
-                else if (code == "MCHC") results.MCHC = StringWOspaces(parts[1]);
-                else if (code == "RDW") results.RDW = StringWOspaces(parts[1]);
-                else if (code == "PLT") results.PLT = StringWOspaces(parts[1]);
-                else if (code == "MPV") results.MPV = StringWOspaces(parts[1]);
-                else if (code == "PDW") results.PDW = StringWOspaces(parts[1]);
-                else if (code == "PCT") results.PCT = StringWOspaces(parts[1]);
-                else if (code == "LYM%") results.LYM_proc = StringWOspaces(parts[1]);
-                else if (code == "MON%") results.MON_proc = StringWOspaces(parts[1]);
-                else if (code == "GRA%") results.GRA_proc = StringWOspaces(parts[1]);
-                else if (code == "LYM") results.LYM = StringWOspaces(parts[1]);
-                else if (code == "MON") results.MON = StringWOspaces(parts[1]);
-                else if (code == "GRA") results.GRA = StringWOspaces(parts[1]);
-                else if (code == "RDW-SD") results.RDW_SD = StringWOspaces(parts[1]);
+                else if (code == "WBC") results.WBC = StringWithoutSpaces(parts[1]);
+                else if (code == "RBC") results.RBC = StringWithoutSpaces(parts[1]);
+                else if (code == "HGB") results.HGB = StringWithoutSpaces(parts[1]);
+                else if (code == "HCT") results.HCT = StringWithoutSpaces(parts[1]);
+                else if (code == "MCV") results.MCV = StringWithoutSpaces(parts[1]);
+                else if (code == "MCH") results.MCH = StringWithoutSpaces(parts[1]);
+                else if (code == "MCHC") results.MCHC = StringWithoutSpaces(parts[1]);
+                else if (code == "RDW") results.RDW = StringWithoutSpaces(parts[1]);
+                else if (code == "PLT") results.PLT = StringWithoutSpaces(parts[1]);
+                else if (code == "MPV") results.MPV = StringWithoutSpaces(parts[1]);
+                else if (code == "PDW") results.PDW = StringWithoutSpaces(parts[1]);
+                else if (code == "PCT") results.PCT = StringWithoutSpaces(parts[1]);
+                else if (code == "LYM%") results.LYM_proc = StringWithoutSpaces(parts[1]);
+                else if (code == "MON%") results.MON_proc = StringWithoutSpaces(parts[1]);
+                else if (code == "GRA%") results.GRA_proc = StringWithoutSpaces(parts[1]);
+                else if (code == "LYM") results.LYM = StringWithoutSpaces(parts[1]);
+                else if (code == "MON") results.MON = StringWithoutSpaces(parts[1]);
+                else if (code == "GRA") results.GRA = StringWithoutSpaces(parts[1]);
+                else if (code == "RDW-SD") results.RDW_SD = StringWithoutSpaces(parts[1]);
                 else if (code == "WBC CURVE" || code == "WBC THRESHOLDS"
                       || code == "RBC CURVE" || code == "RBC THRESHOLDS"
                       || code == "PLT CURVE" || code == "PLT THRESHOLDS"
@@ -328,7 +328,7 @@ namespace SimplexAnalyzerDriver_Hemotological_Mythic18
         /// </summary>
         /// <param name="_String"></param>
         /// <returns></returns>
-        string StringWOspaces(string _String)
+        string StringWithoutSpaces(string _String)
         {
             if (string.IsNullOrEmpty(_String)) return _String;
 
