@@ -92,14 +92,13 @@ namespace SimplexAnalyzerDriver_Mitra
             externalDeviceId = _ExternalDeviceId;
             externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
 
-            var opt_mitra = new AnalyzerDriver_Mitra_Options();
             // Unpack returns null for any malformed XML instead of throwing, which is why the only
             // failure check is the null test.
-            var deser_opt_mitra = (AnalyzerDriver_Mitra_Options?)opt_mitra.Unpack(_OptionsBase64);
-            if (deser_opt_mitra == null)
+            var newOptions = (AnalyzerDriver_Mitra_Options?)new AnalyzerDriver_Mitra_Options().Unpack(_OptionsBase64);
+            if (newOptions == null)
                 return false;
 
-            options = deser_opt_mitra;
+            options = newOptions;
             return true;
         }
 
