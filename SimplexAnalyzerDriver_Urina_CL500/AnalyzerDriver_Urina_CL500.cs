@@ -155,7 +155,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
 
                 // One results object per record; lines of the same record fill its fields, and a
                 // later line with the same key overwrites the earlier value.
-                AnalyzerDriver_Urina_CL500_Results AnalyzerDriver_Urina_CL500_Results = new AnalyzerDriver_Urina_CL500_Results();
+                AnalyzerDriver_Urina_CL500_Results sampleResults = new AnalyzerDriver_Urina_CL500_Results();
 
                 foreach (string result in results)
                 {
@@ -195,13 +195,13 @@ namespace SimplexAnalyzerDriver_Urina_CL500
                             // logged by the catch below.
                             case "#":
                                 string _dateTime = _grid[2].Replace(" ", "");
-                                AnalyzerDriver_Urina_CL500_Results.Date = _dateTime;
+                                sampleResults.Date = _dateTime;
                                 break;
 
                             case "ID":
                                 string _id = _grid[1].Replace("=", "");
                                 while (_id[0] == '0' && _id.Length > 1) _id = _id.Substring(1);
-                                AnalyzerDriver_Urina_CL500_Results.ID = _id;
+                                sampleResults.ID = _id;
                                 break;
 
                             // A "NO" line carries both the sample number and the date, so it
@@ -209,75 +209,75 @@ namespace SimplexAnalyzerDriver_Urina_CL500
                             case "NO":
                                 string _no = _grid[1];
                                 while (_no[0] == '0' && _no.Length > 1) _no = _no.Substring(1);
-                                AnalyzerDriver_Urina_CL500_Results.ID = _no;
-                                AnalyzerDriver_Urina_CL500_Results.Date = _grid[2];
+                                sampleResults.ID = _no;
+                                sampleResults.Date = _grid[2];
                                 break;
 
                             case "pH":
                                 // Each value is the last token of its line; a line holding only
                                 // the key gives null.
-                                AnalyzerDriver_Urina_CL500_Results.pH = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.pH = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "NIT":
-                                AnalyzerDriver_Urina_CL500_Results.NIT = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.NIT = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "GLU":
-                                AnalyzerDriver_Urina_CL500_Results.GLU = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.GLU = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "PRO":
-                                AnalyzerDriver_Urina_CL500_Results.PRO = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.PRO = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "BLD":
-                                AnalyzerDriver_Urina_CL500_Results.BLD = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.BLD = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "KET":
-                                AnalyzerDriver_Urina_CL500_Results.KET = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.KET = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "UBG":
                             case "URO":
-                                AnalyzerDriver_Urina_CL500_Results.UBG_URO = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.UBG_URO = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "BIL":
-                                AnalyzerDriver_Urina_CL500_Results.BIL = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.BIL = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "SG":
-                                AnalyzerDriver_Urina_CL500_Results.SG = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.SG = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "LEU":
-                                AnalyzerDriver_Urina_CL500_Results.LEU = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.LEU = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 // LEU and WBC fill each other in when the other is empty, so
                                 // whichever one the analyzer sends, both codes get a value.
-                                if (string.IsNullOrEmpty(AnalyzerDriver_Urina_CL500_Results.LEU) == false && string.IsNullOrEmpty(AnalyzerDriver_Urina_CL500_Results.WBC)) AnalyzerDriver_Urina_CL500_Results.WBC = AnalyzerDriver_Urina_CL500_Results.LEU;
+                                if (string.IsNullOrEmpty(sampleResults.LEU) == false && string.IsNullOrEmpty(sampleResults.WBC)) sampleResults.WBC = sampleResults.LEU;
                                 break;
 
                             case "Vc":
-                                AnalyzerDriver_Urina_CL500_Results.Vc = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.Vc = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "ALB":
-                                AnalyzerDriver_Urina_CL500_Results.ALB = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.ALB = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "WBC":
-                                AnalyzerDriver_Urina_CL500_Results.WBC = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
-                                if (string.IsNullOrEmpty(AnalyzerDriver_Urina_CL500_Results.WBC) == false && string.IsNullOrEmpty(AnalyzerDriver_Urina_CL500_Results.LEU)) AnalyzerDriver_Urina_CL500_Results.LEU = AnalyzerDriver_Urina_CL500_Results.WBC;
+                                sampleResults.WBC = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                if (string.IsNullOrEmpty(sampleResults.WBC) == false && string.IsNullOrEmpty(sampleResults.LEU)) sampleResults.LEU = sampleResults.WBC;
                                 break;
 
                             case "Color:":
-                                AnalyzerDriver_Urina_CL500_Results.Color = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.Color = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
                             case "Clarity:":
-                                AnalyzerDriver_Urina_CL500_Results.Clarity = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
+                                sampleResults.Clarity = GetValueFromString(_grid.Count > 1 ? _grid[_grid.Count - 1] : null);
                                 break;
 
 
@@ -285,7 +285,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
                                 // A line with one token after a date is treated as the time only
                                 // if it has exactly two colons, e.g. "10:15:30" is appended as
                                 // "<date> 10:15:30".
-                                if (_grid.Count == 1 && string.IsNullOrEmpty(AnalyzerDriver_Urina_CL500_Results.Date) == false)
+                                if (_grid.Count == 1 && string.IsNullOrEmpty(sampleResults.Date) == false)
                                 {
                                     string _timePrefix = _grid[0];
                                     int _colonCnt = 0;
@@ -296,7 +296,7 @@ namespace SimplexAnalyzerDriver_Urina_CL500
                                     if (_colonCnt == 2)
                                     {
                                         _timePrefix = _timePrefix.Replace(" ", "");
-                                        AnalyzerDriver_Urina_CL500_Results.Date += " " + _timePrefix;
+                                        sampleResults.Date += " " + _timePrefix;
                                     }
                                 }
                                 break;
@@ -313,10 +313,10 @@ namespace SimplexAnalyzerDriver_Urina_CL500
                 }
                 // Built after all lines, so it uses the final ID and Date; a missing part leaves
                 // an empty side, e.g. " - ".
-                AnalyzerDriver_Urina_CL500_Results.ID_Date = $"{AnalyzerDriver_Urina_CL500_Results.ID} - {AnalyzerDriver_Urina_CL500_Results.Date}";
-                string _serializedResult = AnalyzerDriver_Urina_CL500_Results.Pack();
+                sampleResults.ID_Date = $"{sampleResults.ID} - {sampleResults.Date}";
+                string _serializedResult = sampleResults.Pack();
                 // Throws if no options have been set; the exception is not caught here.
-                ExternalDeviceResults _parsedResults = AnalyzerDriver_Urina_CL500_Results.GetExternalDeviceResults(options);
+                ExternalDeviceResults _parsedResults = sampleResults.GetExternalDeviceResults(options);
                 DataReceived(_serializedResult, _parsedResults);
             }
         }

@@ -278,8 +278,8 @@ namespace SimplexAnalyzerDriver_Urina_CL500
 						string str = System.Text.Encoding.UTF8.GetString(buffer);
 						string strBase64 = System.Convert.ToBase64String(buffer);
 
-						string tmp = $"Сообщение от {moduleName}:\r\n{str}\r\n\r\nСообщение от {moduleName} (base64):\r\n{strBase64}";
-						var bytesToSave = System.Text.Encoding.UTF8.GetBytes(tmp);
+						string logText = $"Сообщение от {moduleName}:\r\n{str}\r\n\r\nСообщение от {moduleName} (base64):\r\n{strBase64}";
+						var bytesToSave = System.Text.Encoding.UTF8.GetBytes(logText);
 
 						// The timestamp has millisecond precision, so each message gets its own
 						// file unless two arrive within the same millisecond.
