@@ -250,10 +250,10 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
         /// </summary>
         private void ComPortListener_OnMessageReceived(byte[] _Message)
         {
-            char separator = (char)0x03;
-            char start = (char)0x02;
-            char enter = (char)0x0d;
-            char next_line = (char)0x0a;
+            char etx = (char)0x03;
+            char stx = (char)0x02;
+            char cr = (char)0x0d;
+            char lf = (char)0x0a;
 
             // The raw buffer is saved to its own file before parsing, so a report that fails to
             // parse can still be inspected.
@@ -265,14 +265,14 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
             // After splitting on 0x03, any bytes that follow the last 0x03 form a piece that is
             // skipped unless it starts with 0x02, in which case it is parsed as a report of its
             // own.
-            List<string> resultsList = new List<string>(allLines.Split(separator));
+            List<string> resultsList = new List<string>(allLines.Split(etx));
 
             foreach (string singleResult in resultsList)
             {
                 if (string.IsNullOrEmpty(singleResult))
                     continue;
 
-                if (singleResult[0] != start)
+                if (singleResult[0] != stx)
                     continue;
 
                 // A report that contains the text "error" anywhere is dropped as a whole and never
@@ -284,14 +284,14 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
                 // Runs of two or more spaces are collapsed to one, so splitting on a single space
                 // later gives one token per field.
                 Regex regex = new Regex("[ ]{2,}", regexOptions);
-                string myLine = regex.Replace(singleResult, " ");
+                string formattedResult = regex.Replace(singleResult, " ");
 
                 // CR LF pairs become a single CR, so a report split on CR does not carry stray LF
                 // characters in its tokens.
-                string[] rowLines = myLine.Replace(Char.ToString(enter) + Char.ToString(next_line), Char.ToString(enter)).Split(enter);
+                string[] rowLines = formattedResult.Replace(Char.ToString(cr) + Char.ToString(lf), Char.ToString(cr)).Split(cr);
 
-                AnalyzerDriver_Urina_UriLit500_Results resultFromRes = new AnalyzerDriver_Urina_UriLit500_Results();
-                resultFromRes.Barcode = "";
+                AnalyzerDriver_Urina_UriLit500_Results results = new AnalyzerDriver_Urina_UriLit500_Results();
+                results.Barcode = "";
 
                 foreach (string l in rowLines) 
                 {
@@ -367,7 +367,7 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
                             case "#":
                                 // Appends the time to the date already read from the NO line. If
                                 // no NO line came first, Date ends up starting with a space.
-                                resultFromRes.Date = resultFromRes.Date + " " + lineParts[1].Replace(" ", "");
+                                results.Date = results.Date + " " + lineParts[1].Replace(" ", "");
                                 break;
                             case "ID":
                                 string resBarcodeStr = lineParts[1];
@@ -378,7 +378,7 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
                                     resBarcodeStr = resBarcodeStr.Substring(1);
                                 }
 
-                                resultFromRes.Barcode = resBarcodeStr;
+                                results.Barcode = resBarcodeStr;
                                 break;
                             case "NO":
                                 string resProbeNoStr = lineParts[1];
@@ -387,78 +387,78 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
                                     resProbeNoStr = resProbeNoStr.Substring(1);
                                 }
 
-                                resultFromRes.ProbeNo = resProbeNoStr;
+                                results.ProbeNo = resProbeNoStr;
                                 // The NO line is expected to carry the sample number followed by
                                 // the date, as in "NO 0005 2024-01-01" giving ProbeNo "5" and that
                                 // date.
-                                resultFromRes.Date = lineParts[2];
+                                results.Date = lineParts[2];
                                 break;
                             case "LEU":
                                 // The value is taken from the last token, so text between the name
                                 // and the value is ignored. A line holding only the name gives
                                 // null.
-                                resultFromRes.LEU = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.LEU = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "KET":
-                                resultFromRes.KET = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.KET = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "NIT":
-                                resultFromRes.NIT = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.NIT = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "URO":
-                                resultFromRes.URO = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.URO = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "BIL":
-                                resultFromRes.BIL = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.BIL = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "PRO":
-                                resultFromRes.PRO = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.PRO = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "GLU":
-                                resultFromRes.GLU = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.GLU = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "SG":
-                                resultFromRes.SG = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.SG = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "BLD":
-                                resultFromRes.BLD = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.BLD = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "pH":
-                                resultFromRes.pH = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.pH = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "VitC":
-                                resultFromRes.VitC = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.VitC = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "CR":
-                                resultFromRes.CR = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.CR = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "MA":
-                                resultFromRes.MA = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.MA = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "Ca":
-                                resultFromRes.Ca = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.Ca = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "ACR":
                             // "ACR (MA/CR)" has a space in it, so as a first token it can never
                             // match. Only "ACR" and "MA/CR" can reach this case.
                             case "ACR (MA/CR)":
                             case "MA/CR":
-                                resultFromRes.ACR = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.ACR = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             // Color and Clarity keep their colon because only "ID:" is rewritten.
                             // A value holding spaces is cut down to its last word.
                             case "Color:":
-                                resultFromRes.Color = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.Color = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                             case "Clarity:":
-                                resultFromRes.Clarity = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
+                                results.Clarity = GetValueFromString(lineParts.Count > 1 ? lineParts[lineParts.Count - 1] : null);
                                 break;
                         }
 
                         // A lone token with two colons is treated as the time and appended, but
                         // only once a date is known. A time that arrives before the NO line is
                         // dropped.
-                        if (lineParts.Count == 1 && !String.IsNullOrEmpty(resultFromRes.Date))
+                        if (lineParts.Count == 1 && !String.IsNullOrEmpty(results.Date))
                         {
                             string timeLine = lineParts[0];
                             int colonCount = 0;
@@ -471,7 +471,7 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
                             if (colonCount == 2)
                             {
                                 timeLine = timeLine.Replace(" ", "");
-                                resultFromRes.Date = resultFromRes.Date + " " + timeLine; 
+                                results.Date = results.Date + " " + timeLine; 
                             }
                         }
                     }
@@ -483,16 +483,16 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
 
                 // Built even when parts are missing, so with no NO line the value is " - " plus
                 // whatever the date holds.
-                resultFromRes.ProbeNo_Date = resultFromRes.ProbeNo + " - " + resultFromRes.Date;
+                results.ProbeNo_Date = results.ProbeNo + " - " + results.Date;
 
-                string parsedResults = resultFromRes.Pack();
+                string serializedResults = results.Pack();
                 // Throws if options is null, that is if SetOptions has not succeeded. The
                 // exception is not caught here and leaves the handler, and no report after it in
                 // this buffer is sent.
-                ExternalDeviceResults parsed = resultFromRes.GetExternalDeviceResults(options);
+                ExternalDeviceResults parsedResults = results.GetExternalDeviceResults(options);
                 
 
-                DataReceived(parsedResults, parsed);
+                DataReceived(serializedResults, parsedResults);
             }
         }
 
