@@ -147,10 +147,10 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
                         num = serialPort.Read(buffer, 0, num);
                         // Grows the message by copying into a new array each pass, so the size is
                         // not limited by the 1000-byte buffer.
-                        byte[] t = new byte[message.Length + num];
-                        Array.Copy(message, 0, t, 0, message.Length);
-                        Array.Copy(buffer, 0, t, message.Length, num);
-                        message = t;
+                        byte[] merged = new byte[message.Length + num];
+                        Array.Copy(message, 0, merged, 0, message.Length);
+                        Array.Copy(buffer, 0, merged, message.Length, num);
+                        message = merged;
                         Thread.Sleep(300);
                     }
                     OnMessageReceived(message);

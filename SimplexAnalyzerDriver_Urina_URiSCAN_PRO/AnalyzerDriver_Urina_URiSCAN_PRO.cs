@@ -238,19 +238,19 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
         /// </summary>
         private void ComPortListener_OnMessageReceived(byte[] _Message)
         {
-            char character0 = (char)0x03;
-            char character1 = (char)0x02;
-            char character2 = '\r';
-            char character3 = '\n';
+            char etx = (char)0x03;
+            char stx = (char)0x02;
+            char cr = '\r';
+            char lf = '\n';
 
             // The raw bytes are saved before parsing, so a printout that fails to parse can still
             // be checked later.
             Logger.SaveFile(GetExternalDeviceLogName(), $"Results_{DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss_fff")}.txt", ref _Message);
 
-            List<string> messages = new List<string>(Encoding.ASCII.GetString(_Message).Split(character0));
+            List<string> messages = new List<string>(Encoding.ASCII.GetString(_Message).Split(etx));
             foreach (string message in messages)
             {
-                if ((!string.IsNullOrEmpty(message)) && (message[0] == character1) && (!message.Contains("error")))
+                if ((!string.IsNullOrEmpty(message)) && (message[0] == stx) && (!message.Contains("error")))
                 {
                     RegexOptions options = RegexOptions.None;
                     // Runs of two or more spaces become one space, so column padding does not
@@ -261,7 +261,7 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
                     AnalyzerDriver_Urina_URiSCAN_PRO_Results results = new AnalyzerDriver_Urina_URiSCAN_PRO_Results();
                     // CRLF is folded to CR before splitting, so CRLF and bare CR line endings both
                     // give one entry per line.
-                    string[] lines = formattedMessage.Replace(new string(character2, 1) + new string(character3, 1), character2.ToString()).Split(character2);
+                    string[] lines = formattedMessage.Replace(new string(cr, 1) + new string(lf, 1), cr.ToString()).Split(cr);
                     foreach (string _line in lines)
                     {
                         string line = _line;
@@ -332,17 +332,17 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
                                     // "2020-01-01 12:30:45".
                                     if (fields.Count == 1 && !string.IsNullOrEmpty(results.Date))
                                     {
-                                        string bug = fields[0];
-                                        int time_count = 0;
-                                        for (int j = 0; j < bug.Length; j++)
+                                        string timeText = fields[0];
+                                        int colonCount = 0;
+                                        for (int j = 0; j < timeText.Length; j++)
                                         {
-                                            if (bug[j] == ':')
-                                                time_count++;
+                                            if (timeText[j] == ':')
+                                                colonCount++;
                                         }
-                                        if (time_count == 2)
+                                        if (colonCount == 2)
                                         {
-                                            bug = bug.Replace(" ", "");
-                                            results.Date += " " + bug;
+                                            timeText = timeText.Replace(" ", "");
+                                            results.Date += " " + timeText;
                                         }
                                     }
                                     break;
