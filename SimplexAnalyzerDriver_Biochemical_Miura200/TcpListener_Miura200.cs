@@ -427,14 +427,14 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                 while (!messageIsFull)
                 {
                     // Ожидание поступления данных от Miura
-                    DateTime timeTemp = DateTime.Now;
+                    DateTime waitStart = DateTime.Now;
                     // A gap of more than 4 s between frames aborts the whole message. The frames
                     // received so far are only written to the error file, never returned.
                     int maxWaitTime = 4;
                     while (!_Stream.DataAvailable)
                     {
-                        TimeSpan timeTemp2 = DateTime.Now - timeTemp;
-                        if (timeTemp2.TotalSeconds > maxWaitTime)
+                        TimeSpan waited = DateTime.Now - waitStart;
+                        if (waited.TotalSeconds > maxWaitTime)
                         {
                             break;
                         }
@@ -737,14 +737,14 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                     }
 
                     // Ожидание поступления подтверждения приема
-                    DateTime timeTemp = DateTime.Now;
+                    DateTime waitStart = DateTime.Now;
                     // The analyzer has 2 s to acknowledge each frame. This is shorter than the 4 s
                     // allowed for incoming frames.
                     int maxWaitTime = 2;
                     while (!_Stream.DataAvailable)
                     {
-                        TimeSpan timeTemp2 = DateTime.Now - timeTemp;
-                        if (timeTemp2.TotalSeconds > maxWaitTime)
+                        TimeSpan waited = DateTime.Now - waitStart;
+                        if (waited.TotalSeconds > maxWaitTime)
                         {
                             break;
                         }
@@ -1308,12 +1308,12 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
                     if (item.Name == "O")
                     {
                         // Поиск элемента
-                        XmlNodeList nodeTemp = item.GetElementsByTagName("O.2");
-                        if (nodeTemp.Count == 0)
+                        XmlNodeList barcodeNodes = item.GetElementsByTagName("O.2");
+                        if (barcodeNodes.Count == 0)
                         {
                             throw new Exception("Не удалось найти баркод в элементе типа O");
                         }
-                        barcode = nodeTemp[0].InnerText;
+                        barcode = barcodeNodes[0].InnerText;
                         continue;
                     }
 
@@ -1325,28 +1325,28 @@ namespace SimplexAnalyzerDriver_Biochemical_Miura200
 
                     // Получение кода теста в приборе
                     // К данному моменту баркод должен быть найден
-                    XmlNodeList nodeTemp2 = item.GetElementsByTagName("R.2.4");
-                    if (nodeTemp2.Count == 0)
+                    XmlNodeList resultNodes = item.GetElementsByTagName("R.2.4");
+                    if (resultNodes.Count == 0)
                     {
                         throw new Exception("Не удалось найти код теста в элементе типа R");
                     }
-                    string rateDeviceCode = nodeTemp2[0].InnerText;
+                    string rateDeviceCode = resultNodes[0].InnerText;
 
                     // Получение результата теста 
                     // К данному моменту баркод должен быть найден
-                    nodeTemp2 = item.GetElementsByTagName("R.3");
-                    if (nodeTemp2.Count == 0)
+                    resultNodes = item.GetElementsByTagName("R.3");
+                    if (resultNodes.Count == 0)
                     {
                         throw new Exception("Не удалось найти значение теста в элементе типа R");
                     }
-                    string rateDeviceValue = nodeTemp2[0].InnerText;
+                    string rateDeviceValue = resultNodes[0].InnerText;
 
                     // Выборка даты выполнения анализов, если она есть
                     DateTime? resultDate = null;
-                    nodeTemp2 = item.GetElementsByTagName("R.12");
+                    resultNodes = item.GetElementsByTagName("R.12");
                     // The date is read only in the exact form yyyyMMddHHmmss; any other form is
                     // ignored and the current time is used below.
-                    if (nodeTemp2.Count > 0 && !string.IsNullOrEmpty(nodeTemp2[0].InnerText) && DateTime.TryParseExact(nodeTemp2[0].InnerText, @"yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime resultDateTemp))
+                    if (resultNodes.Count > 0 && !string.IsNullOrEmpty(resultNodes[0].InnerText) && DateTime.TryParseExact(resultNodes[0].InnerText, @"yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime resultDateTemp))
                     {
                         resultDate = resultDateTemp;
                     }
