@@ -221,10 +221,9 @@ namespace ElbeZo
                 // options turn out to be invalid and false is returned.
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
 
-                AnalyzerDriver_Biochemical_BA400_Options _Options = new AnalyzerDriver_Biochemical_BA400_Options();
                 // Unpack swallows parse errors and returns null, and a null fails the pattern
                 // check below. So malformed XML gives false with a cause in lastException.
-                var unpackedOptions = _Options.Unpack(_OptionsBase64);
+                var unpackedOptions = new AnalyzerDriver_Biochemical_BA400_Options().Unpack(_OptionsBase64);
 
                 if (unpackedOptions is not AnalyzerDriver_Biochemical_BA400_Options ConvertedOption)
                 {
