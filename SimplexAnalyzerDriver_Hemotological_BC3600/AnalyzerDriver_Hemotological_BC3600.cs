@@ -211,16 +211,15 @@ namespace SimplexAnalyzerDriver_Hemotological_BC3600
                 // The log name combines this value with the device id, as in "Name_5", so one
                 // driver type can keep separate logs for several devices.
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
-                AnalyzerDriver_Hemotological_BC3600_Options tmpOptions = new AnalyzerDriver_Hemotological_BC3600_Options();
-                tmpOptions = (AnalyzerDriver_Hemotological_BC3600_Options)tmpOptions.Unpack(_OptionsBase64);
+                AnalyzerDriver_Hemotological_BC3600_Options newOptions = (AnalyzerDriver_Hemotological_BC3600_Options)new AnalyzerDriver_Hemotological_BC3600_Options().Unpack(_OptionsBase64);
                 // A null result means the options string could not be parsed; the current options
                 // are left unchanged, but the device id and name above have already been replaced.
-                if (tmpOptions == null)
+                if (newOptions == null)
                 {
                     SetLastException(nameof(SetOptions), "Настройки модуля не распознаны");
                     return false;
                 }
-                this.options = tmpOptions;
+                this.options = newOptions;
                 return true;
             }
             catch(Exception ex)
