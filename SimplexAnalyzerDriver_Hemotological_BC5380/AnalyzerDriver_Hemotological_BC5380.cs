@@ -195,16 +195,15 @@ namespace SimplexAnalyzerDriver_Hemotological_BC5380
                 // name while keeping the previous options.
                 externalDeviceId = _ExternalDeviceId;
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
-                AnalyzerDriver_Hemotological_BC5380_Options _Options = new AnalyzerDriver_Hemotological_BC5380_Options();
-                AnalyzerDriver_Hemotological_BC5380_Options? _NewOptions = (AnalyzerDriver_Hemotological_BC5380_Options?)_Options.Unpack(_OptionsBase64);
+                AnalyzerDriver_Hemotological_BC5380_Options? newOptions = (AnalyzerDriver_Hemotological_BC5380_Options?)new AnalyzerDriver_Hemotological_BC5380_Options().Unpack(_OptionsBase64);
                 // Unpack returns null for any malformed XML. In that case the previous options
                 // stay in force and lastException tells why.
-                if (_NewOptions == null)
+                if (newOptions == null)
                 {
                     SetLastException("SetOptions", "Настройки модуля не распознаны");
                     return false;
                 }
-                options = _NewOptions;
+                options = newOptions;
                 return true;
             }
             catch (Exception ex)
