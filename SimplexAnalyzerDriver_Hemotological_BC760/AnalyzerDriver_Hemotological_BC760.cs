@@ -167,8 +167,7 @@ namespace SimplexAnalyzerDriver_Hemotological_BC760
             {
                 externalDeviceId = _ExternalDeviceId;
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
-                var model = new AnalyzerDriver_Hemotological_BC760_Options();
-                var newOptions = (AnalyzerDriver_Hemotological_BC760_Options)model.Unpack(_OptionsBase64);
+                var newOptions = (AnalyzerDriver_Hemotological_BC760_Options)new AnalyzerDriver_Hemotological_BC760_Options().Unpack(_OptionsBase64);
                 if (newOptions == null)
                 {
                     SetLastException(nameof(SetOptions), "Настройки модуля не распознаны");
