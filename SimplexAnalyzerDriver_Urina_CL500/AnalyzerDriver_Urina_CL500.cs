@@ -375,14 +375,13 @@ namespace SimplexAnalyzerDriver_Urina_CL500
                 externalDeviceId = _ExternalDeviceId;
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName); 
 
-                AnalyzerDriver_Urina_CL500_Options _options = new AnalyzerDriver_Urina_CL500_Options();
                 // Unpack returns null on bad XML, so the old options stay and the method returns
                 // false without setting a last exception.
-                _options = (AnalyzerDriver_Urina_CL500_Options)_options.Unpack(_OptionsBase64);
+                AnalyzerDriver_Urina_CL500_Options newOptions = (AnalyzerDriver_Urina_CL500_Options)new AnalyzerDriver_Urina_CL500_Options().Unpack(_OptionsBase64);
 
-                if (_options == null) return false;
+                if (newOptions == null) return false;
 
-                options = _options;
+                options = newOptions;
 
                 return true;
             }
