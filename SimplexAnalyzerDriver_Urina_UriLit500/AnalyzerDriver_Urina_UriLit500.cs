@@ -165,16 +165,15 @@ namespace SimplexAnalyzerDriver_Urina_UriLit500
                 this.externalDeviceId = _ExternalDeviceId;
                 this.externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
 
-                AnalyzerDriver_Urina_UriLit500_Options opt = new AnalyzerDriver_Urina_UriLit500_Options();
-                AnalyzerDriver_Urina_UriLit500_Options optionsForSet = (AnalyzerDriver_Urina_UriLit500_Options)opt.Unpack(_OptionsBase64);
+                AnalyzerDriver_Urina_UriLit500_Options newOptions = (AnalyzerDriver_Urina_UriLit500_Options)new AnalyzerDriver_Urina_UriLit500_Options().Unpack(_OptionsBase64);
 
-                if (optionsForSet == null)
+                if (newOptions == null)
                 {
                     SetLastException(nameof(SetOptions), "Настройки модуля не распознаны");
                     return false;
                 }
 
-                options = optionsForSet;
+                options = newOptions;
 
                 return true;
             }
