@@ -157,16 +157,15 @@ namespace SimplexAnalyzerDriver_Urina_URiSCAN_PRO
                 // even when unpacking fails.
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
 
-                AnalyzerDriver_Urina_URiSCAN_PRO_Options newOptions = new AnalyzerDriver_Urina_URiSCAN_PRO_Options();
-                AnalyzerDriver_Urina_URiSCAN_PRO_Options? opt = (AnalyzerDriver_Urina_URiSCAN_PRO_Options?)newOptions.Unpack(_OptionsBase64);
+                AnalyzerDriver_Urina_URiSCAN_PRO_Options? newOptions = (AnalyzerDriver_Urina_URiSCAN_PRO_Options?)new AnalyzerDriver_Urina_URiSCAN_PRO_Options().Unpack(_OptionsBase64);
                 // Unpack swallows its own errors and returns null, so a bad payload ends here with
                 // false and the cause in lastException.
-                if (opt == null)
+                if (newOptions == null)
                 {
                     SetLastException("SetOptions", "Настройки модуля не распознаны");
                     return false;
                 }
-                this.options = opt;
+                this.options = newOptions;
 
                 return true;
             }
