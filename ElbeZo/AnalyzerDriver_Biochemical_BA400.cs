@@ -317,13 +317,13 @@ namespace ElbeZo
         private void TcpListener_OnResultReceived(AnalyzerDriver_Biochemical_BA400_Results _Results)
         {
             // Серриализовать результат
-            string Result = _Results.Pack();
+            string serializedResult = _Results.Pack();
 
             // Преобразовать результат
             ExternalDeviceResults _ConvertedResult = _Results.GetExternalDeviceResults(options);
 
             // Обработать результат
-            DataReceived(Result, _ConvertedResult);
+            DataReceived(serializedResult, _ConvertedResult);
         }
 
         // Запрос сведения о заявке
