@@ -182,16 +182,16 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
             {
                 externalDeviceId = _ExternalDeviceId;
                 externalDeviceName = Helpers.GetPathNameFromExternalDeviceName(_ExternalDeviceName);
-                var DeserializedOptions = new AnalyzerDriver_Biochemical_EOS_BRAVO_Options().Unpack(_OptionsBase64);
+                var newOptions = new AnalyzerDriver_Biochemical_EOS_BRAVO_Options().Unpack(_OptionsBase64);
 
                 // Unpack returns null on malformed input. That case returns false with the cause in
                 // lastException.
-                if (DeserializedOptions == null)
+                if (newOptions == null)
                 {
                     SetLastException(nameof(SetOptions), "Настройки модуля не распознаны");
                     return false;
                 }
-                options = (AnalyzerDriver_Biochemical_EOS_BRAVO_Options)DeserializedOptions;
+                options = (AnalyzerDriver_Biochemical_EOS_BRAVO_Options)newOptions;
                 return true;
             }
             catch (System.Exception ex)
@@ -262,9 +262,9 @@ namespace SimplexAnalyzerDriver_Biochemical_EOS_BRAVO
         {
             // Both the raw XML and the parsed form are forwarded. The parsed form uses the options
             // current at the moment the result arrives.
-            string SerializedResults = _Results.Pack();
-            var ParsedResults = _Results.GetExternalDeviceResults(options);
-            DataReceived(SerializedResults, ParsedResults);
+            string serializedResults = _Results.Pack();
+            var parsedResults = _Results.GetExternalDeviceResults(options);
+            DataReceived(serializedResults, parsedResults);
         }
         private bool TcpListener_OnOrderContainerRequest(string _OrderContainerNumber, out OrderContainerInfo _OrderContainerInfo, out string _ErrorMessage)
         {
