@@ -50,10 +50,10 @@ namespace SimplexAnalyzerDriver_Urina_CL500
         {
             try
             {
-                string _serializedOptions = _SerializedResults;
-                _serializedOptions = _serializedOptions.Replace("\0", "");
+                string _serializedResults = _SerializedResults;
+                _serializedResults = _serializedResults.Replace("\0", "");
                 XmlSerializer _xmlSerializer = new XmlSerializer(typeof(AnalyzerDriver_Urina_CL500_Results));
-                MemoryStream _memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(_serializedOptions));
+                MemoryStream _memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(_serializedResults));
                 return (AnalyzerDriver_Urina_CL500_Results)_xmlSerializer.Deserialize(_memoryStream);
             }
             catch (Exception)
